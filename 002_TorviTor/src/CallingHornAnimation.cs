@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using SagaCompanions.Core;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Playables;

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using HarmonyLib;using UnityEngine;
+using System;using System.Collections.Generic;using HarmonyLib;using UnityEngine;using TorviTor.Core;
 namespace TorviTor
 {
     /// <summary>

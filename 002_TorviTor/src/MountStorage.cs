@@ -88,7 +88,7 @@ internal static class MountStorage {
     }
 
     internal static Inventory Read(ZDO data) {
-        var layout = MountStorageLayout.Dimensions(Capacity);
+        (int Width, int Height) layout = MountStorageLayout.Dimensions(Capacity, 0);
         Inventory inventory = new("Alforjas", null, layout.Width, layout.Height);
         byte[]? bytes = data?.GetByteArray(ItemsKey, null!);
         if (bytes is not { Length: > 0 }) return inventory;
@@ -123,7 +123,7 @@ internal static class MountStorage {
         layout = MountStorageLayout.Dimensions(Capacity, expected);
         var items = inventory.GetAllItems();
         var positions = MountStorageLayout.Arrange(Capacity, items.Select(i => (i.m_gridPos.x, i.m_gridPos.y)).ToArray());
-        for (int i = 0; i < items.Count; ++i) items[i].m_gridPos = new(positions[i].x, positions[i].y);
+        for (int i = 0; i < items.Count; ++i) items[i].m_gridPos = new(positions[i].Column, positions[i].Row);
         Width.Invoke(inventory) = layout.Width;
         Height.Invoke(inventory) = layout.Height;
         return inventory;
@@ -170,7 +170,7 @@ internal static class MountStorage {
         holder.SetActive(false);
         holder.transform.SetParent(state.transform, false);
         var container = holder.AddComponent<Container>();
-        var boxLayout = MountStorageLayout.Dimensions(Capacity);
+        (int Width, int Height) boxLayout = MountStorageLayout.Dimensions(Capacity, 0);
         container.m_name = "Alforjas";
         container.m_width = boxLayout.Width; container.m_height = boxLayout.Height;
         container.m_rootObjectOverride = state.View;

@@ -273,7 +273,7 @@ namespace TorviTor
             long revision = state.Data.GetLong("sagacompanions.summon.orderRevision", 0L);
             if (revision == orderRevision) return;
             orderRevision = revision;
-            bool regroupOrder = state.Data.GetInt(OrderKey, 0) == (int)CompanionOrder.RegroupOnOwner;
+            bool regroupOrder = state.Data.GetInt(OrderKey, 0) == (int)WolfOrder.Regroup;
             // A repeated regroup order while regroup is already active is ignored, so it does not
             // reset tracking or extend the pause.
             if (regroup && regroupOrder) return;
@@ -285,7 +285,7 @@ namespace TorviTor
         {
             // An attack order applies only to the stored target and expires AttackOrderSeconds
             // after the stored order time, which is in milliseconds.
-            return target && state.Data.GetInt(OrderKey, 0) == (int)CompanionOrder.AttackTarget &&
+            return target && state.Data.GetInt(OrderKey, 0) == (int)WolfOrder.Attack &&
                 target.GetZDOID() == state.Data.GetZDOID(TargetKey) &&
                 now <= state.Data.GetLong(OrderAtKey, 0L) / 1000.0 + Settings.AttackOrderSeconds;
         }

@@ -235,7 +235,7 @@ internal static class TamedRegeneration
             return true;
         }
         double seconds = 0;
-        bool tick = observation.Clock.TryAdvance(now, previousTick, true, ref seconds);
+        bool tick = observation.Clock.TryAdvance(now, previousTick, true, out seconds);
         observation.Status = observation.Clock.LastAdvanceReason;
         if (observation.Clock.ShouldWriteStamp)
         {

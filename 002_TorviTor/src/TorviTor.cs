@@ -64,7 +64,7 @@ namespace TorviTor
             Tick();
             if (router == null || (order == WolfOrder.Attack
                                    && !WolfCommandAim.IsValidCommandTarget(
-                                       actor, target, EscortGroup.Wolf)))
+                                       actor, target, EscortGroup.Summons)))
                 return 0;
             int queued = 0;
             foreach (SummonState state in SummonState.All.ToArray())
@@ -180,7 +180,7 @@ namespace TorviTor
                                               : null;
                     found = instance ? instance.GetComponent<Character>() : null;
                     if (!WolfCommandAim.IsValidCommandTarget(
-                            actor, found, EscortGroup.Wolf)
+                            actor, found, EscortGroup.Summons)
                         || (!WolfCommandAim.IsPracticeDummy(found)
                             && !TamedHostility.CanAttackExplicitly(state.Character, found)))
                     { Acknowledge(state, sender, sequence, false); return; }

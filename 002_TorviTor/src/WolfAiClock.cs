@@ -3,7 +3,6 @@ using HarmonyLib;
 using System;
 using System.Reflection.Emit;
 using UnityEngine;
-using TorviTor.Content;
 
 namespace TorviTor
 {

@@ -2613,7 +2613,7 @@ public sealed class WolfBrain : MonoBehaviour
             CancelRescueSearch();
             rescueStatus = "authority-changed"; return;
         }
-        if (result == WolfRescuePlacement.Result.Continue) { rescueStatus = "searching"; return; }
+        if (result == WolfRescuePlacement.Result.Pending) { rescueStatus = "searching"; return; }
         rescueSearchPending = false;
         lastRescueSearchSummary = rescueSearch.Summary;
         if (result == WolfRescuePlacement.Result.Found)

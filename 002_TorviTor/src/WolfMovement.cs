@@ -834,7 +834,7 @@ namespace TorviTor
                     rejectedDangerousWalk = true;
                     continue;
                 }
-                if (!routing.Find(state.transform.position, destination, checkedPath, keepPath: true))
+                if (!routing.Find(state.transform.position, destination, checkedPath, allowPhysicalShortcut: true))
                 {
                     rejectedDangerousWalk |= routing.RejectedDanger;
                     // Budget exhaustion ends the search as deferred, not failed; other path

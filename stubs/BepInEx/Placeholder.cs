@@ -1,0 +1,1 @@
+// Stand-in for BepInEx: filled in by its owner.

@@ -1,0 +1,63 @@
+// Stand-in for UnityEngine's immediate-mode GUI and its value types (GUI, GUIContent, GUIStyle, Rect, Color):
+// plain, nothing is drawn here; the calls keep their state and return what an undrawn GUI would.
+using System;
+
+namespace UnityEngine
+{
+    public static class GUI
+    {
+        public static bool enabled { get; set; } = true;
+        public static Color contentColor { get; set; } = Color.white;
+
+        /// <summary>Nothing is drawn in the stand-in.</summary>
+        public static void Box(Rect position, string text) { }
+    }
+
+    public class GUIContent
+    {
+        public string text { get; set; }
+        public string tooltip { get; set; }
+
+        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+    }
+
+    public class GUIStyle { }
+
+    public sealed class GUILayoutOption { }
+
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+
+    public struct Color : IEquatable<Color>
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+
+        public static Color white => new Color(1, 1, 1, 1);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static bool operator ==(Color a, Color b) => a.Equals(b);
+        public static bool operator !=(Color a, Color b) => !a.Equals(b);
+        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+        public override bool Equals(object other) => other is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGBA(Color color) =>
+            $"{Byte(color.r):X2}{Byte(color.g):X2}{Byte(color.b):X2}{Byte(color.a):X2}";
+
+        private static int Byte(float channel) => (int)Math.Round(Mathf.Clamp01(channel) * 255f);
+    }
+}

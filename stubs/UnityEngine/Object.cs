@@ -1,0 +1,258 @@
+// Stand-in for UnityEngine's object model (Object, GameObject, Component, Behaviour, MonoBehaviour),
+// plain, so the plug-in builds and runs here. One scene: every live GameObject is in GameObject.All.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        private static int nextId;
+        private int id = ++nextId;
+        internal bool destroyed;
+
+        public virtual string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID() => id;
+        internal void Renew() { id = ++nextId; destroyed = false; if (this is MonoBehaviour m) m.started = false; }
+
+        public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        public static bool operator ==(Object a, Object b) =>
+            a ? b ? ReferenceEquals(a, b) : false : !b;
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
+        public override int GetHashCode() => id;
+        public override string ToString() => name;
+
+        public static void Destroy(Object obj, float t = 0f) => DestroyImmediate(obj);
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (!obj) return;
+            if (obj is GameObject go) go.DestroyTree();
+            else if (obj is Component c) c.gameObject.RemoveComponent(c);
+            else obj.destroyed = true;
+        }
+
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
+            (T)CloneObject(original, parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            var clone = (T)CloneObject(original, null);
+            var t = clone is GameObject g ? g.transform : ((Component)(Object)clone).transform;
+            t.position = position; t.rotation = rotation;
+            return clone;
+        }
+
+        private static Object CloneObject(Object original, Transform parent)
+        {
+            if (original is GameObject go) return go.Clone(parent);
+            if (original is Component c)
+            {
+                var copy = c.gameObject.Clone(parent);
+                int index = c.gameObject.components.IndexOf(c);
+                return copy.components[index];
+            }
+            var o = (Object)original.MemberwiseClone();
+            return o;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
+    }
+
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+
+    public class Component : Object
+    {
+        internal GameObject owner;
+        public GameObject gameObject => owner;
+        public Transform transform => owner.transform;
+        public override string name { get => owner ? owner.name : base.name; set { if (owner) owner.name = value; } }
+        public string tag { get => owner.tag; set => owner.tag = value; }
+
+        public T GetComponent<T>() => owner.GetComponent<T>();
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            result.AddRange(owner.GetComponentsInChildren<T>(includeInactive));
+        }
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public bool CompareTag(string value) => owner.tag == value;
+    }
+
+    public class Behaviour : Component
+    {
+        private bool isEnabled = true;
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                if (gameObject && gameObject.activeInHierarchy) Lifecycle.Call(this, value ? "OnEnable" : "OnDisable");
+            }
+        }
+        public bool isActiveAndEnabled => isEnabled && gameObject && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool started;
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Lifecycle.Start(this, routine);
+        public void StopCoroutine(Coroutine routine) => Lifecycle.Stop(routine);
+        public void StopAllCoroutines() => Lifecycle.StopAll(this);
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal static readonly List<GameObject> All = new List<GameObject>();
+        internal readonly List<Component> components = new List<Component>();
+        private bool active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] types)
+        {
+            this.name = name;
+            var t = new Transform();
+            t.owner = this;
+            components.Add(t);
+            All.Add(this);
+            foreach (var type in types) AddComponent(type);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => active;
+        public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public SceneManagement.Scene scene => default;
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            bool was = activeInHierarchy;
+            active = value;
+            if (was != activeInHierarchy) Lifecycle.ActiveChanged(this, activeInHierarchy);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.owner = this;
+            components.Add(c);
+            if (activeInHierarchy) Lifecycle.Awake(c);
+            return c;
+        }
+
+        internal void RemoveComponent(Component c)
+        {
+            if (c.destroyed) return;
+            if (activeInHierarchy && (!(c is Behaviour b) || b.enabled)) Lifecycle.Call(c, "OnDisable");
+            Lifecycle.Call(c, "OnDestroy");
+            c.destroyed = true;
+            components.Remove(c);
+        }
+
+        internal void DestroyTree()
+        {
+            if (destroyed) return;
+            foreach (var child in transform.children.ToArray()) child.gameObject.DestroyTree();
+            foreach (var c in components.ToArray())
+                if (!(c is Transform)) RemoveComponent(c);
+            destroyed = true;
+            transform.destroyed = true;
+            transform.SetParent(null);
+            All.Remove(this);
+        }
+
+        internal GameObject Clone(Transform parent)
+        {
+            var copy = new GameObject(name) { layer = layer, tag = tag };
+            copy.active = false;
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
+            copy.transform.localScale = transform.localScale;
+            if (parent != null) copy.transform.SetParent(parent, false);
+            foreach (var c in components.Skip(1))
+            {
+                var cc = (Component)c.CloneComponent();
+                cc.owner = copy;
+                copy.components.Add(cc);
+            }
+            foreach (var child in transform.children.ToArray()) child.gameObject.Clone(copy.transform);
+            if (active) copy.SetActive(true);
+            return copy;
+        }
+
+        public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T);
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var result = new List<T>();
+            Collect(this, result, includeInactive);
+            return result.ToArray();
+        }
+        private static void Collect<T>(GameObject go, List<T> result, bool includeInactive)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            result.AddRange(go.components.OfType<T>());
+            foreach (var child in go.transform.children) Collect(child.gameObject, result, includeInactive);
+        }
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+                if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
+            return default;
+        }
+
+        public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+    }
+
+    public sealed class Coroutine
+    {
+        internal MonoBehaviour Owner;
+        internal System.Collections.IEnumerator Routine;
+        internal float WaitUntil;
+    }
+
+    public class YieldInstruction { }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float Seconds;
+        public WaitForSeconds(float seconds) { Seconds = seconds; }
+    }
+
+    internal static class ComponentCloning
+    {
+        internal static object CloneComponent(this Component c)
+        {
+            var copy = (Component)typeof(object)
+                .GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, null);
+            copy.Renew();
+            return copy;
+        }
+    }
+}
