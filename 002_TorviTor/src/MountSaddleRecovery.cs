@@ -134,7 +134,7 @@ internal static class MountSaddleRecovery
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             // A result other than the stable hash of the outer prefab name rejects the item, so
             // inner data and name must agree.
-            if (ItemDrop.ItemData.Load(new ZPackage(data), item, (Version.Item)version) != prefabName.GetStableHashCode()) return null;
+            if (ItemDrop.ItemData.Load(new ZPackage(data), item, version) != prefabName.GetStableHashCode()) return null;
             item.m_dropPrefab = prefab; item.m_stack = 1; item.m_equipped = false;
             return item;
         }

@@ -99,10 +99,10 @@ namespace TorviTor
         internal string Activity => activity;
 
         internal string Diagnostic => FormattableString.Invariant(
-            $" summonActivity={activity} summonTarget={(selected ? selected.GetZDOID() : ZDOID.None)} summonDrive={movement?.Status} " +
-            $"summonRescue={recoveryStatus} summonNoProgress={stuck.NoProgressSeconds(WolfState.Now):0.00}s " +
-            $"summonRescueThreshold={SummonSettings.RescueDelay:0.00}s summonRescueRetry={Math.Max(0d, rescueAfter - WolfState.Now):0.00}s " +
-            $"summonSearchActive={queued} summonSearchAge={(queued && searchStartedAt >= 0d ? Math.Max(0d, WolfState.Now - searchStartedAt) : 0d):0.00}s " +
+            $" summonActivity={activity} summonTarget={(selected ? selected.GetZDOID() : ZDOID.None)} summonDrive={movement?.Status} ") + FormattableString.Invariant(
+            $"summonRescue={recoveryStatus} summonNoProgress={stuck.NoProgressSeconds(WolfState.Now):0.00}s ") + FormattableString.Invariant(
+            $"summonRescueThreshold={SummonSettings.RescueDelay:0.00}s summonRescueRetry={Math.Max(0d, rescueAfter - WolfState.Now):0.00}s ") + FormattableString.Invariant(
+            $"summonSearchActive={queued} summonSearchAge={(queued && searchStartedAt >= 0d ? Math.Max(0d, WolfState.Now - searchStartedAt) : 0d):0.00}s ") + FormattableString.Invariant(
             $"summonSearchMs={searchMilliseconds:0.000} summonSearchSlices={searchSlices} summonStranded={stranded} summonRetreat={retreating}"
         ) + PracticeDiagnostic() + (leader ? WolfEscortAnchor.Diagnostic(leader) : " leader=unloaded");
 
@@ -530,8 +530,8 @@ namespace TorviTor
                     WolfPerf.CountCompletedRescue(skeletonBody);
                     rescueAfter = now + SummonSettings.RescueCooldown;
                     WolfPlugin.Log?.LogInfo(FormattableString.Invariant(
-                        $"SAGACOMPANIONS_SUMMON_RESCUE id={state.Character.GetZDOID()} time={now:0.000} owner={state.OwnerId} origin={rescueOrigin} destination={point} distance={Vector3.Distance(rescueOrigin, anchor):0.00}m " +
-                        $"threshold={SummonSettings.RescueDelay:0.00}s noProgressBeforeSearch={noProgressAtSearchStart:0.00}s searchSeconds={searchSeconds:0.00}s " +
+                        $"SAGACOMPANIONS_SUMMON_RESCUE id={state.Character.GetZDOID()} time={now:0.000} owner={state.OwnerId} origin={rescueOrigin} destination={point} distance={Vector3.Distance(rescueOrigin, anchor):0.00}m ") + FormattableString.Invariant(
+                        $"threshold={SummonSettings.RescueDelay:0.00}s noProgressBeforeSearch={noProgressAtSearchStart:0.00}s searchSeconds={searchSeconds:0.00}s ") + FormattableString.Invariant(
                         $"slices={searchSlices} searchMs={searchMilliseconds:0.000} {search.Summary}") + WolfEscortAnchor.Diagnostic(leader));
                 }
                 else
@@ -542,8 +542,8 @@ namespace TorviTor
                     // the exponent cannot grow further.
                     rescueAfter = now + Math.Min(60.0, SummonSettings.RescueCooldown * Math.Pow(2, failures - 1));
                     if (now >= nextLog) { nextLog = now + 8.0; WolfPlugin.Log?.LogInfo(FormattableString.Invariant(
-                        $"SAGACOMPANIONS_SUMMON_RESCUE_FAILED id={state.Character.GetZDOID()} time={now:0.000} reason={reason} " +
-                        $"threshold={SummonSettings.RescueDelay:0.00}s noProgressBeforeSearch={noProgressAtSearchStart:0.00}s searchSeconds={searchSeconds:0.00}s " +
+                        $"SAGACOMPANIONS_SUMMON_RESCUE_FAILED id={state.Character.GetZDOID()} time={now:0.000} reason={reason} ") + FormattableString.Invariant(
+                        $"threshold={SummonSettings.RescueDelay:0.00}s noProgressBeforeSearch={noProgressAtSearchStart:0.00}s searchSeconds={searchSeconds:0.00}s ") + FormattableString.Invariant(
                         $"slices={searchSlices} searchMs={searchMilliseconds:0.000} retry={rescueAfter-now:0.0}s {search.Summary}")); }
                 }
                 state.Data.Set(CooldownKey, (long)(rescueAfter * 1000.0)); search.Reset(); searchStartedAt = -1;

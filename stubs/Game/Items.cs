@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial interface Interactable
-{
-}
-
 public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
@@ -51,6 +47,8 @@ public partial class ItemDrop : MonoBehaviour
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
+
+        public Sprite GetIcon() => m_variant < m_shared.m_icons.Length ? m_shared.m_icons[m_variant] : null;
 
         /// <summary>Writes the item's own state, led by its prefab's name hash.</summary>
         public void Save(ZPackage pkg)
@@ -98,6 +96,7 @@ public partial class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public string m_description = "";
+            public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
@@ -112,6 +111,10 @@ public partial class ItemDrop : MonoBehaviour
             public float m_attackForce;
             public float m_aiAttackRange = 2f;
             public float m_attackStatusEffectChance = 1f;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public StatusEffect m_consumeStatusEffect;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
         }
 
         public enum ItemType
@@ -133,7 +136,7 @@ public partial class Inventory
     private int m_height;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, UnityEngine.Object bkg, int w, int h)
+    public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
         m_width = w;
@@ -144,6 +147,7 @@ public partial class Inventory
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(item => item.m_gridPos.x == x && item.m_gridPos.y == y);
 
     private Vector2i FindEmptySlot()
@@ -158,6 +162,7 @@ public partial class Inventory
         other.m_shared.m_name == item.m_shared.m_name && other.m_quality == item.m_quality &&
         other.m_worldLevel == item.m_worldLevel && other.m_stack < other.m_shared.m_maxStackSize);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
@@ -169,6 +174,7 @@ public partial class Inventory
     }
 
     /// <summary>Fills free stacks of the same item first, then the first empty slots.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         bool added = true;
@@ -192,11 +198,12 @@ public partial class Inventory
         return added;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_stack = amount;
+        item.m_stack = Math.Min(amount, item.m_shared.m_maxStackSize);
         return AddItem(item) ? item : null;
     }
 
@@ -297,7 +304,8 @@ public partial class Inventory
         for (int i = 0; i < count; i++)
         {
             ItemDrop.ItemData item = new ItemDrop.ItemData();
-            GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(ItemDrop.ItemData.Load(pkg, item, version)) : null;
+            int hash = ItemDrop.ItemData.Load(pkg, item, version);
+            GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
             if (!prefab) continue;
             item.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             item.m_dropPrefab = prefab;
@@ -513,7 +521,7 @@ public partial class EffectList
     }
 
     /// <summary>Spawns every enabled effect prefab at the position.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID spawnerID = default)
     {
         List<GameObject> created = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)

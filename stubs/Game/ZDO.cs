@@ -42,7 +42,6 @@ public partial class ZDO
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; this.position = position; }
 
     public uint DataRevision { get; private set; }
-    public uint OwnerRevision { get; private set; }
 
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
@@ -56,12 +55,7 @@ public partial class ZDO
     public long GetOwner() => owner;
     public bool HasOwner() => owner != 0L;
     public bool IsOwner() => ZDOMan.instance != null && owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid)
-    {
-        if (owner == uid) return;
-        owner = uid;
-        OwnerRevision++;
-    }
+    public void SetOwner(long uid) => owner = uid;
 
     private void Store<T>(Dictionary<int, T> values, int hash, T value)
     {
@@ -100,7 +94,7 @@ public partial class ZDO
         Set(hashPair.Value, (long)id.ID);
     }
 
-    public static KeyValuePair<int, int> GetHashZDOID(string name) =>
+    private static KeyValuePair<int, int> GetHashZDOID(string name) =>
         new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -166,7 +160,7 @@ public static partial class StringExtensionMethods
             uint hash = 2166136261u;
             foreach (char c in str)
             {
-                hash = (hash ^ (c & 0xFF)) * 16777619u;
+                hash = (hash ^ (uint)(c & 0xFF)) * 16777619u;
                 hash = (hash ^ (uint)(c >> 8)) * 16777619u;
             }
             return (int)hash;
@@ -180,6 +174,7 @@ public static partial class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_emote = "emote".GetStableHashCode();
     public static readonly int s_emoteID = "emoteID".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_haveSaddleHash = "haveSaddle".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();

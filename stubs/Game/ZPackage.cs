@@ -19,15 +19,8 @@ public partial class ZPackage
 
     public void Load(byte[] data)
     {
-        Clear();
-        m_stream.Write(data, 0, data.Length);
-        m_stream.Position = 0L;
-    }
-
-    public void Clear()
-    {
-        m_writer.Flush();
         m_stream.SetLength(0L);
+        m_stream.Write(data, 0, data.Length);
         m_stream.Position = 0L;
     }
 
@@ -44,7 +37,6 @@ public partial class ZPackage
     }
 
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(byte[] array)
@@ -52,12 +44,9 @@ public partial class ZPackage
         m_writer.Write(array.Length);
         m_writer.Write(array);
     }
-    public void Write(byte data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
@@ -88,12 +77,9 @@ public partial class ZPackage
 
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public byte ReadByte() => m_reader.ReadByte();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();

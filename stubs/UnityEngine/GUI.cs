@@ -13,6 +13,12 @@ namespace UnityEngine
         public static void Box(Rect position, string text) { }
     }
 
+    public static class GUIUtility
+    {
+        /// <summary>The id of the GUI control with keyboard focus; 0 when none has it.</summary>
+        public static int keyboardControl { get; set; }
+    }
+
     public class GUIContent
     {
         public string text { get; set; }
@@ -29,6 +35,9 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+
+        public Vector2 size => new Vector2(width, height);
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
     }
 
     public struct Color : IEquatable<Color>

@@ -30,6 +30,7 @@ namespace UnityEngine
 
         internal static void Awake(Component c)
         {
+            c.awoken = true;
             Call(c, "Awake");
             if (!c.destroyed && (!(c is Behaviour b) || b.enabled)) Call(c, "OnEnable");
         }
@@ -37,7 +38,8 @@ namespace UnityEngine
         internal static void ActiveChanged(GameObject go, bool nowActive)
         {
             foreach (var c in go.components.ToArray())
-                if (!(c is Behaviour b) || b.enabled) Call(c, nowActive ? "OnEnable" : "OnDisable");
+                if (nowActive && !c.awoken) Awake(c);
+                else if (!(c is Behaviour b) || b.enabled) Call(c, nowActive ? "OnEnable" : "OnDisable");
             foreach (Transform child in go.transform) if (child.gameObject.activeSelf) ActiveChanged(child.gameObject, nowActive);
         }
 

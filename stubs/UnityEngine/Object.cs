@@ -17,7 +17,7 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
-        internal void Renew() { id = ++nextId; destroyed = false; if (this is MonoBehaviour m) m.started = false; }
+        internal void Renew() { id = ++nextId; destroyed = false; if (this is Component c) c.awoken = false; if (this is MonoBehaviour m) m.started = false; }
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b) =>
@@ -42,20 +42,15 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)CloneObject(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)CloneObject(original, null);
-            var t = clone is GameObject g ? g.transform : ((Component)(Object)clone).transform;
-            t.position = position; t.rotation = rotation;
-            return clone;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            (T)CloneObject(original, null, position, rotation);
 
-        private static Object CloneObject(Object original, Transform parent)
+        private static Object CloneObject(Object original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
-            if (original is GameObject go) return go.Clone(parent);
+            if (original is GameObject go) return go.Clone(parent, position, rotation);
             if (original is Component c)
             {
-                var copy = c.gameObject.Clone(parent);
+                var copy = c.gameObject.Clone(parent, position, rotation);
                 int index = c.gameObject.components.IndexOf(c);
                 return copy.components[index];
             }
@@ -73,6 +68,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject owner;
+        internal bool awoken;
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner ? owner.name : base.name; set { if (owner) owner.name = value; } }
@@ -85,12 +81,9 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            result.Clear();
-            result.AddRange(owner.GetComponentsInChildren<T>(includeInactive));
-        }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => owner.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public bool CompareTag(string value) => owner.tag == value;
     }
@@ -158,6 +151,13 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
+            if (c is Transform t)
+            {
+                // A RectTransform takes the place of the plain Transform, as in Unity.
+                transform.MoveTo(t);
+                components[0] = t;
+                return t;
+            }
             components.Add(c);
             if (activeInHierarchy) Lifecycle.Awake(c);
             return c;
@@ -184,13 +184,14 @@ namespace UnityEngine
             All.Remove(this);
         }
 
-        internal GameObject Clone(Transform parent)
+        internal GameObject Clone(Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             var copy = new GameObject(name) { layer = layer, tag = tag };
             copy.active = false;
-            copy.transform.localPosition = transform.localPosition;
-            copy.transform.localRotation = transform.localRotation;
-            copy.transform.localScale = transform.localScale;
+            var t = (Transform)transform.CloneComponent();
+            t.Detach();
+            t.owner = copy;
+            copy.components[0] = t;
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var c in components.Skip(1))
             {
@@ -199,6 +200,8 @@ namespace UnityEngine
                 copy.components.Add(cc);
             }
             foreach (var child in transform.children.ToArray()) child.gameObject.Clone(copy.transform);
+            if (position.HasValue) copy.transform.position = position.Value;
+            if (rotation.HasValue) copy.transform.rotation = rotation.Value;
             if (active) copy.SetActive(true);
             return copy;
         }
@@ -214,16 +217,21 @@ namespace UnityEngine
             Collect(this, result, includeInactive);
             return result.ToArray();
         }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            Collect(this, result, includeInactive);
+        }
         private static void Collect<T>(GameObject go, List<T> result, bool includeInactive)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
             result.AddRange(go.components.OfType<T>());
             foreach (var child in go.transform.children) Collect(child.gameObject, result, includeInactive);
         }
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent)
-                if (t.gameObject.GetComponent<T>() is T found && found != null) return found;
+                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent<T>() is T found && found != null) return found;
             return default;
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine physics (colliders, rigidbodies, Physics queries, layers, Bounds), plain, so the
 // plug-in builds and runs here. The world is the flat ground y = 0 (a terrain collider on the "terrain" layer)
-// plus every enabled collider on an active GameObject. Rays and casts march each shape by its distance
-// (sphere tracing); overlaps compare distances.
+// plus every enabled collider on an active GameObject. Rays and casts march toward each shape by its distance;
+// overlaps compare distances.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -179,7 +179,6 @@ namespace UnityEngine
         public Vector3 origin { get; set; }
         public Vector3 direction { get; set; }
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct Bounds
@@ -236,7 +235,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -295,9 +293,9 @@ namespace UnityEngine
             foreach (Collider c in Colliders(layerMask, triggers))
             {
                 Shape shape = c.WorldShape();
-                float t = 0f;
+                float t = 0f, previousT = 0f, previous = float.MaxValue;
                 Vector3 nearest, outside = Vector3.zero;
-                for (int i = 0; i < 1000 && t <= maxDistance; i++)
+                for (int i = 0; i < 100 && t <= maxDistance; i++)
                 {
                     float d = shape.Distance(a + dir * t, b + dir * t, radius, out nearest);
                     if (d < 1e-3f)
@@ -308,13 +306,16 @@ namespace UnityEngine
                             break;
                         }
                         if (i == 0) outside = nearest - shape.CoreClosest(nearest);
-                        Vector3 point = shape.ClosestPoint(nearest);
                         float m = outside.magnitude;
-                        hits.Add(new RaycastHit { collider = c, distance = t, point = point, normal = m > 0 ? outside / m : -dir });
+                        hits.Add(new RaycastHit { collider = c, distance = t, point = shape.ClosestPoint(nearest), normal = m > 0 ? outside / m : -dir });
                         break;
                     }
+                    // The distance is convex along the sweep: once it stops falling it never reaches zero, and
+                    // neither the distance itself nor the secant through the last two samples steps past the contact.
+                    if (d >= previous - 1e-6f) break;
+                    float step = i == 0 ? d : Math.Max(d, d * (t - previousT) / (previous - d));
                     outside = nearest - shape.CoreClosest(nearest);
-                    t += Math.Max(d, 1e-3f);
+                    previousT = t; previous = d; t += step;
                 }
             }
             return hits;

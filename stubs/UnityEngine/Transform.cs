@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public class Transform : Component, System.Collections.IEnumerable
     {
-        internal readonly List<Transform> children = new List<Transform>();
+        internal List<Transform> children = new List<Transform>();
         private Transform parentTransform;
 
         public Vector3 localPosition { get; set; }
@@ -16,6 +16,11 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t.parentTransform) if (t == parent) return true;
+            return false;
+        }
         public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 position
@@ -37,6 +42,35 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform == null) return;
+            parentTransform.children.Remove(this);
+            parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
+        }
+
+        /// <summary>Hands this transform's place in the hierarchy and its pose to a replacement (a RectTransform added to the object).</summary>
+        internal void MoveTo(Transform replacement)
+        {
+            replacement.localPosition = localPosition; replacement.localRotation = localRotation; replacement.localScale = localScale;
+            replacement.parentTransform = parentTransform;
+            if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(this)] = replacement;
+            foreach (var child in children) child.parentTransform = replacement;
+            replacement.children = children;
+            children = new List<Transform>();
+            parentTransform = null;
+            destroyed = true;
+        }
+
+        /// <summary>For a cloned transform: it starts with no parent and no children.</summary>
+        internal void Detach()
+        {
+            parentTransform = null;
+            children = new List<Transform>();
+        }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -1,1 +1,0 @@
-// Stand-in for BepInEx: filled in by its owner.
