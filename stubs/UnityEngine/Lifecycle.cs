@@ -89,5 +89,14 @@ namespace UnityEngine
     public static class StandInLoop
     {
         public static void RunFrame(float deltaTime = 0.02f) => Lifecycle.RunFrame(deltaTime);
+
+        /// <summary>Makes a new object a prefab asset, as the game's prefabs are: it stays asleep
+        /// outside the scene, and Instantiate makes live copies of it.</summary>
+        public static GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.asset = true;
+            return prefab;
+        }
     }
 }

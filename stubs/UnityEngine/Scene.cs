@@ -3,7 +3,10 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "main";
-        public bool IsValid() => true;
+        private readonly bool loaded;
+        internal Scene(bool loaded) { this.loaded = loaded; }
+        public string name => loaded ? "main" : "";
+        /// <summary>False for a prefab asset, which lives in no scene.</summary>
+        public bool IsValid() => loaded;
     }
 }

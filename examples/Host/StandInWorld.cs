@@ -1,0 +1,92 @@
+using BepInEx;
+using Jotunn.Managers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace TorviTor.Host;
+
+/// <summary>
+/// The mod loader's and the game's part, and no more: the loader adds WolfPlugin to a GameObject,
+/// then the game sets up its network, its prefabs and a local player in the stand-in world.
+/// </summary>
+public sealed class StandInWorld
+{
+    public WolfPlugin Plugin { get; private set; }
+    public Player Player { get; private set; }
+    public GameObject Loader { get; private set; }
+    public GameObject GameMain { get; private set; }
+
+    /// <summary>Starts the plug-in with its BepInEx folder under <paramref name="root"/>.</summary>
+    public static StandInWorld Start(string root)
+    {
+        var world = new StandInWorld();
+        Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+        world.Loader = new GameObject("BepInEx_Manager");
+        world.Plugin = world.Loader.AddComponent<WolfPlugin>();
+
+        var prefabs = new[] { Creature("Player", typeof(Player)), Creature("Wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
+                              Creature("Wolf_cub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
+        world.GameMain = new GameObject("_GameMain");
+        world.GameMain.AddComponent<ZNet>();
+        var scene = world.GameMain.AddComponent<ZNetScene>();
+        scene.m_prefabs.AddRange(prefabs);
+        foreach (var type in new[] { typeof(ZoneSystem), typeof(Pathfinding), typeof(ObjectDB), typeof(MessageHud), typeof(Console), typeof(Minimap) })
+            world.GameMain.AddComponent(type);
+        world.GameMain.AddComponent<Game>().m_playerProfile = new PlayerProfile();
+        ZInput.Initialize();
+        PrefabManager.InvokeOnVanillaPrefabsAvailable();
+
+        world.Player = world.Spawn("Player", Vector3.zero).GetComponent<Player>();
+        world.Player.SetPlayerID(1, "Host");
+        Player.m_localPlayer = world.Player;
+        var peer = ZNet.instance.GetPeer(ZNet.GetUID());
+        peer.m_characterID = world.Player.GetZDOID();
+        peer.m_playerName = "Host";
+        world.Frames(2);
+        return world;
+    }
+
+    private static GameObject Creature(string name, params Type[] parts)
+    {
+        var prefab = StandInLoop.Prefab(name);
+        prefab.layer = LayerMask.NameToLayer("character");
+        prefab.AddComponent<ZNetView>();
+        prefab.AddComponent<ZSyncTransform>();
+        prefab.AddComponent<Rigidbody>();
+        var body = prefab.AddComponent<CapsuleCollider>();
+        body.radius = 0.5f; body.height = 1.8f; body.center = new Vector3(0, 0.9f, 0);
+        foreach (var part in parts) prefab.AddComponent(part);
+        return prefab;
+    }
+
+    public GameObject Spawn(string prefab, Vector3 position) =>
+        Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+
+    /// <summary>A tamed creature of the prefab, standing at the position.</summary>
+    public Character SpawnTamed(string prefab, Vector3 position)
+    {
+        var creature = Spawn(prefab, position).GetComponent<Character>();
+        creature.SetTamed(true);
+        return creature;
+    }
+
+    public void Frames(int count, float seconds = 0.02f)
+    {
+        for (int i = 0; i < count; i++) StandInLoop.RunFrame(seconds);
+    }
+
+    /// <summary>Holds a key for one frame, then lets it go.</summary>
+    public void Press(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        Frames(1);
+        Input.SetKey(key, false);
+        Frames(1);
+    }
+
+    /// <summary>A line typed into the game's console.</summary>
+    public void Command(string line) => Console.instance.TryRunCommand(line);
+
+    /// <summary>The mod loader unloads the plug-in.</summary>
+    public void Stop() => Object.Destroy(Loader);
+}
