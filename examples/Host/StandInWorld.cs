@@ -24,15 +24,19 @@ public sealed class StandInWorld
         world.Loader = new GameObject("BepInEx_Manager");
         world.Plugin = world.Loader.AddComponent<WolfPlugin>();
 
-        var prefabs = new[] { Creature("Player", typeof(Player)), Creature("Wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
-                              Creature("Wolf_cub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
+        var prefabs = new[] { Creature("Player", "$player", typeof(Player)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
+                              Creature("Wolf_cub", "$enemy_wolfcub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
+        var items = new[] { Item("TankardAnniversary") };
         world.GameMain = new GameObject("_GameMain");
         world.GameMain.AddComponent<ZNet>();
         var scene = world.GameMain.AddComponent<ZNetScene>();
-        scene.m_prefabs.AddRange(prefabs);
+        scene.m_prefabs.AddRange(prefabs.Concat(items));
         foreach (var type in new[] { typeof(ZoneSystem), typeof(Pathfinding), typeof(ObjectDB), typeof(MessageHud), typeof(Console), typeof(Minimap) })
             world.GameMain.AddComponent(type);
         world.GameMain.AddComponent<Game>().m_playerProfile = new PlayerProfile();
+        ObjectDB.instance.m_items.AddRange(items);
+        Localization.instance.AddWord("English", "enemy_wolf", "Wolf");
+        Localization.instance.AddWord("English", "enemy_wolfcub", "Wolf cub");
         ZInput.Initialize();
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
 
@@ -46,7 +50,20 @@ public sealed class StandInWorld
         return world;
     }
 
-    private static GameObject Creature(string name, params Type[] parts)
+    /// <summary>An item prefab with a visual, as the game's items have.</summary>
+    public static GameObject Item(string name)
+    {
+        var prefab = StandInLoop.Prefab(name);
+        prefab.AddComponent<ZNetView>();
+        prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        var visual = new GameObject("attach");
+        visual.transform.SetParent(prefab.transform, false);
+        visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        return prefab;
+    }
+
+    /// <summary>A creature prefab: network view, synced transform, body and the given parts.</summary>
+    public static GameObject Creature(string name, string displayName, params Type[] parts)
     {
         var prefab = StandInLoop.Prefab(name);
         prefab.layer = LayerMask.NameToLayer("character");
@@ -56,6 +73,15 @@ public sealed class StandInWorld
         var body = prefab.AddComponent<CapsuleCollider>();
         body.radius = 0.5f; body.height = 1.8f; body.center = new Vector3(0, 0.9f, 0);
         foreach (var part in parts) prefab.AddComponent(part);
+        prefab.GetComponent<Character>().m_name = displayName;
+        return prefab;
+    }
+
+    /// <summary>Adds a prefab to the game's prefabs (and an item's to ObjectDB).</summary>
+    public static GameObject Register(GameObject prefab)
+    {
+        ZNetScene.instance.m_prefabs.Add(prefab);
+        if (prefab.GetComponent<ItemDrop>()) ObjectDB.instance.m_items.Add(prefab);
         return prefab;
     }
 
@@ -87,6 +113,10 @@ public sealed class StandInWorld
     /// <summary>A line typed into the game's console.</summary>
     public void Command(string line) => Console.instance.TryRunCommand(line);
 
-    /// <summary>The mod loader unloads the plug-in.</summary>
-    public void Stop() => Object.Destroy(Loader);
+    /// <summary>The mod loader unloads the plug-in, then the game ends its scene.</summary>
+    public void Stop()
+    {
+        Object.Destroy(Loader);
+        StandInLoop.Clear();
+    }
 }

@@ -90,6 +90,12 @@ namespace UnityEngine
     {
         public static void RunFrame(float deltaTime = 0.02f) => Lifecycle.RunFrame(deltaTime);
 
+        /// <summary>Ends the scene: destroys every object, prefab assets included.</summary>
+        public static void Clear()
+        {
+            foreach (var go in GameObject.All.ToArray()) Object.DestroyImmediate(go);
+        }
+
         /// <summary>Makes a new object a prefab asset, as the game's prefabs are: it stays asleep
         /// outside the scene, and Instantiate makes live copies of it.</summary>
         public static GameObject Prefab(string name)
