@@ -180,7 +180,7 @@ public partial class Game : MonoBehaviour
     private static Game s_instance;
     public static int m_worldLevel;
     private static bool s_paused;
-    public float m_worldLevelEnemyBaseAC = 2f;
+    public int m_worldLevelEnemyBaseAC = 2;
     public float m_worldLevelEnemyHPMultiplier = 0.5f;
     /// <summary>The local player's profile; a host sets it.</summary>
     public PlayerProfile m_playerProfile;
