@@ -505,6 +505,7 @@ internal static class RootSummons {
         Casts = new();
         current = null;
         nextTick = 0;
+        initialized = false;
         lastNetwork = null;
         lastWorld = 0;
         SummonExperience.Reset();

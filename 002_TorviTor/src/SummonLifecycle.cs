@@ -239,6 +239,7 @@ namespace TorviTor
             nextTick = 0;
             lastNetwork = null;
             lastWorld = 0;
+            initialized = false;
             SummonLimit.Shutdown();
         }
 

@@ -198,7 +198,7 @@ internal static class TrollSummons
         // Casts is replaced rather than cleared, which drops every ability captured in the old
         // session.
         Leases.Clear(); Work.Clear(); Live.Clear(); NextRetire.Clear(); RetirePrune.Clear(); Casts = new ConditionalWeakTable<SpawnAbility, Cast>();
-        current = null; request = null; cast = null; bypass = false; network = null; world = 0; nextStates = nextNotice = nextRequest = nextTick = 0; syncedPlayer = 0; nextPersonalQuery = 0;
+        current = null; request = null; cast = null; bypass = initialized = false; network = null; world = 0; nextStates = nextNotice = nextRequest = nextTick = 0; syncedPlayer = 0; nextPersonalQuery = 0;
         TrollStaffCooldown.RestoreCosts();
         TrollCooldownHud.Reset();
         TrollLedger.Reset();

@@ -264,7 +264,7 @@ namespace TorviTor
         {
             if (!Settings.Enabled || !state || !actor || actor != Player.m_localPlayer) return false;
             state.EnsureInitialized();
-            if (!state.Ready || !state.CanControl(actor))
+            if (!state.Ready || !state.IsCub && !state.CanControl(actor))
             {
                 Warn("$saga_wolf_command_unavailable"); return false;
             }

@@ -24,7 +24,7 @@ public sealed class StandInWorld
         world.Loader = new GameObject("BepInEx_Manager");
         world.Plugin = world.Loader.AddComponent<WolfPlugin>();
 
-        var prefabs = new[] { Creature("Player", "$player", typeof(Player)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
+        var prefabs = new[] { Creature("Player", "$player", typeof(Player), typeof(Skills)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
                               Creature("Wolf_cub", "$enemy_wolfcub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
         var items = new[] { Item("TankardAnniversary") };
         world.GameMain = new GameObject("_GameMain");

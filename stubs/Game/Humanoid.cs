@@ -51,6 +51,8 @@ public partial class Humanoid : Character
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
         else m_rightItem = item;
+        // The game's VisEquipment shares the item in the right hand with the other peers through the ZDO.
+        if (m_rightItem == item && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_rightItem, item.m_dropPrefab ? item.m_dropPrefab.name.GetStableHashCode() : 0);
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -44,6 +44,7 @@ public partial class Minimap : MonoBehaviour
     public float m_showNamesZoom = 0.5f;
     public GameObject m_largeRoot;
     public float m_largeZoom = 0.1f;
+    private float m_smallZoom = 0.01f;
     /// <summary>The pins on the map, in the order they were added.</summary>
     public List<PinData> m_pins = new List<PinData>();
     private bool m_pinUpdateRequired;
@@ -91,6 +92,8 @@ public partial class Minimap : MonoBehaviour
                 pin.m_iconElement = marker.GetComponent<Image>();
             }
             pin.m_iconElement.sprite = pin.m_icon;
+            // The marker sits at the pin's place on the map: its world x and z from the map's centre, magnified by the zoom.
+            pin.m_uiElement.anchoredPosition = new Vector2(pin.m_pos.x, pin.m_pos.z) / (large ? m_largeZoom : m_smallZoom);
             float size = (large ? m_pinSizeLarge : m_pinSizeSmall) * (pin.m_doubleSize ? 2f : 1f);
             pin.m_uiElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size);
             pin.m_uiElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size);

@@ -123,9 +123,9 @@ public partial class MonsterAI : BaseAI
         if (!m_consumeTarget) return false;
         if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false))
         {
-            ItemDrop eaten = m_consumeTarget;
+            // As in the game, the eater hears of the meal while the item is still its target.
+            if (m_consumeTarget.RemoveOne()) m_onConsumedItem?.Invoke(m_consumeTarget);
             m_consumeTarget = null;
-            if (eaten.RemoveOne()) m_onConsumedItem?.Invoke(eaten);
         }
         return true;
     }

@@ -212,10 +212,10 @@ public partial class Player : Humanoid
         if (InEmote()) m_nview.GetZDO().Set(ZDOVars.s_emote, "");
     }
 
-    /// <summary>A one-shot emote plays for one update; moving or attacking stops any emote.</summary>
+    /// <summary>An emote (one-shot ones too) lasts until the player moves or attacks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateEmote()
     {
-        if (InEmote() && (m_moveDir.sqrMagnitude > 0.01f || InAttack() || m_nview.GetZDO().GetBool("emote_oneshot", false))) StopEmote();
+        if (InEmote() && (m_moveDir.sqrMagnitude > 0.01f || InAttack())) StopEmote();
     }
 }

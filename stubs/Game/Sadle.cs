@@ -62,14 +62,18 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public bool HaveValidUser() => m_haveValidUser;
     private long GetUser() => m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
 
-    /// <summary>The saved rider counts only while that player is near.</summary>
+    /// <summary>The saved rider (the user id of the rider's character) counts only while that character is near.</summary>
     public void CalculateHaveValidUser()
     {
         m_haveValidUser = false;
         long user = GetUser();
         if (user == 0L) return;
-        Player player = Player.GetPlayer(user);
-        m_haveValidUser = player && Vector3.Distance(player.transform.position, transform.position) < m_maxUseRange;
+        foreach (ZDO character in ZNet.instance.GetAllCharacterZDOS())
+            if (character.m_uid.UserID == user)
+            {
+                m_haveValidUser = Vector3.Distance(character.GetPosition(), transform.position) < m_maxUseRange;
+                return;
+            }
     }
 
     public float GetMaxStamina() => m_maxStamina;
@@ -106,7 +110,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
             m_nview.InvokeRPC("RemoveSaddle", character.transform.position);
             return true;
         }
-        m_nview.InvokeRPC("RequestControl", player.GetPlayerID());
+        m_nview.InvokeRPC("RequestControl", player.GetZDOID().UserID);
         return false;
     }
 
@@ -118,6 +122,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         bool granted = GetUser() == playerID || !m_haveValidUser;
         if (granted) m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
         m_nview.InvokeRPC(sender, "RequestRespons", granted);
+        if (granted) m_nview.GetZDO().SetOwner(sender);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -151,7 +156,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
 
     public void OnUseStop(Player player)
     {
-        if (m_nview.IsValid()) m_nview.InvokeRPC("ReleaseControl", player.GetPlayerID());
+        if (m_nview.IsValid()) m_nview.InvokeRPC("ReleaseControl", player.GetZDOID().UserID);
     }
 
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)

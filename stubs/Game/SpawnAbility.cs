@@ -13,6 +13,9 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
     public float m_initialSpawnDelay;
     public float m_spawnDelay = 1f;
     public bool m_alertSpawnedCreature = true;
+    public bool m_setMaxInstancesFromWeaponLevel;
+    public Skills.SkillType m_copySkill;
+    public float m_copySkillToRandomFactor;
     public EffectList m_spawnEffects = new EffectList();
 
     private Character m_owner;
@@ -38,6 +41,10 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
                 Vector2 offset = Random.insideUnitCircle * m_spawnRadius;
                 Vector3 position = transform.position + new Vector3(offset.x, 0f, offset.y);
                 GameObject spawned = Instantiate(prefab, position, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+                ZDO zdo = spawned.GetComponent<ZNetView>().GetZDO();
+                if (m_copySkill != Skills.SkillType.None && m_copySkillToRandomFactor > 0f && m_owner is Player player)
+                    zdo.Set(ZDOVars.s_randomSkillFactor, 1f + player.GetSkillLevel(m_copySkill) * m_copySkillToRandomFactor);
+                if (m_setMaxInstancesFromWeaponLevel) zdo.Set(ZDOVars.s_maxInstances, m_weapon.m_quality);
                 if (m_alertSpawnedCreature && spawned.TryGetComponent(out MonsterAI ai)) ai.Alert();
                 if (spawned.TryGetComponent(out Tameable tameable) && m_owner is Humanoid caster)
                 {

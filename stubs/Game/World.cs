@@ -70,8 +70,12 @@ public partial class ZoneSystem : MonoBehaviour
 
 public static partial class WorldGenerator
 {
-    /// <summary>The stand-in world is one meadow.</summary>
-    public static Heightmap.Biome GetBiome(float x, float z) => Heightmap.Biome.Meadows;
+    /// <summary>The stand-in world is one meadow, except on the tiles a host lays with their own biome.</summary>
+    public static Heightmap.Biome GetBiome(float x, float z)
+    {
+        Heightmap tile = Heightmap.FindHeightmap(new Vector3(x, 0f, z));
+        return tile ? tile.m_biome : Heightmap.Biome.Meadows;
+    }
     public static bool IsAshlands(float x, float z) => GetBiome(x, z) == Heightmap.Biome.AshLands;
     /// <summary>Above 0 on the ashlands' ocean side; the meadow lies on no such side.</summary>
     public static float GetAshlandsOceanGradient(Vector3 pos) => IsAshlands(pos.x, pos.z) ? 1f : -1f;

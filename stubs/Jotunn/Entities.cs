@@ -14,10 +14,13 @@ namespace Jotunn.Entities
         {
             ItemPrefab = itemPrefab;
             ItemDrop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
+            ItemConfig = itemConfig;
         }
 
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
+        /// <summary>The crafting recipe given for the item (the stand-in game has no crafting to put it in).</summary>
+        public ItemConfig ItemConfig { get; }
     }
 
     /// <summary>

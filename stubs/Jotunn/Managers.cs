@@ -62,7 +62,7 @@ namespace Jotunn.Managers
     /// <summary>
     /// Custom items: AddItem puts the item's prefab into the game's ObjectDB and ZNetScene (those
     /// that exist at that time); RemoveItem takes it out again. The stand-in game has no crafting,
-    /// so no recipe is registered.
+    /// so the recipe stays with the item (CustomItem.ItemConfig).
     /// </summary>
     public class ItemManager
     {
@@ -80,6 +80,8 @@ namespace Jotunn.Managers
             if (ZNetScene.instance) ZNetScene.instance.m_prefabs.Add(customItem.ItemPrefab);
             return true;
         }
+
+        public CustomItem GetItem(string itemName) => items.FirstOrDefault(item => item.ItemPrefab && item.ItemPrefab.name == itemName);
 
         public void RemoveItem(CustomItem item)
         {

@@ -9,8 +9,10 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Color contentColor { get; set; } = Color.white;
 
-        /// <summary>Nothing is drawn in the stand-in.</summary>
-        public static void Box(Rect position, string text) { }
+        /// <summary>Boxes drawn, as the screen would show them: the host sees each one.</summary>
+        public static event Action<Rect, string> Drawn;
+
+        public static void Box(Rect position, string text) => Drawn?.Invoke(position, text);
     }
 
     public static class GUIUtility

@@ -186,26 +186,42 @@ namespace UnityEngine
             All.Remove(this);
         }
 
-        internal GameObject Clone(Transform parent, Vector3? position = null, Quaternion? rotation = null)
+        internal GameObject Clone(Transform parent, Vector3? position = null, Quaternion? rotation = null, Dictionary<Object, Object> clones = null)
         {
+            bool top = clones == null;
+            clones ??= new Dictionary<Object, Object>();
             var copy = new GameObject(name) { layer = layer, tag = tag };
+            clones[this] = copy;
             copy.active = false;
             var t = (Transform)transform.CloneComponent();
             t.Detach();
             t.owner = copy;
             copy.components[0] = t;
+            clones[transform] = t;
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var c in components.Skip(1))
             {
                 var cc = (Component)c.CloneComponent();
                 cc.owner = copy;
                 copy.components.Add(cc);
+                clones[c] = cc;
             }
-            foreach (var child in transform.children.ToArray()) child.gameObject.Clone(copy.transform);
+            foreach (var child in transform.children.ToArray()) child.gameObject.Clone(copy.transform, null, null, clones);
+            if (top) PointAtClones(clones);
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
             if (active) copy.SetActive(true);
             return copy;
+        }
+
+        /// <summary>As Unity's Instantiate: a cloned component's fields that named an object of the cloned hierarchy name its clone.</summary>
+        private static void PointAtClones(Dictionary<Object, Object> clones)
+        {
+            foreach (var copy in clones.Values.OfType<Component>())
+                for (var type = copy.GetType(); type != typeof(Component) && type != typeof(Transform); type = type.BaseType)
+                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (typeof(Object).IsAssignableFrom(field.FieldType) && field.GetValue(copy) is Object target && clones.TryGetValue(target, out var clone))
+                            field.SetValue(copy, clone);
         }
 
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T);
