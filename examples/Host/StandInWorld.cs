@@ -24,14 +24,15 @@ public sealed class StandInWorld
         world.Loader = new GameObject("BepInEx_Manager");
         world.Plugin = world.Loader.AddComponent<WolfPlugin>();
 
-        var prefabs = new[] { Creature("Player", "$player", typeof(Player), typeof(Skills)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
+        var prefabs = new[] { Creature("Player", "$player", typeof(Player), typeof(Skills), typeof(PlayerController)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
                               Creature("Wolf_cub", "$enemy_wolfcub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
         var items = new[] { Item("TankardAnniversary") };
+        ZNet.m_world = new World { m_name = "StandIn", m_uid = 1 };
         world.GameMain = new GameObject("_GameMain");
         world.GameMain.AddComponent<ZNet>();
         var scene = world.GameMain.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(prefabs.Concat(items));
-        foreach (var type in new[] { typeof(ZoneSystem), typeof(Pathfinding), typeof(ObjectDB), typeof(MessageHud), typeof(Console), typeof(Minimap) })
+        foreach (var type in new[] { typeof(ZoneSystem), typeof(Pathfinding), typeof(ObjectDB), typeof(MessageHud), typeof(Console), typeof(Minimap), typeof(InventoryGui) })
             world.GameMain.AddComponent(type);
         world.GameMain.AddComponent<Game>().m_playerProfile = new PlayerProfile();
         ObjectDB.instance.m_items.AddRange(items);

@@ -15,7 +15,6 @@ public abstract class MapTest : WorldTest, IDisposable
 
     protected MapTest()
     {
-        ZNet.m_world.m_uid = 4242;
         var lox = StandInWorld.Creature("Lox", "$enemy_lox", typeof(Character), typeof(MonsterAI), typeof(Tameable));
         var saddle = new GameObject("Saddle");
         saddle.transform.SetParent(lox.transform, false);
@@ -29,7 +28,6 @@ public abstract class MapTest : WorldTest, IDisposable
     public new void Dispose()
     {
         base.Dispose();
-        ZNet.m_world.m_uid = 0;
         Input.mousePosition = Vector3.zero;
     }
 

@@ -9,15 +9,10 @@ namespace TorviTor.Tests.Plugin;
 
 /// <summary>A world with a Lox as the game ships it (body, eyes, a saddle child with its seat, the
 /// saddle item) and a player who has skills and controls.</summary>
-public abstract class MountCareWorld : WorldTest, IDisposable
+public abstract class MountCareWorld : WorldTest
 {
     protected MountCareWorld()
     {
-        ZNet.m_world.m_uid = 5151;
-        var skills = Player.gameObject.AddComponent<Skills>();
-        AccessTools.Field(typeof(Player), "m_skills").SetValue(Player, skills);
-        Player.gameObject.AddComponent<PlayerController>();
-        World.GameMain.AddComponent<InventoryGui>();
         Localization.instance.AddWord("English", "enemy_lox", "Lox");
         var saddleItem = StandInWorld.Register(StandInWorld.Item("SaddleLox"));
         var lox = StandInWorld.Creature("Lox", "$enemy_lox", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
@@ -46,12 +41,6 @@ public abstract class MountCareWorld : WorldTest, IDisposable
         child.transform.SetParent(parent.transform, false);
         child.transform.localPosition = position;
         return child;
-    }
-
-    public new void Dispose()
-    {
-        base.Dispose();
-        ZNet.m_world.m_uid = 0;
     }
 
     protected void Set<T>(string section, string key, T value)

@@ -10,13 +10,11 @@ namespace TorviTor.Tests.Plugin;
 /// A world with a Lox as the game builds it (a saddle child with its seat, the saddle item it drops)
 /// and a world id, so the server keeps a mount registry. The mount stands ahead of the player (+z).
 /// </summary>
-public abstract class MountRideWorld : WorldTest, IDisposable
+public abstract class MountRideWorld : WorldTest
 {
-    protected const long WorldId = 4242;
 
     protected MountRideWorld()
     {
-        ZNet.m_world.m_uid = WorldId;
         Localization.instance.AddWord("English", "enemy_lox", "Lox");
         var item = StandInWorld.Register(StandInWorld.Item("SaddleLox"));
         var lox = StandInWorld.Creature("Lox", "$enemy_lox", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
@@ -35,14 +33,7 @@ public abstract class MountRideWorld : WorldTest, IDisposable
         StandInWorld.Register(lox);
     }
 
-    /// <summary>Stops the world, and leaves the next one without a world id, as the host starts it.</summary>
-    public new void Dispose()
-    {
-        base.Dispose();
-        ZNet.m_world.m_uid = 0;
-    }
-
-    protected static string RegistryFile => Path.Combine(Paths.ConfigPath, "TorviTor", "mounts", "world-" + WorldId + ".bin");
+    protected static string RegistryFile => Path.Combine(Paths.ConfigPath, "TorviTor", "mounts", "world-" + ZNet.m_world.m_uid + ".bin");
 
     /// <summary>A tamed Lox wearing its saddle.</summary>
     protected Character Lox(Vector3 position)
@@ -71,8 +62,13 @@ public abstract class MountRideWorld : WorldTest, IDisposable
     }
 
     /// <summary>The player's movement input for this frame, as the game's controller sends it.</summary>
-    protected void Controls(Vector3 move, bool attack = false, bool jump = false) =>
-        Player.SetControls(move, attack, attack, false, false, false, false, jump, false, false, false);
+    /// <summary>Holds the keys of the controls: W to move ahead, Space to jump, Mouse0 to attack.</summary>
+    protected static void Controls(Vector3 move, bool attack = false, bool jump = false)
+    {
+        Input.SetKey(KeyCode.W, move.z > 0);
+        Input.SetKey(KeyCode.Space, jump);
+        Input.SetKey(KeyCode.Mouse0, attack);
+    }
 
     /// <summary>Rides the mount ahead some way (seconds of walking), then jumps off and stands 3 m behind it.</summary>
     protected void RideAndDismount(Character mount, float seconds = 0f)
@@ -85,6 +81,7 @@ public abstract class MountRideWorld : WorldTest, IDisposable
         World.Frames(2);
         Controls(Vector3.zero, jump: true);
         World.Frames(5);
+        Controls(Vector3.zero);
         Player.transform.position = mount.transform.position - Vector3.forward * 3f;
         Player.transform.rotation = Quaternion.identity;
         World.Frames(5);
@@ -137,6 +134,7 @@ public class MountRideRegistryTests : MountRideWorld
     [Fact]
     public void UnreadableRegistryIsKeptAndBlocksMountChanges()
     {
+        ZNet.m_world.m_uid = 2; // another world is loaded, whose registry file can't be read
         Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
         File.WriteAllBytes(RegistryFile, [9, 9, 9]);
         var lox = Lox(new Vector3(0, 0, 3));
@@ -309,6 +307,7 @@ public class MountRideHornTests : MountRideWorld
     {
         Controls(Vector3.zero, attack: true);
         World.Frames(60);
+        Controls(Vector3.zero);
     }
 
     [Fact]

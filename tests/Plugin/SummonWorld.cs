@@ -9,14 +9,12 @@ namespace TorviTor.Tests.Plugin;
 
 /// <summary>The world of the summon tests: the player has skills and controls, the staffs of the
 /// skeletons, the spirits and the troll, and their summons, built as the game ships them.</summary>
-public abstract class SummonTest : WorldTest, IDisposable
+public abstract class SummonTest : WorldTest
 {
     protected readonly GameObject SkeletonStaff, SpiritStaff, TrollStaff;
 
     protected SummonTest()
     {
-        ZNet.m_world.m_uid = 4711;
-        Player.gameObject.AddComponent<PlayerController>();
         var sword = Weapon("skeleton_sword2", ItemDrop.ItemData.ItemType.OneHandedWeapon, 2f);
         Weapon("skeleton_bow2", ItemDrop.ItemData.ItemType.Bow, 20f);
         var skeleton = Summon("Skeleton_Friendly", "$enemy_skeleton", 400f);
@@ -150,10 +148,4 @@ public abstract class SummonTest : WorldTest, IDisposable
         ((Humanoid)summon).GetCurrentWeapon()?.m_dropPrefab?.name;
 
     protected static string Text(string token) => Localization.instance.Localize(token);
-
-    public new void Dispose()
-    {
-        ZNet.m_world.m_uid = 0;
-        base.Dispose();
-    }
 }

@@ -13,15 +13,14 @@ namespace TorviTor.Tests.Plugin;
 /// staff_greenroots_tentaroot; plus a stationary hostile Greydwarf and the fortress ballista.
 /// The local player holds the player controller, so the attack button casts.
 /// </summary>
-public abstract class TrollRootWorld : WorldTest, IDisposable
+public abstract class TrollRootWorld : WorldTest
 {
-    protected const long WorldId = 7312;
     protected const string RootTarget = "piece_Charred_Balista";
 
     protected TrollRootWorld() => Prepare(World);
 
     protected string Folder => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ConfigFile), "..", ".."));
-    protected string Ledger => Path.Combine(Folder, "BepInEx", "config", "SagaCompanions", "trolls", WorldId + ".bin");
+    protected string Ledger => Path.Combine(Folder, "BepInEx", "config", "SagaCompanions", "trolls", ZNet.m_world.m_uid + ".bin");
 
     protected static void Prepare(StandInWorld world)
     {
@@ -45,9 +44,7 @@ public abstract class TrollRootWorld : WorldTest, IDisposable
         foreach (var prefab in new[] { trollWeapon, troll, rootWeapon, root, enemy, ballista, trolls, roots,
                      Staff("StaffRedTroll", trolls), Staff("StaffGreenRoots", roots) })
             StandInWorld.Register(prefab);
-        world.Player.gameObject.AddComponent<PlayerController>();
         Skill(world.Player, Skills.SkillType.BloodMagic, 0f);
-        ZNet.m_world.m_uid = WorldId;
         world.Frames(20);
     }
 
@@ -154,12 +151,6 @@ public abstract class TrollRootWorld : WorldTest, IDisposable
     }
 
     protected static float Flat(Component a, Vector3 b) => Vector2.Distance(new Vector2(a.transform.position.x, a.transform.position.z), new Vector2(b.x, b.z));
-
-    public new void Dispose()
-    {
-        ZNet.m_world.m_uid = 0;
-        base.Dispose();
-    }
 }
 
 public class TrollRootTrollCastTests : TrollRootWorld
@@ -332,13 +323,14 @@ public class TrollRootTrollLifeTests : TrollRootWorld
     public void ServerRetiresTrollsItsLedgerCannotAccountFor()
     {
         var own = Summon();
+        long world = ZNet.m_world.m_uid;
         // The world is loaded again holding two more trolls under the player's name: one approved
         // under another cast's token, one never approved.
         ZNet.m_world.m_uid = 0;
         World.Frames(2);
         var stray = Stored(1);
         var unapproved = Stored(0);
-        ZNet.m_world.m_uid = WorldId;
+        ZNet.m_world.m_uid = world;
         World.Frames(60);
 
         Assert.True(own);

@@ -297,7 +297,6 @@ public class WolfControlEscortTests : WolfControlTest
     public void HoldingTheEscortKeyDoesNotSwingItsAttackButton()
     {
         Player.m_unarmedWeapon = ZNetScene.instance.GetPrefab("TankardAnniversary").GetComponent<ItemDrop>();
-        Player.gameObject.AddComponent<PlayerController>();
         var wolf = Follower(2, 1);
         Input.SetKey(KeyCode.Mouse2, true);
         World.Frames(3);

@@ -89,9 +89,8 @@ public class WolfWorldLifeTests : WolfWorldTest
         World.Command("torvitor_perf");
         Assert.Contains("Ya hay una medición", console.Last());
 
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        Assert.True(Until(() => Logged("TORVITOR_PERF"), 20));
-        Assert.InRange(clock.Elapsed.TotalSeconds, 17.5, 20);
+        Assert.False(Until(() => Logged("TORVITOR_PERF"), 17.5));
+        Assert.True(Until(() => Logged("TORVITOR_PERF"), 1.5));
         Assert.Matches(@"^SagaCompanions FPS=[\d.]+ frames=[1-9]\d* .* native_guard_moves=", console.Last());
     }
 }
