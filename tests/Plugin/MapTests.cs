@@ -15,11 +15,7 @@ public abstract class MapTest : WorldTest, IDisposable
 
     protected MapTest()
     {
-        var lox = StandInWorld.Creature("Lox", "$enemy_lox", typeof(Character), typeof(MonsterAI), typeof(Tameable));
-        var saddle = new GameObject("Saddle");
-        saddle.transform.SetParent(lox.transform, false);
-        lox.GetComponent<Tameable>().m_saddle = saddle.AddComponent<Sadle>();
-        StandInWorld.Register(lox);
+        RegisterLox();
         foreach (var summon in new[] { "Skeleton_Friendly", "Wolf_spiritcaller" })
             StandInWorld.Register(StandInWorld.Creature(summon, "$" + summon, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)))
                 .GetComponent<Tameable>().m_startsTamed = true;

@@ -7,31 +7,12 @@ using Xunit;
 namespace TorviTor.Tests.Plugin;
 
 /// <summary>
-/// A world with a Lox as the game builds it (a saddle child with its seat, the saddle item it drops)
-/// and a world id, so the server keeps a mount registry. The mount stands ahead of the player (+z).
+/// A world with a Lox as the game builds it (a saddle child with its seat, the saddle item it drops).
+/// The mount stands ahead of the player (+z).
 /// </summary>
 public abstract class MountRideWorld : WorldTest
 {
-
-    protected MountRideWorld()
-    {
-        Localization.instance.AddWord("English", "enemy_lox", "Lox");
-        var item = StandInWorld.Register(StandInWorld.Item("SaddleLox"));
-        var lox = StandInWorld.Creature("Lox", "$enemy_lox", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
-        var saddle = new GameObject("Saddle") { layer = LayerMask.NameToLayer("character") };
-        saddle.transform.SetParent(lox.transform, false);
-        saddle.transform.localPosition = new Vector3(0, 1.2f, 0);
-        saddle.AddComponent<BoxCollider>().size = new Vector3(1.2f, 1.2f, 1.4f);
-        var seat = new GameObject("attach");
-        seat.transform.SetParent(saddle.transform, false);
-        seat.transform.localPosition = new Vector3(0, 0.4f, 0);
-        var sadle = saddle.AddComponent<Sadle>();
-        sadle.m_attachPoint = seat.transform;
-        var tameable = lox.GetComponent<Tameable>();
-        tameable.m_saddle = sadle;
-        tameable.m_saddleItem = item.GetComponent<ItemDrop>();
-        StandInWorld.Register(lox);
-    }
+    protected MountRideWorld() => RegisterLox();
 
     protected static string RegistryFile => Path.Combine(Paths.ConfigPath, "TorviTor", "mounts", "world-" + ZNet.m_world.m_uid + ".bin");
 

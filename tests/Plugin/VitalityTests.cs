@@ -207,8 +207,7 @@ public class VitalityArmorTests : VitalityTest
     [Fact]
     public void ASaddledBoundLoxGetsItsArmorFromTheSecondBossAnUnsaddledOneNone()
     {
-        StandInWorld.Register(StandInWorld.Creature("Lox", "$enemy_lox", typeof(Character), typeof(MonsterAI), typeof(Tameable)))
-            .GetComponent<Character>().m_health = 1000f;
+        RegisterLox().GetComponent<Character>().m_health = 1000f;
         Defeat("defeated_dragon", "defeated_goblinking");
         var saddled = World.SpawnTamed("Lox", new Vector3(0, 0, 5));
         var bare = World.SpawnTamed("Lox", new Vector3(6, 0, 5));
