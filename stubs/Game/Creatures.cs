@@ -20,6 +20,9 @@ public partial interface Interactable
 
 public partial class StatusEffect : Object
 {
+    public string m_name = "";
+    public Sprite m_icon;
+
     public int NameHash() => name.GetStableHashCode();
 }
 

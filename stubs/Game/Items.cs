@@ -8,6 +8,14 @@ public partial class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>Takes one item off this stack; the last one leaves the world.</summary>
+    public bool RemoveOne()
+    {
+        if (m_itemData.m_stack <= 1) ZNetScene.instance.Destroy(gameObject);
+        else m_itemData.m_stack--;
+        return true;
+    }
+
     private void Awake()
     {
         // Unity gives every instance its own copy of the serialized item; the stand-in's Instantiate shares it.
@@ -94,6 +102,11 @@ public partial class ItemDrop : MonoBehaviour
 
         public partial class SharedData
         {
+            public Skills.SkillType m_skillType = Skills.SkillType.Swords;
+            public HitData.DamageTypes m_damages;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
+            public StatusEffect m_attackStatusEffect;
             public string m_name = "";
             public string m_description = "";
             public Sprite[] m_icons = new Sprite[0];

@@ -5,6 +5,15 @@ using UnityEngine;
 
 public partial class Player : Humanoid
 {
+    public StatusEffect m_guardianSE;
+    public float m_guardianPowerCooldown;
+
+    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
+    {
+        se = m_guardianSE;
+        cooldown = m_guardianPowerCooldown;
+    }
+
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 

@@ -239,6 +239,9 @@ public static partial class Utils
 /// <summary>The game's named buttons, each bound to a key that Input reads; a host calls Initialize once.</summary>
 public partial class ZInput
 {
+    public static bool GetButtonDown(string name) =>
+        instance != null && instance.GetButtonDef(name) is ButtonDef def && def.m_key != KeyCode.None && Input.GetKeyDown(def.m_key);
+
     public class ButtonDef
     {
         public string m_name;
