@@ -22,7 +22,7 @@ namespace TorviTor
         /// A custom file that fails for any reason falls back to the embedded resource. This
         /// returns null only when both fail, and PlayAt then stays silent.
         /// </summary>
-        static AudioClip LoadConfigured(string file,string resource,string name,out float gain)
+        internal static AudioClip LoadConfigured(string file,string resource,string name,out float gain)
         {
             gain=1f;
             try

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 using TorviTor.Core;
@@ -10,8 +8,8 @@ namespace TorviTor
 {
     /// <summary>
     /// The wolf whistle heard when a group order is accepted: played for the local player and, through
-    /// WolfWhistleNetwork, for nearby players. Loads like the mount whistle: a configured WAV inside
-    /// BepInEx/config, or else the embedded whistle.
+    /// WolfWhistleNetwork, for nearby players. Loads through the mount sounds' loader: a configured WAV
+    /// inside BepInEx/config, or else the embedded whistle.
     /// </summary>
     internal static class WolfWhistle
     {
@@ -28,51 +26,7 @@ namespace TorviTor
         {
             file = config.Bind("Audio local", "WhistleFile", "", "Archivo WAV PCM16 mono o estéreo de hasta 10 s, relativo a BepInEx/config, para el silbido de lobos. Vacío usa el silbido incluido. Reinicia el juego para aplicar un cambio de archivo.");
             volume = config.Bind("Audio local", "WolfWhistleVolume", 1f, new ConfigDescription("Volumen local del silbido al aceptar una orden de grupo, propio y de jugadores cercanos: 0 silencia y 1 conserva el nivel incluido. Hasta 2, limitado por el margen del WAV para no saturar sus muestras. Respeta los efectos del juego y se aplica al próximo silbido.", new AcceptableValueRange<float>(0, 2)));
-            if (!clip) clip = Load(file.Value, out gain);
-        }
-
-        /// <summary>A custom file that fails falls back to the embedded whistle; null only when both fail.</summary>
-        static AudioClip Load(string custom, out float prepared)
-        {
-            prepared = 1f;
-            try
-            {
-                if (!string.IsNullOrWhiteSpace(custom))
-                {
-                    try
-                    {
-                        string root = Path.GetFullPath(Paths.ConfigPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                        string candidate = Path.GetFullPath(Path.Combine(root, custom));
-                        if (Path.IsPathRooted(custom) || !candidate.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !string.Equals(Path.GetExtension(candidate), ".wav", StringComparison.OrdinalIgnoreCase))
-                            throw new InvalidDataException("El WAV debe estar dentro de BepInEx/config.");
-                        using (var input = File.OpenRead(candidate)) return Create(input, out prepared);
-                    }
-                    catch (Exception ex)
-                    {
-                        WolfPlugin.Log.LogWarning("Silbido de lobos personalizado no disponible: " + ex.Message);
-                    }
-                }
-                using (var input = typeof(WolfWhistle).Assembly.GetManifestResourceStream(Resource) ?? throw new InvalidDataException("Falta el silbido de lobos."))
-                    return Create(input, out prepared);
-            }
-            catch (Exception ex)
-            {
-                WolfPlugin.Log.LogWarning("No se pudo cargar el silbido de lobos: " + ex.Message);
-                return null;
-            }
-        }
-
-        static AudioClip Create(Stream stream, out float prepared)
-        {
-            var pcm = WhistlePcm.Read(stream);
-            prepared = AudioLevelPolicy.Prepare(pcm.Samples);
-            var created = AudioClip.Create("TorviTor wolf whistle", pcm.Frames, pcm.Channels, pcm.SampleRate, false);
-            if (!created.SetData(pcm.Samples, 0))
-            {
-                UnityEngine.Object.Destroy(created);
-                throw new InvalidDataException("Audio inválido.");
-            }
-            return created;
+            if (!clip) clip = MountSounds.LoadConfigured(file.Value, Resource, "wolf whistle", out gain);
         }
 
         /// <summary>The living local player whistles here and to the players within earshot.</summary>
