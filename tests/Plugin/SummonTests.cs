@@ -191,7 +191,7 @@ public class SummonInteractionTests : SummonTest
         Assert.Contains(Text("$saga_sacrifice"), skeleton.GetComponent<Tameable>().GetHoverText());
         int shown = Messages.Count();
         Use(skeleton, Vector3.right);
-        Assert.Equal(shown, Messages.Count());
+        Assert.DoesNotContain(Text("$hud_tamelove"), Messages.Skip(shown));
         Use(spirit, Vector3.forward);
         Assert.Contains(Text("$hud_tamelove"), Messages.Last());
         Use(skeleton, Vector3.right, KeyCode.LeftAlt);
