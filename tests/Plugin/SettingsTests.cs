@@ -274,15 +274,17 @@ public class SettingsChordTests : SettingsTest
         Assert.Equal((1, 1, 1), (Count("SAGACOMPANIONS_COMMAND_BINDINGS"), Count("order=Regroup"), Count("TORVITOR_COMMAND_REQUEST order=GuardHere")));
 
         // Wolves on the middle button, summons on Shift + middle button: a double tap calls only one group.
+        // The wolf is called before the skeleton rises, which could stand in the player's view.
+        World.SpawnTamed("Wolf", new Vector3(0, 0, 2));
+        World.Frames(10);
+        World.Press(KeyCode.E);
         var skeleton = StandInWorld.Register(StandInWorld.Creature("Skeleton_Friendly", "$enemy_skeleton", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)));
         skeleton.GetComponent<Tameable>().m_startsTamed = true;
         var spawner = new GameObject("staff_skeleton_spawn").AddComponent<SpawnAbility>();
         spawner.m_spawnPrefab = [skeleton];
         spawner.m_spawnDelay = 0f;
         spawner.Setup(Player, Vector3.zero, 0f, null, null, null);
-        World.SpawnTamed("Wolf", new Vector3(0, 0, 2));
         World.Frames(10);
-        World.Press(KeyCode.E);
         Bind("SummonCommand", KeyCode.Mouse2, KeyCode.LeftShift);
         Chord(KeyCode.Mouse2, KeyCode.LeftShift);
         Chord(KeyCode.Mouse2, KeyCode.LeftShift);
