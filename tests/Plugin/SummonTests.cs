@@ -114,19 +114,29 @@ public class SummonBrainTests : SummonTest
     }
 
     [Fact]
-    public void AWildAnimalThatHurtsTheOwnerIsFought()
+    public void AWildAnimalThatHurtsTheOwnerOrASummonIsFought()
     {
         Set("NextArcher", false, "Invocaciones local");
-        Character skeleton = Cast(SkeletonStaff);
-        Character boar = Spawn("Boar", new Vector3(6f, 0f, 0f));
+        Character skeleton = Cast(SkeletonStaff), other = Cast(SkeletonStaff);
+        Character boar = Spawn("Boar", new Vector3(6f, 0f, 0f)), pig = Spawn("Boar", new Vector3(-6f, 0f, 0f));
         World.Frames(100);
         Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+        Assert.Equal(pig.GetMaxHealth(), pig.GetHealth());
         var bite = new HitData();
         bite.m_damage.m_pierce = 5f;
         bite.SetAttacker(boar);
         Player.Damage(bite);
         World.Frames(100);
         Assert.True(boar.GetHealth() < boar.GetMaxHealth());
+
+        // The pig bites one summon: the other one nearby leaves the boar and goes for the pig.
+        bite = new HitData();
+        bite.m_damage.m_pierce = 5f;
+        bite.SetAttacker(pig);
+        skeleton.Damage(bite);
+        World.Frames(100);
+        Assert.True(Vector3.Distance(other.transform.position, pig.transform.position) < 3f);
+        Assert.True(pig.GetHealth() < pig.GetMaxHealth());
     }
 }
 

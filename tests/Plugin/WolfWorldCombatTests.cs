@@ -95,5 +95,11 @@ public class WolfWorldCombatTests : WolfWorldTest
         follower.transform.position = new Vector3(0, 0, 20);
         Assert.True(Until(() => !follower.InLava(), 2));
         Assert.False(Until(() => follower.InLava(), 1));
+
+        // The same tile as the ashlands' boiling sea: water above its ground, no lava.
+        tile.m_lava = 0;
+        ZoneSystem.instance.m_waterLevel = 0.3f;
+        follower.transform.position = new Vector3(0, 0, 14);
+        Assert.False(Until(() => follower.transform.position.z >= 18, 1.5));
     }
 }

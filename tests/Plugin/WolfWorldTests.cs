@@ -91,6 +91,25 @@ public class WolfWorldEscortTests : WolfWorldTest
     }
 
     [Fact]
+    public void FollowerTakesItsSlotAroundTheMountThePlayerRides()
+    {
+        Set("Escolta", "FormationRadius", 2f);
+        Set("Escolta", "EscortWanderRadius", 0f);
+        Set("Escolta", "PersonalSpace", 2f);
+        RegisterLox();
+        var lox = World.SpawnTamed("Lox", new Vector3(0, 0, 3));
+        lox.GetComponent<Tameable>().RPC_AddSaddle(0L);
+        var wolf = Follower(new Vector3(6, 0, -3));
+        World.Press(KeyCode.E);
+        World.Frames(5);
+        Assert.True(Player.IsRiding());
+        lox.GetComponent<CapsuleCollider>().radius = 2.5f; // a Lox's wide body
+        // The ring clears the mount's body (2.5 + 0.5 + 0.75 m) by 0.75 m: the slot is 4.5 m behind the mount (on foot: 3 m).
+        Assert.True(Until(() => Flat(wolf.transform.position, lox.transform.position - Vector3.forward * 4.5f) <= 1.5f
+                                && wolf.GetVelocity().magnitude < 0.1f, 8));
+    }
+
+    [Fact]
     public void RegroupRunsToThePlayerAndBecomesEscortOnArrival()
     {
         var wolf = Follower(new Vector3(0, 0, 3));
