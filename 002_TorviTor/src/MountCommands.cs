@@ -541,6 +541,7 @@ internal static class MountCommands
                             reason = applied ? "$saga_mount_coming" : "$saga_mount_call_failed";
                         }
                     }
+                    else reason = "$saga_mount_unloaded_here";
 
                     if (applied)
                     {

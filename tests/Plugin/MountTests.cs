@@ -247,6 +247,18 @@ public class MountRideCallTests : MountRideWorld
     }
 
     [Fact]
+    public void CallOfAMountWhoseObjectIsNotLoadedSaysSo()
+    {
+        var lox = Lox(new Vector3(0, 0, 3));
+        RideAndDismount(lox);
+        UnityEngine.Object.Destroy(lox.gameObject);
+        World.Frames(2);
+        Call();
+        World.Frames(100);
+        Assert.True(Shown("$saga_mount_unloaded_here"));
+    }
+
+    [Fact]
     public void CallThatTheMountsSimulatorNeverAnswersTimesOut()
     {
         var lox = Lox(new Vector3(0, 0, 3));
