@@ -2,9 +2,10 @@ using TorviTor.Host;
 using UnityEngine;
 
 // The start: loads the plug-in into the stand-in world with a local player and a tamed wolf in
-// front of them, then runs one second of frames after each typed line. A line is a key to press
+// front of them (after the other plug-ins' stand-ins named on the command line, e.g. TamedRegen),
+// then runs one second of frames after each typed line. A line is a key to press
 // (a KeyCode name such as E, Mouse2 or H, with LeftAlt+I for a chord) or a console command.
-var world = StandInWorld.Start(Directory.GetCurrentDirectory());
+var world = StandInWorld.Start(Directory.GetCurrentDirectory(), args);
 world.SpawnTamed("Wolf", new Vector3(0, 0, 2.5f));
 world.Frames(50);
 System.Console.WriteLine("Ready: type a key (E uses the wolf ahead, Mouse2 the escort key, LeftAlt+I the status) or a console command (torvitor_perf); an empty line quits.");

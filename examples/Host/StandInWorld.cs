@@ -1,4 +1,6 @@
+using System.Reflection;
 using BepInEx;
+using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -16,12 +18,16 @@ public sealed class StandInWorld
     public GameObject Loader { get; private set; }
     public GameObject GameMain { get; private set; }
 
-    /// <summary>Starts the plug-in with its BepInEx folder under <paramref name="root"/>.</summary>
-    public static StandInWorld Start(string root)
+    /// <summary>Starts the plug-in with its BepInEx folder under <paramref name="root"/>, after the
+    /// other plug-ins' stand-ins named in <paramref name="plugins"/> (assembly names, in load order).</summary>
+    public static StandInWorld Start(string root, params string[] plugins)
     {
         var world = new StandInWorld();
         Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
         world.Loader = new GameObject("BepInEx_Manager");
+        foreach (var plugin in plugins)
+            foreach (var type in Assembly.Load(plugin).GetTypes().Where(type => type.IsDefined(typeof(BepInPlugin))))
+                world.Loader.AddComponent(type);
         world.Plugin = world.Loader.AddComponent<WolfPlugin>();
 
         var prefabs = new[] { Creature("Player", "$player", typeof(Player), typeof(Skills), typeof(PlayerController)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
@@ -118,6 +124,7 @@ public sealed class StandInWorld
     public void Stop()
     {
         Object.Destroy(Loader);
+        Chainloader.PluginInfos.Clear();
         StandInLoop.Clear();
     }
 }

@@ -13,7 +13,7 @@ public abstract class SummonTest : WorldTest
 {
     protected readonly GameObject SkeletonStaff, SpiritStaff, TrollStaff;
 
-    protected SummonTest()
+    protected SummonTest(params string[] plugins) : base(plugins)
     {
         var sword = Weapon("skeleton_sword2", ItemDrop.ItemData.ItemType.OneHandedWeapon, 2f);
         Weapon("skeleton_bow2", ItemDrop.ItemData.ItemType.Bow, 20f);

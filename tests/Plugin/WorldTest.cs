@@ -12,10 +12,11 @@ public abstract class WorldTest : IDisposable
     protected readonly List<string> Errors = new();
     protected readonly StandInWorld World;
 
-    protected WorldTest()
+    /// <param name="plugins">The other plug-ins' stand-ins loaded before it, as the start's command line names them.</param>
+    protected WorldTest(params string[] plugins)
     {
         Debug.Logged += Record;
-        World = StandInWorld.Start(folder);
+        World = StandInWorld.Start(folder, plugins);
     }
 
     private void Record(LogType type, string text)
