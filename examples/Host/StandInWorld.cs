@@ -42,8 +42,7 @@ public sealed class StandInWorld
             world.GameMain.AddComponent(type);
         world.GameMain.AddComponent<Game>().m_playerProfile = new PlayerProfile();
         ObjectDB.instance.m_items.AddRange(items);
-        Localization.instance.AddWord("English", "enemy_wolf", "Wolf");
-        Localization.instance.AddWord("English", "enemy_wolfcub", "Wolf cub");
+        GameContent.Build();
         ZInput.Initialize();
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
 
@@ -57,11 +56,14 @@ public sealed class StandInWorld
         return world;
     }
 
-    /// <summary>An item prefab with a visual, as the game's items have.</summary>
+    /// <summary>An item prefab with a visual and a small body on the item layer, as the game's items have.</summary>
     public static GameObject Item(string name)
     {
         var prefab = StandInLoop.Prefab(name);
+        prefab.layer = LayerMask.NameToLayer("item");
         prefab.AddComponent<ZNetView>();
+        prefab.AddComponent<Rigidbody>();
+        prefab.AddComponent<SphereCollider>().radius = 0.2f;
         prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
         var visual = new GameObject("attach");
         visual.transform.SetParent(prefab.transform, false);

@@ -115,6 +115,7 @@ public partial class Player : Humanoid
         UpdateTeleport(Time.deltaTime);
         UpdateHover();
         UpdateEmote();
+        if (this == m_localPlayer) UpdateHotbar();
         if (this == m_localPlayer && m_hovering && ZInput.GetButtonDown("Use")) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
     }
 

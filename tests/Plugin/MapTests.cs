@@ -13,14 +13,6 @@ public abstract class MapTest : WorldTest, IDisposable
     protected const string WolfIcon = "TorviTor tamed wolf", CubIcon = "TorviTor tamed wolf cub", LoxIcon = "TorviTor registered lox",
         SkeletonIcon = "SagaCompanions summoned skeleton", SpiritIcon = "SagaCompanions summoned animal spirit";
 
-    protected MapTest()
-    {
-        RegisterLox();
-        foreach (var summon in new[] { "Skeleton_Friendly", "Wolf_spiritcaller" })
-            StandInWorld.Register(StandInWorld.Creature(summon, "$" + summon, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)))
-                .GetComponent<Tameable>().m_startsTamed = true;
-    }
-
     public new void Dispose()
     {
         base.Dispose();

@@ -11,14 +11,6 @@ namespace TorviTor.Tests.Plugin;
 /// saddle item) and a player who has skills and controls.</summary>
 public abstract class MountCareWorld : WorldTest
 {
-    protected MountCareWorld()
-    {
-        RegisterLox();
-        var foe = StandInWorld.Creature("Greydwarf", "$enemy_greydwarf", typeof(Character));
-        foe.GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
-        StandInWorld.Register(foe);
-    }
-
     protected void Set<T>(string section, string key, T value)
     {
         Assert.True(World.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
@@ -286,6 +278,7 @@ public class MountCareAiTests : MountCareWorld
         var lox = Lox(new Vector3(0, 0, 3));
         var ai = lox.GetComponent<MonsterAI>();
         var foe = World.Spawn("Greydwarf", new Vector3(0, 0, 33));
+        foe.GetComponent<BaseAI>().enabled = false;
         World.Frames(60);
         Assert.False(ai.IsAlerted());
         World.Press(KeyCode.E);

@@ -12,8 +12,6 @@ namespace TorviTor.Tests.Plugin;
 /// </summary>
 public abstract class MountRideWorld : WorldTest
 {
-    protected MountRideWorld() => RegisterLox();
-
     protected static string RegistryFile => Path.Combine(Paths.ConfigPath, "TorviTor", "mounts", "world-" + ZNet.m_world.m_uid + ".bin");
 
     /// <summary>A tamed Lox wearing its saddle.</summary>
@@ -274,19 +272,6 @@ public class MountRideCallTests : MountRideWorld
 
 public class MountRideHornTests : MountRideWorld
 {
-    /// <summary>The game's player body: a humanoid skeleton under an animator (the host's player has none).</summary>
-    public MountRideHornTests()
-    {
-        var visual = new GameObject("Visual");
-        visual.transform.SetParent(Player.transform, false);
-        var bones = Enum.GetNames(typeof(HumanBodyBones)).Where(bone => bone != "LastBone").ToArray();
-        foreach (var bone in bones) new GameObject(bone).transform.SetParent(visual.transform, false);
-        var animator = visual.AddComponent<Animator>();
-        animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "player" };
-        animator.avatar = AvatarBuilder.BuildHumanAvatar(visual, new HumanDescription { human = bones.Select(bone => new HumanBone { boneName = bone, humanName = bone }).ToArray() });
-        typeof(Character).GetField("m_animator", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player, animator);
-    }
-
     private void Hold(string prefab)
     {
         var source = ObjectDB.instance.GetItemPrefab(prefab);

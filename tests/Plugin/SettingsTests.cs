@@ -278,8 +278,7 @@ public class SettingsChordTests : SettingsTest
         World.SpawnTamed("Wolf", new Vector3(0, 0, 2));
         World.Frames(10);
         World.Press(KeyCode.E);
-        var skeleton = StandInWorld.Register(StandInWorld.Creature("Skeleton_Friendly", "$enemy_skeleton", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)));
-        skeleton.GetComponent<Tameable>().m_startsTamed = true;
+        var skeleton = ZNetScene.instance.GetPrefab("Skeleton_Friendly");
         var spawner = new GameObject("staff_skeleton_spawn").AddComponent<SpawnAbility>();
         spawner.m_spawnPrefab = [skeleton];
         spawner.m_spawnDelay = 0f;

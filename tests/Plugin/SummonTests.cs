@@ -118,7 +118,7 @@ public class SummonBrainTests : SummonTest
     {
         Set("NextArcher", false, "Invocaciones local");
         Character skeleton = Cast(SkeletonStaff), other = Cast(SkeletonStaff);
-        Character boar = Spawn("Boar", new Vector3(6f, 0f, 0f)), pig = Spawn("Boar", new Vector3(-6f, 0f, 0f));
+        Character boar = Spawn("Deer", new Vector3(6f, 0f, 0f)), pig = Spawn("Deer", new Vector3(-6f, 0f, 0f));
         World.Frames(100);
         Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
         Assert.Equal(pig.GetMaxHealth(), pig.GetHealth());
@@ -151,11 +151,9 @@ public class SummonOrderTests : SummonTest
         World.Frames(2);
         WolfCommands.Request(wolf, WolfOrder.Follow, Player);
         World.Frames(1);
-        var dummy = StandInWorld.Register(StandInWorld.Creature("piece_TrainingDummy", "$piece_trainingdummy", typeof(Character))).GetComponent<Character>();
-        dummy.m_faction = Character.Faction.TrainingDummy;
-        dummy.m_health = 1000f;
-        dummy = World.Spawn("piece_TrainingDummy", new Vector3(0f, 0f, 12f)).GetComponent<Character>();
-        var camera = new GameObject("_GameCamera").AddComponent<GameCamera>().transform;
+        var dummy = World.Spawn("piece_TrainingDummy", new Vector3(0f, 0f, 12f)).GetComponent<Character>();
+        GameCamera.instance.enabled = false;
+        var camera = GameCamera.instance.transform;
         camera.position = dummy.transform.position + Vector3.up * 20f;
         camera.forward = Vector3.down;
 
@@ -275,34 +273,10 @@ public class SummonCollisionTests : SummonTest
 
 public class SummonHudTests : SummonTest
 {
-    private static GameObject Node(string name, Transform parent, params Type[] parts)
-    {
-        var node = new GameObject(name, [typeof(RectTransform), .. parts]);
-        node.transform.SetParent(parent, false);
-        return node;
-    }
-
-    /// <summary>The game's HUD and the enemy bar its rows are cloned from.</summary>
-    private RectTransform Hud()
-    {
-        var hud = new GameObject("hud", typeof(RectTransform)).AddComponent<Hud>();
-        hud.m_gpRoot = Node("GuardianPower", hud.transform).GetComponent<RectTransform>();
-        hud.m_rootObject = Node("root", hud.transform);
-        var enemyHud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
-        var bar = enemyHud.m_baseHud = Node("Hud", enemyHud.transform);
-        Node("Name", bar.transform, typeof(TextMeshProUGUI));
-        var health = Node("Health", bar.transform);
-        Node("health_fast_friendly", health.transform, typeof(GuiBar));
-        Node("health_slow", health.transform, typeof(GuiBar));
-        bar.SetActive(false);
-        World.Frames(2);
-        return hud.m_rootObject.GetComponent<RectTransform>();
-    }
-
     [Fact]
     public void ThePanelListsTheOwnSummonsWithNameAndHealthAtTheConfiguredScaleAndOffset()
     {
-        var root = Hud();
+        var root = Hud.instance.m_rootObject.GetComponent<RectTransform>();
         Set("SummonHudScale", 1.2f, "Interfaz local");
         Set("SummonHudOffsetX", 50f, "Interfaz local");
         Character archer = Cast(SkeletonStaff), spirit = Cast(SpiritStaff);
@@ -353,13 +327,8 @@ public class SummonProtectionStaffTests : SummonTest
     [Fact]
     public void TheShieldRadiusGrowsWithBloodMagicAndEveryCopyUsesIt()
     {
-        var aoe = StandInLoop.Prefab("staff_shield_aoe");
-        aoe.AddComponent<ZNetView>();
-        aoe.AddComponent<Aoe>().m_radius = 4f;
-        StandInWorld.Register(aoe);
-        var staff = StandInWorld.Item("StaffShield");
-        staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = aoe };
-        StandInWorld.Register(staff);
+        var aoe = ZNetScene.instance.GetPrefab("staff_shield_aoe");
+        var staff = ObjectDB.instance.GetItemPrefab("StaffShield");
         SetBloodMagic(50f);
         Set("ProtectionStaffRangeAt100", 20f);
 

@@ -8,10 +8,9 @@ using Object = UnityEngine.Object;
 namespace TorviTor.Tests.Plugin;
 
 /// <summary>
-/// A world (id 7312) with the red troll staff and the green roots staff as the plug-in expects them:
-/// each staff's attack launches a spawn ability whose SpawnAbility summons Troll_Summoned or
-/// staff_greenroots_tentaroot; plus a stationary hostile Greydwarf and the fortress ballista.
-/// The local player holds the player controller, so the attack button casts.
+/// The start's world with the red troll staff and the green roots staff: each staff's attack launches
+/// a spawn ability that summons Troll_Summoned or staff_greenroots_tentaroot; plus a stationary
+/// hostile Greydwarf and the fortress ballista.
 /// </summary>
 public abstract class TrollRootWorld : WorldTest
 {
@@ -22,73 +21,15 @@ public abstract class TrollRootWorld : WorldTest
     protected string Folder => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(ConfigFile), "..", ".."));
     protected string Ledger => Path.Combine(Folder, "BepInEx", "config", "SagaCompanions", "trolls", ZNet.m_world.m_uid + ".bin");
 
+    /// <summary>The start's greydwarf stands still, unarmed, and takes many hits.</summary>
     protected static void Prepare(StandInWorld world)
     {
-        var trollWeapon = Weapon("troll_attack", 2.5f, new HitData.DamageTypes { m_blunt = 60f });
-        var troll = StandInWorld.Creature("Troll_Summoned", "$enemy_troll", typeof(Humanoid), typeof(MonsterAI));
-        Body(troll, 600f, Character.Faction.PlayerSpawned, 4f, trollWeapon).m_deathEffects.m_effectPrefabs =
-            [new EffectList.EffectData { m_prefab = StandInLoop.Prefab("vfx_troll_death") }];
-        var rootWeapon = Weapon("tentaroot_attack", 6f, new HitData.DamageTypes { m_pierce = 20f });
-        rootWeapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = new StatusEffect { name = "Immobilized" };
-        var root = StandInWorld.Creature("staff_greenroots_tentaroot", "$enemy_tentaroot", typeof(Humanoid), typeof(MonsterAI));
-        Body(root, 100f, Character.Faction.Players, 0f, rootWeapon);
-        var enemy = StandInWorld.Creature("Greydwarf", "$enemy_greydwarf", typeof(Humanoid), typeof(MonsterAI));
-        Body(enemy, 400f, Character.Faction.ForestMonsters, 0f);
-        var ballista = StandInLoop.Prefab(RootTarget);
-        ballista.AddComponent<ZNetView>();
-        ballista.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
-        ballista.AddComponent<Piece>();
-        ballista.AddComponent<Turret>();
-        var trolls = Spawner("staff_redtroll_spawn", troll, Skills.SkillType.BloodMagic);
-        var roots = Spawner("staff_greenroots_spawn", root, Skills.SkillType.ElementalMagic);
-        foreach (var prefab in new[] { trollWeapon, troll, rootWeapon, root, enemy, ballista, trolls, roots,
-                     Staff("StaffRedTroll", trolls), Staff("StaffGreenRoots", roots) })
-            StandInWorld.Register(prefab);
+        var enemy = ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<Humanoid>();
+        enemy.m_health = 400f;
+        enemy.m_speed = enemy.m_runSpeed = 0f;
+        enemy.m_defaultItems = [];
         Skill(world.Player, Skills.SkillType.BloodMagic, 0f);
         world.Frames(20);
-    }
-
-    private static Character Body(GameObject prefab, float health, Character.Faction faction, float speed, GameObject weapon = null)
-    {
-        var body = prefab.GetComponent<Humanoid>();
-        body.m_health = health;
-        body.m_faction = faction;
-        body.m_speed = body.m_runSpeed = speed;
-        if (weapon) body.m_defaultItems = [weapon];
-        return body;
-    }
-
-    private static GameObject Weapon(string name, float range, HitData.DamageTypes damage)
-    {
-        var weapon = StandInWorld.Item(name);
-        var shared = weapon.GetComponent<ItemDrop>().m_itemData.m_shared;
-        shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-        shared.m_aiAttackRange = range;
-        shared.m_damages = damage;
-        shared.m_attack = new Attack { m_attackRange = range + 0.5f, m_attackAngle = 120f };
-        return weapon;
-    }
-
-    private static GameObject Spawner(string name, GameObject spawn, Skills.SkillType skill)
-    {
-        var prefab = StandInLoop.Prefab(name);
-        var ability = prefab.AddComponent<SpawnAbility>();
-        ability.m_spawnPrefab = [spawn];
-        ability.m_maxSpawned = 1;
-        ability.m_spawnRadius = 1f;
-        ability.m_setMaxInstancesFromWeaponLevel = true;
-        ability.m_copySkill = skill;
-        ability.m_copySkillToRandomFactor = 0.02f;
-        return prefab;
-    }
-
-    private static GameObject Staff(string name, GameObject spawn)
-    {
-        var staff = StandInWorld.Item(name);
-        var shared = staff.GetComponent<ItemDrop>().m_itemData.m_shared;
-        shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
-        shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = spawn, m_attackEitr = 100f, m_attackHealthPercentage = 50f };
-        return staff;
     }
 
     /// <summary>The player's skill at a level, as a loaded profile has it.</summary>
@@ -245,29 +186,16 @@ public class TrollRootStaffTests : TrollRootWorld
         Assert.Equal((100f, 50f), (NativeAttack.m_attackEitr, NativeAttack.m_attackHealthPercentage));
     }
 
-    private static TMP_Text Label(string name, RectTransform parent)
-    {
-        var label = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
-        label.transform.SetParent(parent, false);
-        return label;
-    }
-
     private static TMP_Text[] Timers(Component view) => view.GetComponentsInChildren<TMP_Text>()
         .Where(t => t.name == "SagaTrollstavCooldown" && t.gameObject.activeInHierarchy).ToArray();
 
     [Fact]
     public void CooldownsShowOnTheStaffsSlotsAndAboveTheGuardianPower()
     {
-        var hud = new GameObject("hud", typeof(RectTransform)).AddComponent<Hud>();
-        hud.m_gpRoot = new GameObject("GuardianPower", typeof(RectTransform)).GetComponent<RectTransform>();
-        hud.m_gpRoot.SetParent(hud.transform, false);
-        hud.m_gpIcon = new GameObject("Icon", typeof(RectTransform), typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
-        hud.m_gpIcon.transform.SetParent(hud.m_gpRoot, false);
-        hud.m_gpName = Label("Name", hud.m_gpRoot);
-        hud.m_gpCooldown = Label("TimeText", hud.m_gpRoot);
-        var inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        var hud = Hud.instance;
+        var inventory = InventoryGui.instance;
         inventory.Show(null);
-        var hotbar = new GameObject("HotKeyBar").AddComponent<HotkeyBar>();
+        var hotbar = Object.FindObjectOfType<HotkeyBar>();
         var used = Hold(Player, "StaffRedTroll", 1);
         Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("StaffRedTroll"), 1);
         Cast(20);

@@ -207,7 +207,6 @@ public class VitalityArmorTests : VitalityTest
     [Fact]
     public void ASaddledBoundLoxGetsItsArmorFromTheSecondBossAnUnsaddledOneNone()
     {
-        RegisterLox().GetComponent<Character>().m_health = 1000f;
         Defeat("defeated_dragon", "defeated_goblinking");
         var saddled = World.SpawnTamed("Lox", new Vector3(0, 0, 5));
         var bare = World.SpawnTamed("Lox", new Vector3(6, 0, 5));
@@ -228,18 +227,9 @@ public class VitalityArmorTests : VitalityTest
 
 public class VitalityHostilityTests : VitalityTest
 {
-    private void Prefabs()
-    {
-        StandInWorld.Register(StandInWorld.Creature("Boar", "$enemy_boar", typeof(Character), typeof(MonsterAI), typeof(Tameable)));
-        StandInWorld.Register(StandInWorld.Creature("Deer", "$enemy_deer", typeof(Character), typeof(AnimalAI)));
-        StandInWorld.Register(StandInWorld.Creature("Greydwarf", "$enemy_greydwarf", typeof(Character), typeof(MonsterAI)))
-            .GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
-    }
-
     [Fact]
     public void TamedBoarHuntsWildCreaturesAndPassiveOnesOnlyWithHostileToPassive()
     {
-        Prefabs();
         var boar = World.SpawnTamed("Boar", new Vector3(10, 0, 0));
         var deer = Wild("Deer", new Vector3(10, 0, 2));
         var greydwarf = Wild("Greydwarf", new Vector3(10, 0, 8));
@@ -252,7 +242,6 @@ public class VitalityHostilityTests : VitalityTest
     [Fact]
     public void AlliesAreSparedWolvesLeaveDeerToHuntDeerAndAnAggressorIsAnEnemy()
     {
-        Prefabs();
         var wolf = World.SpawnTamed("Wolf", new Vector3(10, 0, 0));
         var boar = World.SpawnTamed("Boar", new Vector3(12, 0, 0));
         var deer = Wild("Deer", new Vector3(10, 0, 20));

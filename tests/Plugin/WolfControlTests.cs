@@ -29,10 +29,9 @@ public abstract class WolfControlTest : WorldTest
     /// <summary>A wild creature of a hostile faction, standing still.</summary>
     protected Character Enemy(float x, float z)
     {
-        if (!ZNetScene.instance.GetPrefab("Skeleton"))
-            StandInWorld.Register(StandInWorld.Creature("Skeleton", "$enemy_skeleton", typeof(Humanoid)))
-                .GetComponent<Character>().m_faction = Character.Faction.Undead;
-        return World.Spawn("Skeleton", new Vector3(x, 0, z)).GetComponent<Character>();
+        var enemy = World.Spawn("Skeleton", new Vector3(x, 0, z)).GetComponent<Character>();
+        enemy.GetBaseAI().enabled = false;
+        return enemy;
     }
 
     protected ConfigEntry<T> Setting<T>(string section, string key)
@@ -49,10 +48,11 @@ public abstract class WolfControlTest : WorldTest
         Press(KeyCode.E);
     }
 
-    /// <summary>The game's camera, looking down on a point from above.</summary>
+    /// <summary>The game's camera, held looking down on a point from above.</summary>
     protected void CameraAbove(Vector3 point)
     {
-        var camera = new GameObject("_GameCamera").AddComponent<GameCamera>().transform;
+        GameCamera.instance.enabled = false;
+        var camera = GameCamera.instance.transform;
         camera.position = point + Vector3.up * 20;
         camera.forward = Vector3.down;
     }

@@ -9,8 +9,6 @@ public class WolfWorldCombatTests : WolfWorldTest
     [Fact]
     public void HostileWithinDetectionRadiusBecomesTheTargetAndDeerOnlyWithHuntDeer()
     {
-        Creature("Greydwarf", Character.Faction.ForestMonsters);
-        Creature("Deer", Character.Faction.AnimalsVeg);
         var wolf = Guard(Vector3.zero);
         var deer = Spawn("Deer", new Vector3(10, 0, 0));
         var foe = Spawn("Greydwarf", new Vector3(-40, 0, 0));
@@ -30,7 +28,6 @@ public class WolfWorldCombatTests : WolfWorldTest
     [Fact]
     public void HarmToAPlayerOrAWolfRaisesTheAlarmForWolvesAround()
     {
-        Creature("Deer", Character.Faction.AnimalsVeg);
         var wolf = Guard(Vector3.zero);
         var packmate = Guard(new Vector3(-8, 0, 0));
         var buck = Spawn("Deer", new Vector3(10, 0, 0));
@@ -49,7 +46,6 @@ public class WolfWorldCombatTests : WolfWorldTest
     [Fact]
     public void WoundedWolfBacksAwayFromItsFoeUntilItRecovers()
     {
-        Creature("Greydwarf", Character.Faction.ForestMonsters);
         var wolf = Guard(Vector3.zero);
         var foe = Spawn("Greydwarf", new Vector3(6, 0, 0));
         Assert.True(Until(() => Target(wolf) == foe, 1));

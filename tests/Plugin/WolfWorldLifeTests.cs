@@ -48,7 +48,6 @@ public class WolfWorldLifeTests : WolfWorldTest
     [Fact]
     public void GrowCommandGrowsTheTamedCubInViewAndSaysWhyNotOtherwise()
     {
-        ZNetScene.instance.GetPrefab("Wolf_cub").GetComponent<Growup>().m_grownPrefab = ZNetScene.instance.GetPrefab("Wolf");
         var cub = World.SpawnTamed("Wolf_cub", new Vector3(0, 0, 3));
         cub.SetLevel(2);
         World.Frames(2);

@@ -48,12 +48,13 @@ public abstract class WolfWorldTest : WorldTest
         return wolf;
     }
 
-    /// <summary>A creature that stands still: a body of the faction, no AI.</summary>
-    protected static void Creature(string name, Character.Faction faction) =>
-        StandInWorld.Register(StandInWorld.Creature(name, "$enemy_" + name.ToLowerInvariant(), typeof(Character)))
-            .GetComponent<Character>().m_faction = faction;
-
-    protected Character Spawn(string name, Vector3 at) => World.Spawn(name, at).GetComponent<Character>();
+    /// <summary>A creature of the start's prefab; deer and greydwarfs stand still, with no AI.</summary>
+    protected Character Spawn(string name, Vector3 at)
+    {
+        var creature = World.Spawn(name, at).GetComponent<Character>();
+        if (name is "Deer" or "Greydwarf") creature.GetBaseAI().enabled = false;
+        return creature;
+    }
     protected static WolfState State(Character wolf) => wolf.GetComponent<WolfState>();
     protected static string Activity(Character wolf) => wolf.GetComponent<WolfBrain>().Activity;
     protected static Character Target(Character wolf) => wolf.GetComponent<MonsterAI>().GetTargetCreature();
@@ -96,7 +97,6 @@ public class WolfWorldEscortTests : WolfWorldTest
         Set("Escolta", "FormationRadius", 2f);
         Set("Escolta", "EscortWanderRadius", 0f);
         Set("Escolta", "PersonalSpace", 2f);
-        RegisterLox();
         var lox = World.SpawnTamed("Lox", new Vector3(0, 0, 3));
         lox.GetComponent<Tameable>().RPC_AddSaddle(0L);
         var wolf = Follower(new Vector3(6, 0, -3));
@@ -128,9 +128,9 @@ public class WolfWorldEscortTests : WolfWorldTest
     [Fact]
     public void AttackOrderChasesItsMarkUntilTheOrderLapsesOrTheMarkPassesTheAttackRange()
     {
-        Creature("Deer", Character.Faction.AnimalsVeg);
         Set("Ordenes", "AttackOrderSeconds", 2f);
         var wolf = Follower(new Vector3(0, 0, 3));
+        ZNetScene.instance.GetPrefab("Deer").GetComponent<Character>().m_health = 1000f; // outlives the bites
         var deer = Spawn("Deer", new Vector3(0, 0, 15));
         Assert.False(Until(() => Target(wolf), 0.7));
 
@@ -195,7 +195,6 @@ public class WolfWorldGuardTests : WolfWorldTest
     [Fact]
     public void GuardChasesPastGuardRadiusButNotBeyondGuardChaseRadius()
     {
-        Creature("Greydwarf", Character.Faction.ForestMonsters);
         var wolf = Guard(Vector3.zero);
         var foe = Spawn("Greydwarf", new Vector3(30, 0, 0));
         Assert.True(Until(() => Target(wolf) == foe, 1));
@@ -211,23 +210,13 @@ public class WolfWorldGuardTests : WolfWorldTest
 
 public class WolfWorldFoodTests : WolfWorldTest
 {
-    private static ItemDrop Food(string name)
-    {
-        var prefab = StandInWorld.Item(name);
-        prefab.layer = LayerMask.NameToLayer("item");
-        prefab.AddComponent<Rigidbody>();
-        prefab.AddComponent<SphereCollider>().radius = 0.2f;
-        var food = StandInWorld.Register(prefab).GetComponent<ItemDrop>();
-        var wolf = ZNetScene.instance.GetPrefab("Wolf").GetComponent<MonsterAI>();
-        wolf.m_consumeItems.Add(food);
-        wolf.m_consumeSearchInterval = 1;
-        return food;
-    }
+    /// <summary>The start's wolves, looking for food every second.</summary>
+    private static void Hungry() => ZNetScene.instance.GetPrefab("Wolf").GetComponent<MonsterAI>().m_consumeSearchInterval = 1;
 
     [Fact]
     public void HungryGuardWalksOutToGroundFoodEatsItAndGoesHome()
     {
-        Food("RawMeat");
+        Hungry();
         Set("Guardia", "GuardRadius", 5f);
         var wolf = Guard(Vector3.zero);
         var meat = World.Spawn("RawMeat", new Vector3(12, 0, 0));
@@ -244,7 +233,7 @@ public class WolfWorldFoodTests : WolfWorldTest
     [Fact]
     public void FoodSunkBeyondReachIsSkipped()
     {
-        Food("RawMeat");
+        Hungry();
         ZoneSystem.instance.m_waterLevel = 0;
         var wolf = Guard(Vector3.zero);
         var meat = World.Spawn("RawMeat", new Vector3(5, -4.5f, 0));
@@ -258,7 +247,6 @@ public class WolfWorldFoodTests : WolfWorldTest
     [Fact]
     public void WolfMeatJoinsTheAdultDietOnlyWhileTheSettingIsOn()
     {
-        StandInWorld.Register(StandInWorld.Item("WolfMeat"));
         var wolf = Guard(Vector3.zero);
         var diet = wolf.GetComponent<MonsterAI>();
         Assert.Contains(diet.m_consumeItems, item => item.name == "WolfMeat");
