@@ -89,6 +89,12 @@ public static class GameContent
         ("hud_tamefollow", "follows you", "te sigue"), ("hud_tamestay", "stays", "se queda"), ("hud_tamedone", "is tamed", "está domado"),
         ("hud_tamelove", "loves you", "te quiere"), ("hud_saddle_ready", "is saddled", "está ensillado"),
         ("hud_saddle_already", "already has a saddle", "ya tiene silla"), ("msg_cantopen", "You can't open this", "No puedes abrir esto"),
+        ("msg_added", "Added", "Añadido"), ("inventory_pickup", "Pick up", "Recoger"), ("item_saddlelox", "Lox saddle", "Silla de lox"),
+        ("item_saddleasksvin", "Asksvin saddle", "Silla de asksvin"), ("item_saddlemoose", "Moose saddle", "Silla de alce"),
+        ("item_staffskeleton", "Dead raiser", "Resucitador"), ("item_staffspiritcaller", "Spirit caller", "Llamador de espíritus"),
+        ("item_staffredtroll", "Troll staff", "Báculo de trol"), ("item_staffgreenroots", "Staff of the wild", "Báculo salvaje"),
+        ("item_staffshield", "Staff of protection", "Báculo de protección"), ("item_tankardanniversary", "Anniversary tankard", "Jarra de aniversario"),
+        ("item_wolfmeat", "Wolf meat", "Carne de lobo"), ("item_rawmeat", "Boar meat", "Carne de jabalí"),
     ];
 
     private static void Word(string key, string english, string spanish)

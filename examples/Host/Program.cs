@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using TorviTor.Host;
 using UnityEngine;
@@ -7,7 +8,7 @@ using UnityEngine;
 // then runs one second of frames after each typed line. A line is a key to press (a KeyCode name
 // such as E, Mouse2 or 1 for the hotbar's first slot, with LeftAlt+I for a chord; several keys
 // apart, as "Mouse2 Mouse2", are pressed in quick succession), "turn <right> [up]" in degrees,
-// "wait <seconds>", or a console command.
+// "wait <seconds>" (frames at the wall clock's pace), or a console command.
 var world = StandInWorld.Start(Directory.GetCurrentDirectory(), args);
 world.SpawnTamed("Wolf", new Vector3(0, 0, 2.5f));
 world.Frames(50);
@@ -19,7 +20,13 @@ while (!string.IsNullOrEmpty(line = System.Console.ReadLine()?.Trim()))
     var chords = words.Select(word => word.Split('+').Select(Key).ToArray()).ToArray();
     if (words[0] == "wait" && words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
     {
-        world.Frames(Mathf.RoundToInt(seconds * 50));
+        // The frames keep pace with the wall clock, which the plug-in's measurements read.
+        var clock = Stopwatch.StartNew();
+        for (int frame = 1; frame <= Mathf.RoundToInt(seconds * 50); frame++)
+        {
+            world.Frames(1);
+            Thread.Sleep((int)Math.Max(0, frame * 20 - clock.ElapsedMilliseconds));
+        }
         continue;
     }
     if (words[0] == "turn" && words.Length is 2 or 3 && words.Skip(1).All(word => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))

@@ -46,6 +46,7 @@ public partial class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
         if (!m_visible || !player) return;
         m_playerGrid.UpdateInventory(player.GetInventory(), player, null);
         UpdateContainer();

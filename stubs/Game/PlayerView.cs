@@ -1,4 +1,4 @@
-// Stand-in for the game's mouse look and game camera: the player turns their view, and the camera follows it from behind (plain, for building and running the plug-in here).
+// Stand-in for the game's mouse look and game camera: the player turns their view, and the camera follows it (plain, for building and running the plug-in here).
 using UnityEngine;
 
 public partial class Player
@@ -17,14 +17,10 @@ public partial class Player
 
 public partial class GameCamera
 {
-    public float m_distance = 4f;
-
-    /// <summary>Looks along the local player's view from behind their eyes.</summary>
+    /// <summary>Looks along the local player's view from their eyes.</summary>
     private void LateUpdate()
     {
         Player player = Player.m_localPlayer;
-        if (!player) return;
-        Vector3 look = player.GetLookDir();
-        transform.SetPositionAndRotation(player.GetEyePoint() - look * m_distance, Quaternion.LookRotation(look));
+        if (player) transform.SetPositionAndRotation(player.GetEyePoint(), Quaternion.LookRotation(player.GetLookDir()));
     }
 }
