@@ -12,6 +12,8 @@ public abstract class VitalityTest : WorldTest
 {
     protected const string Blessing = "Fenrir blesses your companions.";
 
+    protected VitalityTest(params string[] plugins) : base(plugins) { }
+
     protected void Set<T>(string section, string key, T value)
     {
         Assert.True(World.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
