@@ -6,6 +6,20 @@ using UnityEngine;
 // then runs one second of frames after each typed line. A line is a key to press
 // (a KeyCode name such as E, Mouse2 or H, with LeftAlt+I for a chord) or a console command.
 var world = StandInWorld.Start(Directory.GetCurrentDirectory(), args);
+// What the last frame drew (the plug-in's panel, a settings window), printed when it changes.
+var drawn = new List<string>();
+int drawnFrame = 0;
+string[] printed = [];
+GUI.Drawn += (_, text) =>
+{
+    if (drawnFrame != Time.frameCount) { drawnFrame = Time.frameCount; drawn.Clear(); }
+    drawn.Add(text);
+};
+void PrintDrawn()
+{
+    string[] now = drawnFrame == Time.frameCount ? drawn.ToArray() : [];
+    if (!now.SequenceEqual(printed)) foreach (var text in printed = now) System.Console.WriteLine("[GUI] " + text);
+}
 world.SpawnTamed("Wolf", new Vector3(0, 0, 2.5f));
 world.Frames(50);
 System.Console.WriteLine("Ready: type a key (E uses the wolf ahead, Mouse2 the escort key, LeftAlt+I the status) or a console command (torvitor_perf); an empty line quits.");
@@ -22,5 +36,6 @@ while (!string.IsNullOrEmpty(line = System.Console.ReadLine()?.Trim()))
     }
     else world.Command(line);
     world.Frames(50);
+    PrintDrawn();
 }
 world.Stop();

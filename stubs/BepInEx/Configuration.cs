@@ -299,6 +299,7 @@ namespace BepInEx.Configuration
                 case float f: return f.ToString(CultureInfo.InvariantCulture);
                 case string s: return Escape(s);
                 case KeyboardShortcut k: return k.Serialize();
+                case UnityEngine.Color c: return UnityEngine.ColorUtility.ToHtmlStringRGBA(c);
             }
             throw new InvalidOperationException($"Cannot convert from type {valueType}");
         }
@@ -311,6 +312,11 @@ namespace BepInEx.Configuration
             if (valueType == typeof(float)) return float.Parse(value, CultureInfo.InvariantCulture);
             if (valueType == typeof(string)) return Unescape(value);
             if (valueType == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(value);
+            if (valueType == typeof(UnityEngine.Color))
+            {
+                uint rgba = uint.Parse(value.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                return new UnityEngine.Color((rgba >> 24) / 255f, (rgba >> 16 & 255) / 255f, (rgba >> 8 & 255) / 255f, (rgba & 255) / 255f);
+            }
             throw new InvalidOperationException($"Cannot convert to type {valueType}");
         }
 

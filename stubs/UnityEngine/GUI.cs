@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's immediate-mode GUI and its value types (GUI, GUIContent, GUIStyle, Rect, Color):
+// Stand-in for UnityEngine's immediate-mode GUI and its value types (GUI, GUILayout, GUIContent, GUIStyle, Rect, Color):
 // plain, nothing is drawn here; the calls keep their state and return what an undrawn GUI would.
 using System;
 
@@ -13,6 +13,41 @@ namespace UnityEngine
         public static event Action<Rect, string> Drawn;
 
         public static void Box(Rect position, string text) => Drawn?.Invoke(position, text);
+
+        internal static void Draw(Rect position, string text) => Drawn?.Invoke(position, text);
+    }
+
+    /// <summary>Controls laid out one under another, a line each, from the top of the area begun.</summary>
+    public static class GUILayout
+    {
+        private const float LineHeight = 20f;
+        private static Rect area;
+        private static float next;
+
+        public static void BeginArea(Rect screenRect)
+        {
+            area = screenRect;
+            next = screenRect.y;
+        }
+
+        public static void EndArea() => BeginArea(default);
+
+        public static void Label(string text, params GUILayoutOption[] options) => Place(text, options);
+
+        /// <summary>Drawn; never clicked, as no pointer presses it here.</summary>
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
+        {
+            Place(content.text, options);
+            return false;
+        }
+
+        public static GUILayoutOption Width(float width) => new GUILayoutOption { width = width };
+
+        private static void Place(string text, GUILayoutOption[] options)
+        {
+            GUI.Draw(new Rect(area.x, next, options.Length > 0 ? options[0].width : area.width, LineHeight), text);
+            next += LineHeight;
+        }
     }
 
     public static class GUIUtility
@@ -31,7 +66,7 @@ namespace UnityEngine
 
     public class GUIStyle { }
 
-    public sealed class GUILayoutOption { }
+    public sealed class GUILayoutOption { internal float width; }
 
     public struct Rect
     {
