@@ -49,6 +49,9 @@ public sealed class StandInWorld
 
         world.Player = world.Spawn("Player", Vector3.zero).GetComponent<Player>();
         world.Player.SetPlayerID(1, "Host");
+        // The eitr the foods eaten give (no regeneration here).
+        world.Player.SetMaxEitr(250f);
+        world.Player.AddEitr(250f);
         Player.m_localPlayer = world.Player;
         var peer = ZNet.instance.GetPeer(ZNet.GetUID());
         peer.m_characterID = world.Player.GetZDOID();

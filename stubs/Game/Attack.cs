@@ -33,16 +33,25 @@ public partial class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    /// <summary>Swings or launches at once: the game does this on the animation's hit frame.</summary>
-    public void Start(Humanoid character, ItemDrop.ItemData weapon)
+    /// <summary>Refuses (false) an attack whose eitr the attacker lacks; else takes its eitr and its share of current health,
+    /// then swings or launches at once: the game does this on the animation's hit frame.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
         m_weapon = weapon;
+        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr))
+        {
+            character.Message(MessageHud.MessageType.Center, "$hud_eitrrequired");
+            return false;
+        }
+        character.UseEitr(m_attackEitr);
+        if (m_attackHealthPercentage > 0f) character.SetHealth(character.GetHealth() * (1f - m_attackHealthPercentage / 100f));
         if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered();
         else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack();
+        return true;
     }
 
-    /// <summary>Hits every destructible in the arc in front of the attacker (unless a wall is between), with the weapon's damage and its status-effect chance.</summary>
+    /// <summary>Hits every destructible in the arc in front of the attacker (unless a wall is between; a creature's swing only its enemies), with the weapon's damage and its status-effect chance.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoMeleeAttack()
     {
@@ -53,6 +62,7 @@ public partial class Attack
         {
             GameObject go = collider.attachedRigidbody ? collider.attachedRigidbody.gameObject : collider.gameObject;
             if (go == m_character.gameObject || go.GetComponent<IDestructible>() == null) continue;
+            if (!m_character.IsPlayer() && go.TryGetComponent(out Character target) && !BaseAI.IsEnemy(m_character, target)) continue;
             Vector3 point = collider.ClosestPoint(origin);
             Vector3 flat = point - origin;
             flat.y = 0f;

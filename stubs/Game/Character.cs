@@ -120,7 +120,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return tameable ? tameable.GetHoverName() : Localization.instance.Localize(m_name);
     }
 
-    public virtual string GetHoverText() => GetHoverName();
+    /// <summary>A creature with a Tameable shows that one's text (tameness, or the tamed one's commands).</summary>
+    public virtual string GetHoverText()
+    {
+        Tameable tameable = GetComponent<Tameable>();
+        return tameable ? tameable.GetHoverText() : GetHoverName();
+    }
 
     public float GetRadius() => m_collider ? m_collider.radius : 0.5f;
     public float GetHeight() => m_collider ? Mathf.Max(m_collider.height, m_collider.radius * 2f) : 2f;
@@ -154,6 +159,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     /// <summary>Only players have a HUD to show messages on (Player overrides).</summary>
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0) { }
+
+    /// <summary>Only players have eitr (Player overrides); others pay no eitr.</summary>
+    public virtual bool HaveEitr(float amount) => true;
+    public virtual void UseEitr(float eitr) { }
 
     public bool IsTamed() => m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed, false);
 

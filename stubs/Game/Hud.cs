@@ -39,11 +39,26 @@ public partial class Hud : MonoBehaviour
     public TMP_Text m_gpCooldown;
     public Image m_gpIcon;
 
+    private string m_hoverText = "";
+
     private void Awake() => instance = this;
 
     private void Update()
     {
-        if (Player.m_localPlayer) UpdateGuardianPower(Player.m_localPlayer);
+        if (!Player.m_localPlayer) return;
+        UpdateCrosshair(Player.m_localPlayer);
+        UpdateGuardianPower(Player.m_localPlayer);
+    }
+
+    /// <summary>Shows (logs) the hover text of what the player looks at, when it changes.</summary>
+    private void UpdateCrosshair(Player player)
+    {
+        GameObject hover = player.GetHoverObject();
+        Hoverable hoverable = hover ? hover.GetComponentInParent<Hoverable>() : null;
+        string text = hoverable != null ? hoverable.GetHoverText() : "";
+        if (text == m_hoverText) return;
+        m_hoverText = text;
+        if (text.Length > 0) Debug.Log("[Hover] " + text);
     }
 
     /// <summary>Shows the player's guardian power with its cooldown, or hides the panel without one.</summary>

@@ -58,7 +58,7 @@ public partial class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null);
 
-    /// <summary>Starts the current weapon's (secondary) attack; it strikes at once.</summary>
+    /// <summary>Starts the current weapon's (secondary) attack; it strikes at once, unless the attack refuses.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -69,7 +69,8 @@ public partial class Humanoid : Character
         if (attack == null || attack.m_attackType == Attack.AttackType.None) return false;
         m_currentAttack = attack.Clone();
         m_lastAttackTime = Time.time;
-        m_currentAttack.Start(this, weapon);
-        return true;
+        if (m_currentAttack.Start(this, weapon)) return true;
+        m_currentAttack = null;
+        return false;
     }
 }

@@ -86,6 +86,20 @@ public partial class Player : Humanoid
         if (m_nview.IsValid() && m_nview.IsOwner()) MessageHud.instance.ShowMessage(type, msg, amount);
     }
 
+    private float m_eitr;
+    private float m_maxEitr;
+
+    public float GetEitr() => m_eitr;
+    /// <summary>The most eitr the player can hold, as the foods eaten give it.</summary>
+    public void SetMaxEitr(float eitr)
+    {
+        m_maxEitr = eitr;
+        m_eitr = Mathf.Min(m_eitr, eitr);
+    }
+    public void AddEitr(float eitr) => m_eitr = Mathf.Clamp(m_eitr + eitr, 0f, m_maxEitr);
+    public override bool HaveEitr(float amount) => m_eitr >= amount;
+    public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
+
     public override void OnDeath()
     {
         m_dead = true;

@@ -235,10 +235,23 @@ public class TrollRootStaffTests : TrollRootWorld
     public void CostsFollowTheSettingsAndGoBackToTheGamesWhenTrollsAreOff()
     {
         Assert.Equal((150f, 80f), (NativeAttack.m_attackEitr, NativeAttack.m_attackHealthPercentage));
+        // The player holds 250 eitr: a cast that costs 300 is refused.
+        Set("TrollEitrCost", 300f);
+        Hold(Player, "StaffRedTroll", 1);
+        float health = Player.GetHealth();
+        Cast(80);
+        Assert.Equal(Text("$hud_eitrrequired"), Messages.Last());
+        Assert.Null(Find("Troll_Summoned"));
+        Assert.Equal((250f, health), (Player.GetEitr(), Player.GetHealth()));
+
         Set("TrollEitrCost", 200f);
         Set("TrollHealthCostPercent", 70f);
         World.Frames(20);
         Assert.Equal((200f, 70f), (NativeAttack.m_attackEitr, NativeAttack.m_attackHealthPercentage));
+        Cast();
+        Assert.True(Find("Troll_Summoned"));
+        Assert.Equal(50f, Player.GetEitr());
+        Assert.Equal(health * 0.3f, Player.GetHealth(), 0.001f);
 
         Set("TrollEnabled", false);
         World.Frames(20);
