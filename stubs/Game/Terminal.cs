@@ -13,6 +13,7 @@ public partial class Terminal : MonoBehaviour
     public static bool m_cheat;
     private static readonly ConsoleCommand devcommands = new ConsoleCommand("devcommands", "Toggles cheats",
         args => { m_cheat = !m_cheat; args.Context.AddString("Dev commands: " + m_cheat); });
+    private static readonly ConsoleCommand craft = new ConsoleCommand("craft", "[item] crafts the item at the station in reach", Craft);
 
     /// <summary>The lines this terminal printed.</summary>
     public List<string> m_chatBuffer = new List<string>();

@@ -19,7 +19,7 @@ namespace Jotunn.Entities
 
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        /// <summary>The crafting recipe given for the item (the stand-in game has no crafting to put it in).</summary>
+        /// <summary>The crafting recipe given for the item; ItemManager puts it into ObjectDB's recipes.</summary>
         public ItemConfig ItemConfig { get; }
     }
 

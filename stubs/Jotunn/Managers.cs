@@ -8,6 +8,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Utils;
 using UnityEngine;
@@ -61,8 +62,8 @@ namespace Jotunn.Managers
 
     /// <summary>
     /// Custom items: AddItem puts the item's prefab into the game's ObjectDB and ZNetScene (those
-    /// that exist at that time); RemoveItem takes it out again. The stand-in game has no crafting,
-    /// so the recipe stays with the item (CustomItem.ItemConfig).
+    /// that exist at that time), and its recipe (station and ingredients found by prefab name) into
+    /// ObjectDB's recipes; RemoveItem takes them out again.
     /// </summary>
     public class ItemManager
     {
@@ -78,7 +79,24 @@ namespace Jotunn.Managers
             items.Add(customItem);
             if (ObjectDB.instance) ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
             if (ZNetScene.instance) ZNetScene.instance.m_prefabs.Add(customItem.ItemPrefab);
+            if (ObjectDB.instance && customItem.ItemConfig != null) ObjectDB.instance.m_recipes.Add(Recipe(customItem));
             return true;
+        }
+
+        private static Recipe Recipe(CustomItem item)
+        {
+            GameObject station = PrefabManager.Instance.GetPrefab(item.ItemConfig.CraftingStation ?? "");
+            return new Recipe
+            {
+                m_item = item.ItemDrop,
+                m_craftingStation = station ? station.GetComponent<CraftingStation>() : null,
+                m_minStationLevel = Math.Max(1, item.ItemConfig.MinStationLevel),
+                m_resources = (item.ItemConfig.Requirements ?? new RequirementConfig[0]).Select(requirement =>
+                {
+                    GameObject ingredient = PrefabManager.Instance.GetPrefab(requirement.Item);
+                    return new Piece.Requirement { m_resItem = ingredient ? ingredient.GetComponent<ItemDrop>() : null, m_amount = requirement.Amount };
+                }).ToArray()
+            };
         }
 
         public CustomItem GetItem(string itemName) => items.FirstOrDefault(item => item.ItemPrefab && item.ItemPrefab.name == itemName);
@@ -87,6 +105,7 @@ namespace Jotunn.Managers
         {
             items.Remove(item);
             if (ObjectDB.instance) ObjectDB.instance.m_items.Remove(item.ItemPrefab);
+            if (ObjectDB.instance) ObjectDB.instance.m_recipes.RemoveAll(recipe => recipe.m_item == item.ItemDrop);
             if (ZNetScene.instance) ZNetScene.instance.m_prefabs.Remove(item.ItemPrefab);
         }
     }
