@@ -11,7 +11,7 @@ namespace TorviTor.Tests.Plugin;
 /// saddle item) and a player who has skills and controls.</summary>
 public abstract class MountCareWorld : WorldTest
 {
-    protected MountCareWorld()
+    protected MountCareWorld(params string[] plugins) : base(plugins)
     {
         RegisterLox();
         var foe = StandInWorld.Creature("Greydwarf", "$enemy_greydwarf", typeof(Character));

@@ -10,6 +10,8 @@ namespace TorviTor.Tests.Plugin;
 /// <summary>Tamed wolves in the stand-in world, run by the plug-in's brain through the AI ticks.</summary>
 public abstract class WolfWorldTest : WorldTest
 {
+    protected WolfWorldTest(params string[] plugins) : base(plugins) { }
+
     protected void Set<T>(string section, string key, T value)
     {
         Assert.True(World.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
