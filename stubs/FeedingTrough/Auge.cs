@@ -24,7 +24,9 @@ namespace FeedingTrough
             box.m_name = "$piece_feedingtrough";
             box.m_width = 4;
             box.m_height = 2;
-            prefab.AddComponent<BoxCollider>().size = new Vector3(2 * Bord, 0.6f, 2 * Bord);
+            BoxCollider body = prefab.AddComponent<BoxCollider>();
+            body.center = new Vector3(0f, 0.5f, 0f);
+            body.size = new Vector3(2 * Bord, 1f, 2 * Bord);
             prefab.AddComponent<Auge>();
             return prefab;
         }
