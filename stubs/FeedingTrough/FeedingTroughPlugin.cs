@@ -15,6 +15,7 @@ namespace FeedingTrough
         {
             harmony = new Harmony(Info.Metadata.GUID);
             harmony.PatchAll(typeof(FeedingTroughPlugin).Assembly);
+            Localization.instance.AddWord("English", "piece_feedingtrough", "Feeding trough");
         }
 
         private void OnDestroy() => harmony?.UnpatchSelf();
