@@ -49,14 +49,14 @@ public static class GameContent
         Staff("StaffSpiritCaller", "staff_SpiritCaller_spawn", Skills.SkillType.BloodMagic, Summon("Wolf_spiritcaller", "$enemy_wolf_spirit", 200f));
         Summon("Boar_spiritcaller", "$enemy_boar_spirit", 200f);
         Summon("Moose_spiritcaller", "$enemy_moose_spirit", 200f);
-        var troll = Register("Troll_Summoned", typeof(Humanoid), typeof(MonsterAI));
+        var troll = StandInWorld.Register(StandInWorld.Creature("Troll_Summoned", "$enemy_troll", typeof(Humanoid), typeof(MonsterAI)));
         Health(troll, 600f, Character.Faction.PlayerSpawned, Weapon("troll_attack", 2.5f, new HitData.DamageTypes { m_blunt = 60f })).m_deathEffects.m_effectPrefabs =
             [new EffectList.EffectData { m_prefab = StandInLoop.Prefab("vfx_troll_death") }];
         troll.GetComponent<Character>().m_runSpeed = 4f;
         Costly(Staff("StaffRedTroll", "staff_redtroll_spawn", Skills.SkillType.BloodMagic, troll));
         var roots = Weapon("tentaroot_attack", 6f, new HitData.DamageTypes { m_pierce = 20f });
         roots.GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = new StatusEffect { name = "Immobilized" };
-        var root = Register("staff_greenroots_tentaroot", typeof(Humanoid), typeof(MonsterAI));
+        var root = StandInWorld.Register(StandInWorld.Creature("staff_greenroots_tentaroot", "$enemy_tentaroot", typeof(Humanoid), typeof(MonsterAI)));
         Health(root, 100f, Character.Faction.Players, roots).m_speed = root.GetComponent<Character>().m_runSpeed = 0f;
         Costly(Staff("StaffGreenRoots", "staff_greenroots_spawn", Skills.SkillType.ElementalMagic, root));
         var shield = StandInLoop.Prefab("staff_shield_aoe");
@@ -67,12 +67,9 @@ public static class GameContent
         staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = StandInWorld.Register(shield) };
         StandInWorld.Register(staff);
 
-        var dummy = Register("piece_TrainingDummy", typeof(Character));
+        var dummy = StandInWorld.Register(StandInWorld.Creature("piece_TrainingDummy", "$piece_trainingdummy", typeof(Character)));
         Health(dummy, 1000f, Character.Faction.TrainingDummy).m_speed = dummy.GetComponent<Character>().m_runSpeed = 0f;
         Piece("piece_Charred_Balista").AddComponent<Turret>();
-        Piece("piece_workbench");
-        foreach (var material in new[] { "FineWood", "Bronze", "LeatherScraps" })
-            StandInWorld.Register(StandInWorld.Item(material)).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
 
         Scene();
     }
@@ -89,6 +86,11 @@ public static class GameContent
         ("hud_tamefollow", "follows you", "te sigue"), ("hud_tamestay", "stays", "se queda"), ("hud_tamedone", "is tamed", "está domado"),
         ("hud_tamelove", "loves you", "te quiere"), ("hud_saddle_ready", "is saddled", "está ensillado"),
         ("hud_saddle_already", "already has a saddle", "ya tiene silla"), ("msg_cantopen", "You can't open this", "No puedes abrir esto"),
+        ("hud_tame", "Tame", "Domado"), ("hud_wild", "Wild", "Salvaje"), ("hud_tameness", "Taming", "Domando"),
+        ("hud_tamehungry", "Hungry", "Hambriento"), ("hud_tamehappy", "Happy", "Contento"), ("hud_pet", "Pet", "Acariciar"),
+        ("hud_rename", "Rename", "Renombrar"), ("hud_eitrrequired", "Not enough eitr", "No hay suficiente eitr"),
+        ("hud_ride", "Ride", "Montar"), ("hud_saddle_remove", "Remove saddle", "Quitar silla"), ("hud_ready", "Ready", "Listo"),
+        ("msg_inuse", "In use", "En uso"), ("msg_missingrequirement", "Missing requirement", "Falta un requisito"),
         ("msg_added", "Added", "Añadido"), ("inventory_pickup", "Pick up", "Recoger"), ("item_saddlelox", "Lox saddle", "Silla de lox"),
         ("item_saddleasksvin", "Asksvin saddle", "Silla de asksvin"), ("item_saddlemoose", "Moose saddle", "Silla de alce"),
         ("item_staffskeleton", "Dead raiser", "Resucitador"), ("item_staffspiritcaller", "Spirit caller", "Llamador de espíritus"),

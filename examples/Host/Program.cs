@@ -10,6 +10,20 @@ using UnityEngine;
 // apart, as "Mouse2 Mouse2", are pressed in quick succession), "turn <right> [up]" in degrees,
 // "wait <seconds>" (frames at the wall clock's pace), or a console command.
 var world = StandInWorld.Start(Directory.GetCurrentDirectory(), args);
+// What the last frame drew (the plug-in's panel, a settings window), printed when it changes.
+var drawn = new List<string>();
+int drawnFrame = 0;
+string[] printed = [];
+GUI.Drawn += (_, text) =>
+{
+    if (drawnFrame != Time.frameCount) { drawnFrame = Time.frameCount; drawn.Clear(); }
+    drawn.Add(text);
+};
+void PrintDrawn()
+{
+    string[] now = drawnFrame == Time.frameCount ? drawn.ToArray() : [];
+    if (!now.SequenceEqual(printed)) foreach (var text in printed = now) System.Console.WriteLine("[GUI] " + text);
+}
 world.SpawnTamed("Wolf", new Vector3(0, 0, 2.5f));
 world.Frames(50);
 System.Console.WriteLine("Ready: type a key (E uses the wolf ahead, Mouse2 the escort key, LeftAlt+I the status), turn 90, wait 10 or a console command (torvitor_perf); an empty line quits.");
@@ -41,6 +55,7 @@ while (!string.IsNullOrEmpty(line = System.Console.ReadLine()?.Trim()))
         }
     else world.Command(line);
     world.Frames(50);
+    PrintDrawn();
 }
 world.Stop();
 

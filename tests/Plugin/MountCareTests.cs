@@ -11,6 +11,8 @@ namespace TorviTor.Tests.Plugin;
 /// saddle item) and a player who has skills and controls.</summary>
 public abstract class MountCareWorld : WorldTest
 {
+    protected MountCareWorld(params string[] plugins) : base(plugins) { }
+
     protected void Set<T>(string section, string key, T value)
     {
         Assert.True(World.Plugin.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));

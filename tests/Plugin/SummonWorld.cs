@@ -19,13 +19,13 @@ public abstract class SummonTest : WorldTest
         TrollStaff = ObjectDB.instance.GetItemPrefab("StaffRedTroll");
     }
 
-    /// <summary>A creature of the prefab standing at the position; greydwarfs and boars stand still
-    /// and take many hits.</summary>
+    /// <summary>A creature of the prefab standing at the position, unarmed, still and taking many hits.</summary>
     protected Character Spawn(string prefab, Vector3 position)
     {
         var body = ZNetScene.instance.GetPrefab(prefab).GetComponent<Character>();
         body.m_health = 1000f;
         body.m_speed = body.m_runSpeed = 0f;
+        if (body is Humanoid armed) armed.m_defaultItems = [];
         return World.Spawn(prefab, position).GetComponent<Character>();
     }
 

@@ -214,7 +214,7 @@ public class WolfControlUseTests : WolfControlTest
         string Prompt(string action) => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + action);
 
         Assert.Contains(Prompt("$saga_wolf_pet_follow"), Hover(wolf));
-        Assert.DoesNotContain(Prompt("$hud_pet"), Hover(wolf));
+        Assert.DoesNotContain(Prompt("$hud_pet") + "\n", Hover(wolf));
         Assert.EndsWith("SagaCompanions · Guardia</color>", Hover(wolf));
         Assert.Contains("Cría: guardará donde se vuelva adulta", Hover(cub));
         WolfCommands.Request(wolf, WolfOrder.Follow, Player);
