@@ -97,6 +97,7 @@ public static class GameContent
         ("item_staffredtroll", "Troll staff", "Báculo de trol"), ("item_staffgreenroots", "Staff of the wild", "Báculo salvaje"),
         ("item_staffshield", "Staff of protection", "Báculo de protección"), ("item_tankardanniversary", "Anniversary tankard", "Jarra de aniversario"),
         ("item_wolfmeat", "Wolf meat", "Carne de lobo"), ("item_rawmeat", "Boar meat", "Carne de jabalí"),
+        ("item_finewood", "Fine wood", "Madera fina"), ("item_bronze", "Bronze", "Bronce"), ("item_leatherscraps", "Leather scraps", "Retales de cuero"),
     ];
 
     private static void Word(string key, string english, string spanish)

@@ -8,7 +8,8 @@ using UnityEngine;
 // then runs one second of frames after each typed line. A line is a key to press (a KeyCode name
 // such as E, Mouse2 or 1 for the hotbar's first slot, with LeftAlt+I for a chord; several keys
 // apart, as "Mouse2 Mouse2", are pressed in quick succession), "turn <right> [up]" in degrees,
-// "wait <seconds>" (frames at the wall clock's pace), or a console command.
+// "wait <seconds>" (frames at the wall clock's pace), "drag <item> [amount]" (from the inventory into
+// the open container), or a console command.
 var world = StandInWorld.Start(Directory.GetCurrentDirectory(), args);
 // What the last frame drew (the plug-in's panel, a settings window), printed when it changes.
 var drawn = new List<string>();
@@ -45,6 +46,9 @@ while (!string.IsNullOrEmpty(line = System.Console.ReadLine()?.Trim()))
     }
     if (words[0] == "turn" && words.Length is 2 or 3 && words.Skip(1).All(word => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
         world.Player.SetMouseLook(new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 ? float.Parse(words[2], CultureInfo.InvariantCulture) : 0f));
+    else if (words[0] == "drag" && words.Length is 2 or 3)
+        System.Console.WriteLine(world.Drag(words[1], words.Length > 2 && int.TryParse(words[2], out int amount) ? amount : 0)
+            ? "[Drag] " + words[1] + " into the open container" : "[Drag] nothing dragged");
     else if (chords.All(chord => chord.All(code => code != KeyCode.None)))
         foreach (var codes in chords)
         {

@@ -146,6 +146,21 @@ public sealed class StandInWorld
         Frames(1);
     }
 
+    /// <summary>Drags amount (0: the whole stack) of the item from the player's inventory onto the first
+    /// empty slot of the container open in the inventory window, as the window's drag and drop does.</summary>
+    public bool Drag(string prefab, int amount)
+    {
+        var item = Player.GetInventory().GetAllItems().FirstOrDefault(item => item.m_dropPrefab && item.m_dropPrefab.name == prefab);
+        var grid = InventoryGui.instance.m_containerGrid;
+        var inventory = grid.GetInventory();
+        if (item == null || !InventoryGui.IsVisible() || inventory == null) return false;
+        int width = inventory.GetWidth();
+        for (int slot = 0; slot < width * inventory.GetHeight(); slot++)
+            if (inventory.GetItemAt(slot % width, slot / width) == null)
+                return grid.DropItem(Player.GetInventory(), item, amount > 0 ? amount : item.m_stack, new Vector2i(slot % width, slot / width));
+        return false;
+    }
+
     /// <summary>A line typed into the game's console.</summary>
     public void Command(string line) => Console.instance.TryRunCommand(line);
 

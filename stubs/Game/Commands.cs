@@ -33,7 +33,8 @@ public partial class Terminal
         return true;
     }
 
-    /// <summary>Spawns the prefab 2 m in front of the local player (an item at hand height), at the level given.</summary>
+    /// <summary>Spawns the prefab 2 m in front of the local player (an item at hand height, as one stack of
+    /// the amount), at the level given.</summary>
     private static void Spawn(ConsoleEventArgs args)
     {
         GameObject prefab = args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1]) : null;
@@ -45,10 +46,12 @@ public partial class Terminal
         int amount = args.Length > 2 && int.TryParse(args[2], out int a) ? a : 1;
         int level = args.Length > 3 && int.TryParse(args[3], out int l) ? l : 1;
         Transform player = Player.m_localPlayer.transform;
-        for (int i = 0; i < amount; i++)
+        ItemDrop item = prefab.GetComponent<ItemDrop>();
+        for (int i = 0; i < (item ? 1 : amount); i++)
         {
-            Vector3 at = player.position + player.forward * 2f + (prefab.GetComponent<ItemDrop>() ? Vector3.up : Vector3.zero) + player.right * i;
+            Vector3 at = player.position + player.forward * 2f + (item ? Vector3.up : Vector3.zero) + player.right * i;
             GameObject spawned = Object.Instantiate(prefab, at, Quaternion.LookRotation(-player.forward));
+            if (item) spawned.GetComponent<ItemDrop>().m_itemData.m_stack = Mathf.Min(amount, item.m_itemData.m_shared.m_maxStackSize);
             if (level > 1 && spawned.TryGetComponent(out Character character)) character.SetLevel(level);
         }
         args.Context.AddString("Spawning object " + args[1]);
