@@ -70,6 +70,12 @@ public static class GameContent
         var dummy = StandInWorld.Register(StandInWorld.Creature("piece_TrainingDummy", "$piece_trainingdummy", typeof(Character)));
         Health(dummy, 1000f, Character.Faction.TrainingDummy).m_speed = dummy.GetComponent<Character>().m_runSpeed = 0f;
         Piece("piece_Charred_Balista").AddComponent<Turret>();
+        // The calling horn's ingredients, and the workbench it is made at with the chopping block
+        // that raises the workbench within 5 m of it a level.
+        foreach (var name in new[] { "FineWood", "Bronze", "LeatherScraps" }) Stack(name);
+        var workbench = Piece("piece_workbench").AddComponent<CraftingStation>();
+        workbench.m_name = "$piece_workbench";
+        Piece("piece_workbench_ext1").AddComponent<StationExtension>().m_craftingStation = workbench;
 
         Scene();
     }
@@ -153,10 +159,17 @@ public static class GameContent
     /// <summary>A food item that lies on the ground.</summary>
     private static ItemDrop Food(string name)
     {
-        var food = StandInWorld.Item(name);
-        food.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
-        food.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
-        return StandInWorld.Register(food).GetComponent<ItemDrop>();
+        var food = Stack(name);
+        food.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+        return food;
+    }
+
+    /// <summary>An item that stacks up to 50.</summary>
+    private static ItemDrop Stack(string name)
+    {
+        var item = StandInWorld.Register(StandInWorld.Item(name)).GetComponent<ItemDrop>();
+        item.m_itemData.m_shared.m_maxStackSize = 50;
+        return item;
     }
 
     private static GameObject Weapon(string name, float range, HitData.DamageTypes damage)

@@ -32,12 +32,12 @@ public sealed class StandInWorld
 
         var prefabs = new[] { Creature("Player", "$player", typeof(Player), typeof(Skills), typeof(PlayerController)), Creature("Wolf", "$enemy_wolf", typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)),
                               Creature("Wolf_cub", "$enemy_wolfcub", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Growup)) };
-        var items = new[] { Item("TankardAnniversary") }.Concat(Materials("FineWood", "Bronze", "LeatherScraps")).ToArray();
+        var items = new[] { Item("TankardAnniversary") };
         ZNet.m_world = new World { m_name = "StandIn", m_uid = 1 };
         world.GameMain = new GameObject("_GameMain");
         world.GameMain.AddComponent<ZNet>();
         var scene = world.GameMain.AddComponent<ZNetScene>();
-        scene.m_prefabs.AddRange(prefabs.Concat(items).Concat(Workbench()));
+        scene.m_prefabs.AddRange(prefabs.Concat(items));
         foreach (var type in new[] { typeof(ZoneSystem), typeof(Pathfinding), typeof(ObjectDB), typeof(MessageHud), typeof(Console), typeof(Minimap), typeof(InventoryGui) })
             world.GameMain.AddComponent(type);
         world.GameMain.AddComponent<Game>().m_playerProfile = new PlayerProfile();
@@ -72,30 +72,6 @@ public sealed class StandInWorld
         visual.transform.SetParent(prefab.transform, false);
         visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         return prefab;
-    }
-
-    /// <summary>Crafting materials: item prefabs stacking up to 50.</summary>
-    public static IEnumerable<GameObject> Materials(params string[] names) => names.Select(name =>
-    {
-        var prefab = Item(name);
-        prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
-        return prefab;
-    });
-
-    /// <summary>The workbench, a crafting station reaching 20 m, and its chopping block, which raises
-    /// the workbench within 5 m of it a level.</summary>
-    public static GameObject[] Workbench()
-    {
-        var workbench = StandInLoop.Prefab("piece_workbench");
-        workbench.AddComponent<ZNetView>();
-        workbench.AddComponent<Piece>();
-        var station = workbench.AddComponent<CraftingStation>();
-        station.m_name = "$piece_workbench";
-        var block = StandInLoop.Prefab("piece_workbench_ext1");
-        block.AddComponent<ZNetView>();
-        block.AddComponent<Piece>();
-        block.AddComponent<StationExtension>().m_craftingStation = station;
-        return [workbench, block];
     }
 
     /// <summary>A creature prefab: network view, synced transform, body and the given parts.</summary>
