@@ -91,7 +91,7 @@ public static class GameContent
         ("enemy_troll", "Troll", "Trol"), ("enemy_tentaroot", "Tentaroot", "Raíz tentáculo"), ("piece_trainingdummy", "Training dummy", "Muñeco de práctica"),
         ("hud_tamefollow", "follows you", "te sigue"), ("hud_tamestay", "stays", "se queda"), ("hud_tamedone", "is tamed", "está domado"),
         ("hud_tamelove", "loves you", "te quiere"), ("hud_saddle_ready", "is saddled", "está ensillado"),
-        ("hud_saddle_already", "already has a saddle", "ya tiene silla"), ("msg_cantopen", "You can't open this", "No puedes abrir esto"),
+        ("hud_saddle_already", "already has a saddle", "ya tiene silla"), ("msg_cantopen", "You can't open this", "No puedes abrir esto"), ("piece_container_open", "Open", "Abrir"),
         ("hud_tame", "Tame", "Domado"), ("hud_wild", "Wild", "Salvaje"), ("hud_tameness", "Taming", "Domando"),
         ("hud_tamehungry", "Hungry", "Hambriento"), ("hud_tamehappy", "Happy", "Contento"), ("hud_pet", "Pet", "Acariciar"),
         ("hud_rename", "Rename", "Renombrar"), ("hud_eitrrequired", "Not enough eitr", "No hay suficiente eitr"),

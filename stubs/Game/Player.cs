@@ -139,13 +139,13 @@ public partial class Player : Humanoid
         if (m_attached && m_attachPoint) transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
     }
 
-    /// <summary>What the player looks at: the first thing the eye ray hits, within reach for interaction.</summary>
+    /// <summary>What the player looks at: the first thing the ray along their view from the eye hits, within reach for interaction.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateHover()
     {
         m_hovering = null;
         m_hoveringCreature = null;
-        if (!Physics.Raycast(GetEyePoint(), transform.forward, out RaycastHit hit, 50f, m_interactMask)) return;
+        if (!Physics.Raycast(GetEyePoint(), GetLookDir(), out RaycastHit hit, 50f, m_interactMask)) return;
         m_hoveringCreature = hit.collider.GetComponentInParent<Character>();
         if (Vector3.Distance(GetEyePoint(), hit.point) > m_maxInteractDistance) return;
         Component target = hit.collider.GetComponentInParent<Hoverable>() as Component;

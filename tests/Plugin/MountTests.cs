@@ -307,6 +307,18 @@ public class MountRideHornTests : MountRideWorld
     }
 
     [Fact]
+    public void DroppedHornIsPickedUpByAPlayerLookingUpAtIt()
+    {
+        Player.SetMouseLook(new Vector2(180f, 0f));
+        World.Command("devcommands");
+        World.Command("spawn TorviTor_CallingHorn");
+        World.Frames(2);
+        Player.SetMouseLook(new Vector2(0f, 7f));
+        World.Press(KeyCode.E);
+        Assert.Equal(1, Player.GetInventory().CountItems("$item_torvitor_callinghorn"));
+    }
+
+    [Fact]
     public void HornBringsTheLastMountToASafeSpotNearThePlayerWithGestureAndSound()
     {
         var lox = Lox(new Vector3(0, 0, 3));
