@@ -311,8 +311,12 @@ public class MountRideHornTests : MountRideWorld
     {
         Player.SetMouseLook(new Vector2(180f, 0f));
         World.Command("devcommands");
-        World.Command("spawn TorviTor_CallingHorn");
-        World.Frames(2);
+        try
+        {
+            World.Command("spawn TorviTor_CallingHorn");
+            World.Frames(2);
+        }
+        finally { Terminal.m_cheat = false; }
         Player.SetMouseLook(new Vector2(0f, 7f));
         World.Press(KeyCode.E);
         Assert.Equal(1, Player.GetInventory().CountItems("$item_torvitor_callinghorn"));
