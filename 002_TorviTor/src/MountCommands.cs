@@ -171,10 +171,16 @@ internal static class MountCommands
 
             if (Seen.TryGetValue(sender, out var previousSequence) && seq <= previousSequence)
                 return;
-            // At most 128 distinct senders are tracked; requests from further new senders are
-            // ignored without a reply.
+            // At most 128 distinct senders are tracked. When full, senders that are no longer
+            // connected are dropped first; if it is still full, requests from further new senders
+            // are ignored without a reply.
             if (Seen.Count >= 128 && !Seen.ContainsKey(sender))
-                return;
+            {
+                foreach (var stale in Seen.Keys
+                             .Where(k => k != ZNet.GetUID() && ZNet.instance.GetPeer(k) == null).ToList())
+                    Seen.Remove(stale);
+                if (Seen.Count >= 128) return;
+            }
             Seen[sender] = seq;
             if (NextRequest.TryGetValue(sender, out var notBefore) &&
                 Time.realtimeSinceStartup < notBefore)
