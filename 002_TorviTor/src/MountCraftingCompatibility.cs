@@ -477,11 +477,11 @@ namespace TorviTor
                 int count;
                 if (quality >= 0)
                 {
-                    // Containers that report false are left out of the total.
-                    if (!nativeContains(wrapper, name, quality, out count))
-                    {
-                        continue;
-                    }
+                    // Saddlebags and chests are counted at the requested quality only.
+                    MountStorage.Cargo bag = Bag(wrapper);
+                    Container chest = wrapperType.IsInstanceOfType(wrapper) ? wrappedContainer.GetValue(wrapper) as Container : null;
+                    Inventory inventory = bag != null ? (CanCraft(bag) ? bag.Inventory : null) : chest ? chest.GetInventory() : null;
+                    count = bag != null || chest ? (inventory != null ? inventory.CountItems(name, quality) : 0) : nativeCount(wrapper, name);
                 }
                 else
                 {

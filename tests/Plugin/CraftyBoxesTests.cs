@@ -17,6 +17,11 @@ public class CraftyBoxesTests : MountCareWorld
         return Count(Player.GetInventory(), "torvitor_callinghorn") == 1;
     }
 
+    /// <summary>The crafting screen's total of an item at a quality, as the add-on's screen asks for it.</summary>
+    private static int TotalAtQuality(string item, int quality) =>
+        (int)Type.GetType("AzuCraftyBoxes.Util.Functions.UiItemBank, AzuCraftyBoxes").GetMethod("GetTotalAtQuality")
+            .Invoke(null, new object[] { "$item_" + item.ToLowerInvariant(), quality });
+
     [Fact]
     public void TheOwnerCraftsTheHornWithTheWholeWoodStackInTheMountsBagsNearbyWhileAChestKeepsOne()
     {
@@ -54,6 +59,11 @@ public class CraftyBoxesTests : MountCareWorld
         Assert.Equal(10, Count(bags, "FineWood"));
 
         lox.transform.position = here + new Vector3(0, 0, 3);
+        // The screen's total at a quality counts the bags' wood of that quality only, and in full.
+        var horn = ObjectDB.instance.m_recipes.Find(recipe => recipe.m_item.name == "TorviTor_CallingHorn");
+        Assert.True(Player.HaveRequirementItems(horn, false, 1));
+        Assert.Equal(10, TotalAtQuality("FineWood", 1));
+        Assert.Equal(0, TotalAtQuality("FineWood", 2));
         Assert.True(CraftHorn());
         Assert.Equal(0, Count(bags, "FineWood"));
         Assert.Equal(1, Count(box.GetInventory(), "Bronze"));
