@@ -480,11 +480,11 @@ internal static class SummonPortals
             // linked exit is near the requested target.
             if (!source.IsNone())
             {
-                ZDO source2 = ZDOMan.instance.GetZDO(source);
-                destinationPortal = source2?.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) ?? ZDOID.None;
+                ZDO sourcePortalData = ZDOMan.instance.GetZDO(source);
+                destinationPortal = sourcePortalData?.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) ?? ZDOID.None;
                 ZDO destination = ZDOMan.instance.GetZDO(destinationPortal);
-                if (!IsWorldPortal(source2) || !IsWorldPortal(destination) ||
-                    Vector3.Distance(origin, source2.GetPosition()) > EntryRange ||
+                if (!IsWorldPortal(sourcePortalData) || !IsWorldPortal(destination) ||
+                    Vector3.Distance(origin, sourcePortalData.GetPosition()) > EntryRange ||
                     !WolfState.IsFinite(destination.GetPosition()) ||
                     Vector3.Distance(target, destination.GetPosition()) > ExitRange) return;
                 linkedPortal = destination.GetPosition();
@@ -675,13 +675,13 @@ internal static class SummonPortals
         if (body)
         {
             body.StopMovement();
-            Rigidbody body2 = body.GetComponent<Rigidbody>();
-            if (body2)
+            Rigidbody rigidbody = body.GetComponent<Rigidbody>();
+            if (rigidbody)
             {
                 // Both the rigidbody and the transform are moved, and all velocity and push are
                 // cleared, so physics does not carry the body back or onward.
-                body2.position = point;
-                body2.linearVelocity = body2.angularVelocity = Vector3.zero;
+                rigidbody.position = point;
+                rigidbody.linearVelocity = rigidbody.angularVelocity = Vector3.zero;
             }
             body.transform.position = point;
             // Resetting the peak air altitude to the landing height keeps the height lost through
