@@ -1,7 +1,7 @@
 namespace TorviTor.Core;
 
 /// <summary>
-/// Applies a temporary food bonus while preserving ownership of Terraria's shared list.
+/// Applies a temporary food bonus while preserving ownership of the game's shared list.
 /// Restoration only removes the item when the list is still the same instance and
 /// the added entry remains intact.
 /// </summary>

@@ -21,9 +21,9 @@ namespace TorviTor.Core
             int slots = Math.Max(Clamp(requested), occupied);
             // Picks the largest divisor not above the square root. For 10 slots this gives 2,
             // returning (5, 2): 5 columns and 2 rows. A prime such as 7 gives (7, 1).
-            int columns = (int)Math.Sqrt(slots);
-            while (slots % columns != 0) --columns;
-            return (slots / columns, columns);
+            int rows = (int)Math.Sqrt(slots);
+            while (slots % rows != 0) --rows;
+            return (slots / rows, rows);
         }
 
         public static (int Column, int Row)[] Arrange(int requested,

@@ -64,13 +64,13 @@ namespace TorviTor
                     visual.GetComponentsInChildren<MonoBehaviour>(true).Length != 0 || !icon || !ValidClip(clip))
                     throw new InvalidDataException("El modelo, icono o gesto del cuerno está incompleto.");
 
-                GameObject tankardAnatomy = PrefabManager.Instance.GetPrefab(LegacyPrefabName);
-                ItemDrop baseDrop = tankardAnatomy ? tankardAnatomy.GetComponent<ItemDrop>() : null;
-                MeshRenderer nativeRenderer = tankardAnatomy ? tankardAnatomy.GetComponentInChildren<MeshRenderer>(true) : null;
+                GameObject legacyPrefab = PrefabManager.Instance.GetPrefab(LegacyPrefabName);
+                ItemDrop baseDrop = legacyPrefab ? legacyPrefab.GetComponent<ItemDrop>() : null;
+                MeshRenderer nativeRenderer = legacyPrefab ? legacyPrefab.GetComponentInChildren<MeshRenderer>(true) : null;
                 if (!baseDrop || !nativeRenderer || !nativeRenderer.sharedMaterial || !nativeRenderer.sharedMaterial.shader)
                     throw new InvalidDataException("No está disponible la infraestructura nativa del cuerno.");
 
-                prefab = PrefabManager.Instance.CreateClonedPrefab(PrefabName, tankardAnatomy);
+                prefab = PrefabManager.Instance.CreateClonedPrefab(PrefabName, legacyPrefab);
                 if (!prefab) throw new InvalidDataException("No se pudo crear el objeto independiente.");
                 // The stock visual children are removed before the own visual is attached. That
                 // visual then takes the freed name "attach".

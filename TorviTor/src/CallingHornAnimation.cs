@@ -182,12 +182,12 @@ namespace TorviTor
                 End(previous, true, "replaced");
             }
 
-            int base_ = data.GetInt(ZDOVars.s_emoteID, 0);
+            int baseEmote = data.GetInt(ZDOVars.s_emoteID, 0);
             // The legacy path calls StartEmote below, and the check after it expects the native
             // emote id to have moved to base + 1. If StartEmote leaves the id unchanged, Matches
             // fails and the start is rolled back as "native-start-mismatch". The own-item path
             // starts no native emote, so it records the id unchanged.
-            action = new ActionInfo(++sequence, now, data.GetOwner(), own ? base_ : base_ + 1, item);
+            action = new ActionInfo(++sequence, now, data.GetOwner(), own ? baseEmote : baseEmote + 1, item);
             Playback playback = Create(actor, action);
             if (playback == null)
             {
@@ -646,11 +646,11 @@ namespace TorviTor
             AnimatorStateInfo current = animator.GetCurrentAnimatorStateInfo(0);
             AnimatorStateInfo next = animator.GetNextAnimatorStateInfo(0);
             string clips = "";
-            AnimatorClipInfo[] both = animator.GetCurrentAnimatorClipInfo(0);
+            AnimatorClipInfo[] currentClips = animator.GetCurrentAnimatorClipInfo(0);
             // Lists at most the first four clips to keep each log line bounded.
-            for (int i = 0; i < both.Length && i < 4; i++)
+            for (int i = 0; i < currentClips.Length && i < 4; i++)
             {
-                clips += (i == 0 ? "" : ",") + both[i].clip.name + ":" + both[i].weight.ToString("F2");
+                clips += (i == 0 ? "" : ",") + currentClips[i].clip.name + ":" + currentClips[i].weight.ToString("F2");
             }
 
             return string.Format(
@@ -817,7 +817,7 @@ namespace TorviTor
                     };
                     // Copies every humanoid bone together with its ancestors up to the animator
                     // root, which the dictionary maps to root.
-                    for (int i = 0; i < 55; i++)
+                    for (int i = 0; i < (int)HumanBodyBones.LastBone; i++)
                     {
                         Transform source = actual.GetBoneTransform((HumanBodyBones)i);
                         if (source != null)

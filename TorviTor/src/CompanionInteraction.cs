@@ -179,10 +179,10 @@ internal static class CompanionInteraction
         }
 
         Vector3 eye = player.GetEyePoint();
-        CapsuleCollider melee = state.Character.GetCollider();
+        CapsuleCollider collider = state.Character.GetCollider();
         // Distance is measured to the nearest collider surface. For example, a body whose surface
         // is 1 m from the eye counts as 1 m even if its centre is 3 m away.
-        float distance = Vector3.Distance(eye, melee ? melee.ClosestPoint(eye) : state.Character.GetCenterPoint());
+        float distance = Vector3.Distance(eye, collider ? collider.ClosestPoint(eye) : state.Character.GetCenterPoint());
         if (!CommandPolicy.CanSacrifice(
                 state.OwnerId,
                 player.GetPlayerID(),

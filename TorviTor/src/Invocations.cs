@@ -63,35 +63,35 @@ internal static class SummonSettings
     {
         enabled = config.Bind("Invocaciones", "Enabled", true,
             new ConfigDescription("Controla únicamente esqueletos invocados por jugadores. Son escoltas permanentes. Requiere retirar SkeletonCrew del perfil activo para evitar dos controladores simultáneos.",
-            null, Db("", 1000)));
+            null, Attributes("", 1000)));
         spiritsEnabled = config.Bind("Invocaciones", "SpiritsEnabled", true,
             new ConfigDescription("Controla los cuatro espíritus del Spirit Caller como escoltas personales. Conserva sus ataques, daño y vida nativos; comparte órdenes, regeneración, recuperación y portales con los esqueletos.",
-            null, Db("", 990)));
-        health = DoubleConfig(config, "HealthAtBloodMagic100", 800f, 400f, 3000f,
+            null, Attributes("", 990)));
+        health = FloatConfig(config, "HealthAtBloodMagic100", 800f, 400f, 3000f,
             "Esqueletos: vida total a Magia de sangre 100", 999,
             "Vida máxima de esqueletos, lineal desde los 400 puntos nativos hasta este valor. Se usa la habilidad al invocar; daño, estrellas y costes conservan el cálculo del juego. El cupo compartido se configura aparte; los espíritus conservan su vida nativa.");
-        armor = DoubleConfig(config, "ArmorAtBloodMagic100", 30f, 0f, 100f,
+        armor = FloatConfig(config, "ArmorAtBloodMagic100", 30f, 0f, 100f,
             "Esqueletos: defensa a Magia de sangre 100", 998,
             "Armadura lineal desde cero hasta este valor según la habilidad al invocar. No se suma otro escalado por jefes.");
-        detection = DoubleConfig(config, "DetectionRadius", 40f, 10f, 80f,
+        detection = FloatConfig(config, "DetectionRadius", 40f, 10f, 80f,
             "Detección desde la invocación (m)", 997,
             "Alcance de búsqueda de amenazas desde cada esqueleto o espíritu. No permite atacar atravesando paredes.");
-        chase = DoubleConfig(config, "ChaseRadius", 50f, 10f, 100f,
+        chase = FloatConfig(config, "ChaseRadius", 50f, 10f, 100f,
             "Persecución automática desde el jugador (m)", 996,
             "Límite de alejamiento al luchar por iniciativa propia. Las órdenes explícitas usan el alcance de ataque compartido con los lobos.");
-        formation = DoubleConfig(config, "FormationRadius", 4f, 2f, 10f,
+        formation = FloatConfig(config, "FormationRadius", 4f, 2f, 10f,
             "Separación de escolta (m)", 995,
             "Puestos repartidos alrededor del jugador, con espacio personal libre. Los arqueros ocupan la parte posterior y los espíritus los flancos; los cuerpos grandes se colocan más lejos.");
-        rescueDelay = DoubleConfig(config, "StuckSeconds", 3f, 2f, 10f,
+        rescueDelay = FloatConfig(config, "StuckSeconds", 3f, 2f, 10f,
             "Espera ante atasco (s)", 994,
             "Tiempo sin progreso antes de buscar una llegada segura. No elimina las comprobaciones de suelo o peligro.", true);
-        rescueCooldown = DoubleConfig(config, "RescueCooldown", 4f, 4f, 60f,
+        rescueCooldown = FloatConfig(config, "RescueCooldown", 4f, 4f, 60f,
             "Espera entre recuperaciones (s)", 993,
             "Intervalo individual entre intentos de cada esqueleto o espíritu. Los fallos consecutivos aumentan la espera; la búsqueda comparte un presupuesto limitado.", true);
-        stranded = DoubleConfig(config, "StrandedDistance", 80f, 40f, 150f,
+        stranded = FloatConfig(config, "StrandedDistance", 80f, 40f, 150f,
             "Separación que fuerza el retorno (m)", 992,
             "Al superar esta distancia el esqueleto o espíritu abandona el combate y prioriza alcanzar a su invocador. Recuperación limitada a criaturas cargadas a 200 m.", true);
-        catchUp = DoubleConfig(config, "CatchUpMultiplier", 2.5f, 1f, 3f,
+        catchUp = FloatConfig(config, "CatchUpMultiplier", 2.5f, 1f, 3f,
             "Velocidad para alcanzar al invocador", 991,
             "Multiplicador temporal de carrera cuando se queda atrás sin combatir. Se restaura al llegar, luchar o retroceder. No acelera ataques ni modifica el daño.", true);
         TypeKey = config.Bind("Teclas locales", "NextSkeletonType", new KeyboardShortcut(KeyCode.H),
@@ -102,13 +102,13 @@ internal static class SummonSettings
             null, new ConfigurationManagerAttributes { IsAdminOnly = false, Category = "Comandos", DispName = "Próximo esqueleto: arquero", IsAdvanced = true, Order = 945 }));
     }
 
-    internal static ConfigurationManagerAttributes Db(string name, int order, bool advanced = false)
+    internal static ConfigurationManagerAttributes Attributes(string name, int order, bool advanced = false)
         => new() { IsAdminOnly = true, Category = "Invocaciones", DispName = name, Order = order, IsAdvanced = advanced };
 
-    private static ConfigEntry<float> DoubleConfig(ConfigFile config, string key, float value, float min, float max,
+    private static ConfigEntry<float> FloatConfig(ConfigFile config, string key, float value, float min, float max,
         string name, int order, string text, bool advanced = false)
         => config.Bind("Invocaciones", key, value,
-            new ConfigDescription(text, new AcceptableValueRange<float>(min, max), Db(name, order, advanced)));
+            new ConfigDescription(text, new AcceptableValueRange<float>(min, max), Attributes(name, order, advanced)));
 }
 
 /// <summary>Persistent ownership and scaling marker for one escort instance.</summary>

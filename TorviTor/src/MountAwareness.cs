@@ -136,15 +136,15 @@ namespace TorviTor
             float sight = Mathf.Max(ai.m_viewRange, MountSettings.MountedDetectRange);
             // The distance filter uses the larger of the two ranges, so a candidate only hearing
             // or only sight could reach still passes it.
-            float sound = Mathf.Max(hearing, sight);
+            float range = Mathf.Max(hearing, sight);
             // Squared, to compare against sqrMagnitude. A 30 m range gives 900.
-            float maximumDistance = sound * sound;
+            float maximumDistanceSquared = range * range;
             Vector3 origin = mount.transform.position;
             foreach (Character candidate in Character.GetAllCharacters())
             {
                 if (!candidate || candidate == mount || candidate.m_aiSkipTarget || candidate.IsDead())
                     continue;
-                if ((candidate.transform.position - origin).sqrMagnitude > maximumDistance)
+                if ((candidate.transform.position - origin).sqrMagnitude > maximumDistanceSquared)
                     continue;
                 if (!BaseAI.IsEnemy(mount, candidate))
                     continue;

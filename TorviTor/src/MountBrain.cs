@@ -113,7 +113,7 @@ namespace TorviTor
                     " arrivalReason=" + arrivalReason +
                     System.FormattableString.Invariant($" callPaceRequest={callPaceStatus} callPaceReset={callPaceResetReason} callPaceDistance3D={callDistance:F2}m callRunAbove={CallRunStartDistance:F1}m callWalkBelow={CallWalkResumeDistance:F1}m callPaceMeaning=native-request-not-measured-speed") +
                     " recoveryReason=" + recoveryReason + " recoveryCandidates=" +
-                    recoveryCandidates + "/" + 8 +
+                    recoveryCandidates + "/" + MountPlacement.PlacementCandidates +
                     " alerted=" + (ai && ai.IsAlerted()) +
                     " targetId=" + (target ? target.GetZDOID().ToString() : "none") +
                     " view=" + (ai ? ai.m_viewRange : 0f).ToString("F1") +
@@ -391,7 +391,7 @@ namespace TorviTor
                 if (caller) Message(caller, state.Character.GetHoverName() + " $saga_mount_stuck");
             }
             Log("recovery", moved);
-            WolfPlugin.Log?.LogInfo($"TORVITOR_MOUNT_RECOVERY id={state.Character.GetZDOID()} success={moved} reason={recoveryReason} candidates={recoveryCandidates}/{8} callSearchRadius={CallWalkResumeDistance}m maxCorridorSamples={233} destination={destination}");
+            WolfPlugin.Log?.LogInfo($"TORVITOR_MOUNT_RECOVERY id={state.Character.GetZDOID()} success={moved} reason={recoveryReason} candidates={recoveryCandidates}/{MountPlacement.PlacementCandidates} callSearchRadius={MountPlacement.CallRecoveryRadius}m maxCorridorSamples={MountPlacement.RecoveryCorridorSamplesMaximum} destination={destination}");
         }
 
         private void AfterTick(float dt)
@@ -527,8 +527,8 @@ namespace TorviTor
             Character target = Target(ai);
             // Any change counts here, including losing the target. defenseOrigin is re-anchored to
             // the current position whenever the target changes.
-            bool acquired = !ReferenceEquals(target, defenseTarget);
-            if (acquired)
+            bool targetChanged = !ReferenceEquals(target, defenseTarget);
+            if (targetChanged)
             {
                 // ReferenceEquals detects that a target was held even if its Unity object is
                 // already destroyed. The Unity bool check guards the IsDead call.
@@ -545,7 +545,7 @@ namespace TorviTor
                 Target(ai) = null;
                 defenseTarget = null;
             }
-            else if (acquired) RecordTargetEvent("acquired", reason, target);
+            else if (targetChanged) RecordTargetEvent("acquired", reason, target);
         }
 
         private static double Age(double at)

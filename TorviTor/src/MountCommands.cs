@@ -648,7 +648,7 @@ internal static class MountCommands
             if (seq != localPending || localPending == 0L) return;
             localPending = 0L;
             WolfPlugin.Log.LogInfo(
-                $"TORVITOR_MOUNT_RESULT actor={(long)(Player.m_localPlayer?.GetPlayerID() ?? 0L)} horn={horn} accepted={accepted} reason={reason}");
+                $"TORVITOR_MOUNT_RESULT actor={Player.m_localPlayer?.GetPlayerID() ?? 0L} horn={horn} accepted={accepted} reason={reason}");
             Tell(reason);
             if (accepted && Player.m_localPlayer)
                 MountSounds.PlayAccepted(Player.m_localPlayer, horn);
@@ -670,7 +670,7 @@ internal static class MountCommands
         {
             if (!state || !state.Character || state.Data == null) continue;
             WolfPlugin.Log.LogInfo(
-                $"TORVITOR_MOUNT_STATE guid={state.Guid} id={state.Data.m_uid} name={state.Data.GetString(ZDOVars.s_tamedName, ((UnityEngine.Object)state.Character).name)} owner={state.OwnerId} localAuthority={state.IsOwner} ready={state.Ready} bound={state.Data.GetBool(BoundKey, false)} saddle={state.Data.GetBool(ZDOVars.s_haveSaddleHash, false)} mapEligible={WolfMapTrackingData.TryReadRecord(state.Data, out _)} {MountHealth.Describe(state.Data)} rider={MountState.HasRider(state.Data)} calling={state.CallingPlayerId} hasHome={state.HasHome} home={state.Home} position={((Component)state).transform.position} {((Component)state).GetComponent<MountBrain>()?.Diagnostics} {MountAwareness.Describe(state)}");
+                $"TORVITOR_MOUNT_STATE guid={state.Guid} id={state.Data.m_uid} name={state.Data.GetString(ZDOVars.s_tamedName, state.Character.name)} owner={state.OwnerId} localAuthority={state.IsOwner} ready={state.Ready} bound={state.Data.GetBool(BoundKey, false)} saddle={state.Data.GetBool(ZDOVars.s_haveSaddleHash, false)} mapEligible={WolfMapTrackingData.TryReadRecord(state.Data, out _)} {MountHealth.Describe(state.Data)} rider={MountState.HasRider(state.Data)} calling={state.CallingPlayerId} hasHome={state.HasHome} home={state.Home} position={state.transform.position} {state.GetComponent<MountBrain>()?.Diagnostics} {MountAwareness.Describe(state)}");
             MountRouteDiagnostics.Log(state);
         }
 

@@ -18,11 +18,11 @@ namespace TorviTor
         internal static void Initialize(ConfigFile config)
         {
             enabled = config.Bind("Invocaciones", "RootsEnabled", true,
-                new ConfigDescription("Escala la vida y probabilidad de inmovilización de las raíces del báculo de la naturaleza. Conserva daño, duración, efecto y límites nativos. No incluye raíces enemigas.", null, Settings("", 880)));
+                new ConfigDescription("Escala la vida y probabilidad de inmovilización de las raíces del báculo de la naturaleza. Conserva daño, duración, efecto y límites nativos. No incluye raíces enemigas.", null, Attributes("", 880)));
 
-            ConfigurationManagerAttributes Settings(string name, int order) => new ConfigurationManagerAttributes { IsAdminOnly = true, Category = "Invocaciones", DispName = name, Order = order };
+            ConfigurationManagerAttributes Attributes(string name, int order) => new ConfigurationManagerAttributes { IsAdminOnly = true, Category = "Invocaciones", DispName = name, Order = order };
             ConfigEntry<float> Value(string key, float initial, float min, float max, string name, int order, string description) =>
-                config.Bind("Invocaciones", key, initial, new ConfigDescription(description, new AcceptableValueRange<float>(min, max), Settings(name, order)));
+                config.Bind("Invocaciones", key, initial, new ConfigDescription(description, new AcceptableValueRange<float>(min, max), Attributes(name, order)));
             baseHealth = Value("RootBaseHealth", 250f, 1f, 3000f, "Raíces: vida con Magia elemental 0", 879,
                 "Vida base antes de multiplicadores nativos de criatura y mundo. El nivel de Magia elemental se registra al invocar.");
             healthAt100 = Value("RootHealthAtElemental100", 375f, 1f, 5000f, "Raíces: vida con Magia elemental 100", 878,

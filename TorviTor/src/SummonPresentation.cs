@@ -29,14 +29,14 @@ namespace TorviTor {
 		internal static bool ShowHud { get { return showHud == null || showHud.Value; } }
 
 		internal static void Initialize(ConfigFile config) {
-			showMap = config.Bind("Mapa local", "ShowSummons", true, da("Mapa", "Mostrar esqueletos y espíritus", "Mostrar escoltas invocados vivos registrados a jugadores en zonas cargadas por alguien de la partida. Preferencia personal.", 1991));
-			mapScale = config.Bind("Mapa local", "SummonIconScale", 0.65f, da("Mapa", "Tamaño de iconos de invocaciones", "Tamaño respecto al marcador nativo; 0.65 es menor que los iconos de lobos por defecto.", 1990, new AcceptableValueRange<float>(0.4f, 1.5f)));
-			mapNames = config.Bind("Mapa local", "ShowSummonNames", false, da("Mapa", "Mostrar nombres de invocaciones", "Mostrar todos los nombres al acercar el mapa grande. Desactivado, solo se muestra el nombre bajo el cursor.", 1989));
-			showHud = config.Bind("Interfaz local", "ShowSummonHud", true, da("Interfaz y Audio", "Mostrar panel de tus invocaciones", "Muestra tus esqueletos, espíritus y el trol de ceniza cargados. Se oculta en el mapa grande y al abrir el inventario o una mesa de fabricación.", 998));
-			hudRowLimit = config.Bind("Interfaz local", "SummonHudRows", MaximumRows, da("Interfaz y Audio", "Máximo de barras de invocaciones", "Cantidad de barras visibles. Un contador indica cuántas invocaciones adicionales tienes. El trol aparece primero para mostrar su tiempo restante.", 999, new AcceptableValueRange<int>(1, MaximumRows)));
-			hudScale = config.Bind("Interfaz local", "SummonHudScale", 1f, da("Interfaz y Audio", "Escala del panel de invocaciones", "Escala del panel respecto a la interfaz del juego.", 997, new AcceptableValueRange<float>(0.6f, 1.5f)));
-			hudOffsetX = config.Bind("Interfaz local", "SummonHudOffsetX", 24f, da("Interfaz y Audio", "Panel de invocaciones: margen derecho", "Separación desde el borde derecho, en unidades de la interfaz.", 996, new AcceptableValueRange<float>(0f, 1200f)));
-			hudOffsetY = config.Bind("Interfaz local", "SummonHudOffsetY", 120f, da("Interfaz y Audio", "Panel de invocaciones: margen inferior", "Separación desde el borde inferior, en unidades de la interfaz.", 995, new AcceptableValueRange<float>(0f, 1000f)));
+			showMap = config.Bind("Mapa local", "ShowSummons", true, Describe("Mapa", "Mostrar esqueletos y espíritus", "Mostrar escoltas invocados vivos registrados a jugadores en zonas cargadas por alguien de la partida. Preferencia personal.", 1991));
+			mapScale = config.Bind("Mapa local", "SummonIconScale", 0.65f, Describe("Mapa", "Tamaño de iconos de invocaciones", "Tamaño respecto al marcador nativo; 0.65 es menor que los iconos de lobos por defecto.", 1990, new AcceptableValueRange<float>(0.4f, 1.5f)));
+			mapNames = config.Bind("Mapa local", "ShowSummonNames", false, Describe("Mapa", "Mostrar nombres de invocaciones", "Mostrar todos los nombres al acercar el mapa grande. Desactivado, solo se muestra el nombre bajo el cursor.", 1989));
+			showHud = config.Bind("Interfaz local", "ShowSummonHud", true, Describe("Interfaz y Audio", "Mostrar panel de tus invocaciones", "Muestra tus esqueletos, espíritus y el trol de ceniza cargados. Se oculta en el mapa grande y al abrir el inventario o una mesa de fabricación.", 998));
+			hudRowLimit = config.Bind("Interfaz local", "SummonHudRows", MaximumRows, Describe("Interfaz y Audio", "Máximo de barras de invocaciones", "Cantidad de barras visibles. Un contador indica cuántas invocaciones adicionales tienes. El trol aparece primero para mostrar su tiempo restante.", 999, new AcceptableValueRange<int>(1, MaximumRows)));
+			hudScale = config.Bind("Interfaz local", "SummonHudScale", 1f, Describe("Interfaz y Audio", "Escala del panel de invocaciones", "Escala del panel respecto a la interfaz del juego.", 997, new AcceptableValueRange<float>(0.6f, 1.5f)));
+			hudOffsetX = config.Bind("Interfaz local", "SummonHudOffsetX", 24f, Describe("Interfaz y Audio", "Panel de invocaciones: margen derecho", "Separación desde el borde derecho, en unidades de la interfaz.", 996, new AcceptableValueRange<float>(0f, 1200f)));
+			hudOffsetY = config.Bind("Interfaz local", "SummonHudOffsetY", 120f, Describe("Interfaz y Audio", "Panel de invocaciones: margen inferior", "Separación desde el borde inferior, en unidades de la interfaz.", 995, new AcceptableValueRange<float>(0f, 1000f)));
 			LoadIcon();
 			LoadSpiritIcon();
 		}
@@ -44,7 +44,7 @@ namespace TorviTor {
 		/// <summary>
 		/// Order sets the position of each entry within its category in the configuration manager.
 		/// </summary>
-		internal static ConfigDescription da(string category, string name, string description, int order, AcceptableValueBase range = null) {
+		internal static ConfigDescription Describe(string category, string name, string description, int order, AcceptableValueBase range = null) {
 			return new ConfigDescription(description, range, new ConfigurationManagerAttributes { IsAdminOnly = false, Category = category, DispName = name, Order = order });
 		}
 
@@ -166,7 +166,7 @@ namespace TorviTor {
 		private static void Build(Hud hud, GameObject nativeRow) {
 			// The CanvasGroup is neither interactable nor a raycast blocker.
 			GameObject panelObject = new GameObject("SagaCompanionsSummons", typeof(RectTransform), typeof(CanvasGroup)); panel = panelObject.GetComponent<RectTransform>();
-			panel.SetParent(hud.m_rootObject.transform, false); panel.pivot = panel.anchorMin = panel.anchorMax = new Vector2(1f, 0f); panel.sizeDelta = new Vector2(240f, 23f);
+			panel.SetParent(hud.m_rootObject.transform, false); panel.pivot = panel.anchorMin = panel.anchorMax = new Vector2(1f, 0f); panel.sizeDelta = new Vector2(240f, HeaderHeight);
 			CanvasGroup group = panelObject.GetComponent<CanvasGroup>(); group.interactable = false; group.blocksRaycasts = false;
 			// The native Name text serves as the font and style template for the panel labels.
 			TMP_Text template = nativeRow.transform.Find("Name")?.GetComponent<TMP_Text>(); if (template is null) throw new InvalidDataException("Falta Name en la barra nativa.");
@@ -178,7 +178,7 @@ namespace TorviTor {
 				GameObject rowObject = UnityEngine.Object.Instantiate(nativeRow, panel, false); rowObject.name = "SummonRow" + index; rowObject.SetActive(false);
 				RectTransform root = rowObject.GetComponent<RectTransform>(); root.pivot = new Vector2(0.5f, 1f); root.anchorMin = root.anchorMax = new Vector2(0.5f, 1f);
 				// Row n sits below the header at -23 - 27n. Row 2 is at -77.
-				root.anchoredPosition = new Vector2(0f, -23f - index * 27f); root.localScale = Vector3.one; root.sizeDelta = new Vector2(216f, 27f);
+				root.anchoredPosition = new Vector2(0f, -HeaderHeight - index * RowHeight); root.localScale = Vector3.one; root.sizeDelta = new Vector2(216f, RowHeight);
 				// The level stars and alert marks of the cloned enemy bar do not apply to summons.
 				foreach (string child in new string[] { "level_2", "level_3", "Alerted", "Aware" }) { Transform value = rowObject.transform.Find(child); if (value) value.gameObject.SetActive(false); }
 				TMP_Text name = rowObject.transform.Find("Name")?.GetComponent<TMP_Text>(); RectTransform health = rowObject.transform.Find("Health") as RectTransform;
@@ -210,7 +210,7 @@ namespace TorviTor {
 			if (count != lastRowCount || extra != lastOverflow) {
 				heading.text = "Invocaciones (" + owned.Count + ")"; overflow.text = extra == 1 ? "+1 invocación" : "+" + extra + " invocaciones"; overflow.gameObject.SetActive(extra > 0);
 				// With 3 rows the height is 23 + 3*27 = 104. An overflow line adds 19, giving 123.
-				float height = 23f + count * 27f; overflow.rectTransform.anchoredPosition = new Vector2(0f, -height); panel.sizeDelta = new Vector2(240f, height + (extra > 0 ? 19f : 0f)); lastRowCount = count; lastOverflow = extra;
+				float height = HeaderHeight + count * RowHeight; overflow.rectTransform.anchoredPosition = new Vector2(0f, -height); panel.sizeDelta = new Vector2(240f, height + (extra > 0 ? OverflowHeight : 0f)); lastRowCount = count; lastOverflow = extra;
 			}
 			double now = WolfState.Now;
 			for (int index = 0; index < rows.Count; ++index) {

@@ -229,7 +229,7 @@ internal static class TrollLedger {
 }
 
 internal static class TrollSettings {
-  private static ConfigurationManagerAttributes Advanced(string name, int order, bool advanced = false) =>
+  private static ConfigurationManagerAttributes Attributes(string name, int order, bool advanced = false) =>
     new() { Category = "Invocaciones", DispName = name, Order = order, IsAdminOnly = true, IsAdvanced = advanced };
   private static ConfigEntry<bool> enabled, hazards, cooldownHud;
   private static ConfigEntry<float> eitrCost, healthCostPercent;
@@ -259,10 +259,10 @@ internal static class TrollSettings {
   internal static void Initialize(ConfigFile config) {
     enabled = config.Bind("Invocaciones", "TrollEnabled", true,
       new ConfigDescription("Trollstav invoca un guardián aliado temporal por jugador. Su única recuperación corrige una aparición bajo tierra. Defiende su territorio y conserva todo el daño a estructuras.",
-      null, Advanced("", 850)));
+      null, Attributes("", 850)));
     ConfigEntry<float> DefineStat(string key, float value, float min, float max, string label, int order,
         string description, bool advanced = false) => config.Bind("Invocaciones", key, value,
-      new ConfigDescription(description, new AcceptableValueRange<float>(min, max), Advanced(label, order, advanced)));
+      new ConfigDescription(description, new AcceptableValueRange<float>(min, max), Attributes(label, order, advanced)));
     health = DefineStat("TrollBaseHealth", 1200f, 100f, 10000f, "Vida del trol con báculo de nivel 1", 849,
       "Vida al invocar con calidad 1, limitada por el tope de vida.");
     healthPerQuality = DefineStat("TrollHealthPerQuality", 200f, 0f, 2000f, "Vida adicional por mejora del báculo", 848,
@@ -291,7 +291,7 @@ internal static class TrollSettings {
       "Sólo para objetivos adquiridos; el límite total es territorio más esta distancia.");
     hazards = config.Bind("Invocaciones", "TrollAvoidHazards", true,
       new ConfigDescription("Evita peligros dañinos durante la patrulla y la persecución.", null,
-        Advanced("", 840)));
+        Attributes("", 840)));
   }
 }
 }
