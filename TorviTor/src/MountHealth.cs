@@ -16,8 +16,8 @@ namespace TorviTor
 
         internal static string Describe(ZDO data)
         {
-            bool known = Read(data, out float health, out string source);
-            return "alive=" + known + " health=" + health.ToString("0.###", CultureInfo.InvariantCulture) + " source=" + source;
+            bool alive = Read(data, out float health, out string source);
+            return "alive=" + alive + " health=" + health.ToString("0.###", CultureInfo.InvariantCulture) + " source=" + source;
         }
 
         /// <summary>

@@ -26,11 +26,11 @@ namespace TorviTor
             {
                 // All four methods are resolved and checked before any patch, so a signature
                 // change throws before anything is patched.
-                MethodInfo units = Require(type, "CanMutateContainerDirectly", typeof(bool), typeof(Container), typeof(bool));
+                MethodInfo mutate = Require(type, "CanMutateContainerDirectly", typeof(bool), typeof(Container), typeof(bool));
                 MethodInfo area = Require(type, "IsAreaContainerEligible", typeof(bool), typeof(Container));
                 MethodInfo sort = Require(type, "SortContainerInventory", typeof(int), typeof(Container));
                 MethodInfo request = Require(type, "RPC_RequestAreaOwnership", typeof(void), typeof(Container), typeof(long), typeof(ZPackage));
-                harmony.Patch(units, postfix: new HarmonyMethod(typeof(MountInventoryActionsCompatibility), nameof(ValidateCurrentContainer)));
+                harmony.Patch(mutate, postfix: new HarmonyMethod(typeof(MountInventoryActionsCompatibility), nameof(ValidateCurrentContainer)));
                 harmony.Patch(area, postfix: new HarmonyMethod(typeof(MountInventoryActionsCompatibility), nameof(ExcludeAreaContainer)));
                 harmony.Patch(sort, prefix: new HarmonyMethod(typeof(MountInventoryActionsCompatibility), nameof(ValidateSort)));
                 harmony.Patch(request, prefix: new HarmonyMethod(typeof(MountInventoryActionsCompatibility), nameof(RejectAreaOwnership)));

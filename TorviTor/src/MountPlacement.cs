@@ -836,7 +836,7 @@ internal static class MountPlacement
             : -10000f;
         // Swimming keeps the same depth below the surface that the start had, clamped between the
         // body height and 0.1 under the surface.
-        float levitation = allowSwim
+        float surfaceOffset = allowSwim
             ? Mathf.Clamp(fromFloor.y - liquid, -shape.Height, -0.1f)
             : 0f;
         Vector3 previous = fromFloor;
@@ -862,7 +862,7 @@ internal static class MountPlacement
                 && (!groundVisible || floor.y < waterLevel - .1f);
             if (submerged)
             {
-                floor = new Vector3(horizontal.x, waterLevel + levitation,
+                floor = new Vector3(horizontal.x, waterLevel + surfaceOffset,
                     horizontal.z);
                 normal = Vector3.up;
             }

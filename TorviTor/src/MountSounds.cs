@@ -73,7 +73,7 @@ namespace TorviTor
             long id=++sequence;if(horn)CallingHornAnimation.AuthorizeAudio(actor,action);else PlayAt(actor,false);
             // The HashSet removes duplicate peers. Peer 0 and our own UID are skipped, and at most
             // 64 listeners receive the RPC.
-            Recipients.Clear();foreach(var p in Player.GetAllPlayers())if(p&&p!=actor&&WhistleNetworkPolicy.InRange(Vector3.Distance(actor.transform.position,p.transform.position))){long peer=p.GetOwner();if(peer!=0&&peer!=ZNet.GetUID())Recipients.Add(peer);if(Recipients.Count>=64)break;}
+            Recipients.Clear();foreach(var p in Player.GetAllPlayers())if(p&&p!=actor&&WhistleNetworkPolicy.InRange(Vector3.Distance(actor.transform.position,p.transform.position))){long peer=p.GetOwner();if(peer!=0&&peer!=ZNet.GetUID())Recipients.Add(peer);if(Recipients.Count>=WhistleNetworkPolicy.MaximumPeers)break;}
             // Receive reads fields in exactly this order: player ID, sequence, horn flag, then
             // four horn action fields.
             var package=new ZPackage();package.Write(actor.GetPlayerID());package.Write(id);package.Write(horn);if(horn){package.Write(action.Id);package.Write(action.Started);package.Write(action.Emote);package.Write(action.Item);}
@@ -101,7 +101,7 @@ namespace TorviTor
             var clip=horn?hornClip:whistle;if(clip==null||actor==null||actor.IsDead()||!MountSettings.Enabled||offset<0||offset>=clip.length)return;var key=(actor.GetPlayerID(),horn);
             // When 128 sources are cached, all of them are destroyed and rebuilt. The local player
             // hears a 2D source, others a 3D source fading linearly to 35 m.
-            if(!Sources.TryGetValue(key,out var source)||source==null){if(Sources.Count>=128)ClearSources();var holder=new GameObject(horn?"TorviTor mount horn":"TorviTor mount whistle");holder.transform.SetParent(actor.transform,false);holder.transform.position=actor.GetHeadPoint();source=holder.AddComponent<AudioSource>();source.playOnAwake=false;source.spatialBlend=actor==Player.m_localPlayer?0f:1f;source.rolloffMode=AudioRolloffMode.Linear;source.minDistance=2.5f;source.maxDistance=35f;source.dopplerLevel=0f;Sources[key]=source;}
+            if(!Sources.TryGetValue(key,out var source)||source==null){if(Sources.Count>=128)ClearSources();var holder=new GameObject(horn?"TorviTor mount horn":"TorviTor mount whistle");holder.transform.SetParent(actor.transform,false);holder.transform.position=actor.GetHeadPoint();source=holder.AddComponent<AudioSource>();source.playOnAwake=false;source.spatialBlend=actor==Player.m_localPlayer?0f:1f;source.rolloffMode=AudioRolloffMode.Linear;source.minDistance=2.5f;source.maxDistance=WhistleNetworkPolicy.AudibleRange;source.dopplerLevel=0f;Sources[key]=source;}
             // Volume is recomputed on every play, so config changes apply to the next sound.
             // Without the GUI mixer group, the SFX volume is applied by hand instead.
             var mixer=AudioMan.instance;source.outputAudioMixerGroup=mixer?mixer.m_guiMixer:null;source.volume=AudioLevelPolicy.SourceVolume(horn?MountSettings.HornVolume.Value:MountSettings.WhistleVolume.Value,horn?hornGain:whistleGain,source.outputAudioMixerGroup?1f:AudioMan.GetSFXVolume());source.clip=clip;

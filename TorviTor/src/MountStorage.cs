@@ -74,7 +74,7 @@ internal static class MountStorage {
         enabled = config.Bind("Alforjas", "Enabled", true,
             new ConfigDescription("Permite acceder al inventario de una montura vinculada con silla. Desactivar conserva los objetos guardados y no elimina sus restricciones de transporte.", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
         slots = config.Bind("Alforjas", "Slots", 4,
-            new ConfigDescription("Capacidad en casillas. Al reducirla, los objetos sobrantes siguen visibles y se pueden retirar; se bloquean nuevos depósitos hasta vaciar el excedente y cerrar las alforjas.", new AcceptableValueRange<int>(1, 10), new ConfigurationManagerAttributes { IsAdminOnly = true }));
+            new ConfigDescription("Capacidad en casillas. Al reducirla, los objetos sobrantes siguen visibles y se pueden retirar; se bloquean nuevos depósitos hasta vaciar el excedente y cerrar las alforjas.", new AcceptableValueRange<int>(1, MountStorageLayout.Maximum), new ConfigurationManagerAttributes { IsAdminOnly = true }));
         respectTeleport = config.Bind("Alforjas", "RespectTeleportRestrictions", true,
             new ConfigDescription("El cuerno respeta las reglas del mundo para objetos no teletransportables. También protege la carga guardada si se desactivan las alforjas.", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
         modifier = config.Bind("Teclas locales", "MountStorageModifier", KeyCode.LeftAlt, "Mantén esta tecla y Usar para retirar la silla vacía: Alt izquierdo + E por defecto.");
@@ -102,10 +102,10 @@ internal static class MountStorage {
         if (version < 108 || version > maxVersion)
             throw new InvalidOperationException("Version de inventario no compatible");
         int expected = packed.ReadUShort();
-        if (expected > 10) throw new InvalidOperationException("Mas de diez casillas guardadas");
+        if (expected > MountStorageLayout.Maximum) throw new InvalidOperationException("Mas de diez casillas guardadas");
         // The grid is widened to the 10x10 maximum before loading so items saved under a larger
         // capacity keep their positions long enough to be checked and rearranged.
-        Width.Invoke(inventory) = Height.Invoke(inventory) = 10;
+        Width.Invoke(inventory) = Height.Invoke(inventory) = MountStorageLayout.Maximum;
         inventory.Load(new(bytes));
         // Any saved item that Load did not keep makes the count differ, and the whole read fails
         // rather than returning a bag with an item silently gone.
@@ -116,7 +116,7 @@ internal static class MountStorage {
         // entry rejects the whole payload.
         foreach (var item in inventory.GetAllItems())
             if (item is null || !item.m_dropPrefab || item.m_stack <= 0 ||
-                item.m_gridPos.x < 0 || item.m_gridPos.x >= 10 || item.m_gridPos.y < 0 || item.m_gridPos.y >= 10 ||
+                item.m_gridPos.x < 0 || item.m_gridPos.x >= MountStorageLayout.Maximum || item.m_gridPos.y < 0 || item.m_gridPos.y >= MountStorageLayout.Maximum ||
                 !used.Add(item.m_gridPos)) throw new InvalidOperationException("Inventario no valido");
         // Positions are then packed into the current capacity's layout, so a save made with 10
         // slots can open as a smaller grid that is read-only until emptied.

@@ -318,19 +318,19 @@ internal static class RootSummons {
         structure = null;
         // With the passive mobs world key set, only a passive-aggressive AI searches at all.
         if (!state.AI.m_passiveAggresive && ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.PassiveMobs)) return null;
-        Vector3 olroot = state.transform.position;
+        Vector3 origin = state.transform.position;
         float best = state.AttackRange;
         Character creature = null;
         foreach (Character candidate in Character.GetAllCharacters()) {
             if (!candidate || candidate == state.Character || candidate.m_aiSkipTarget || candidate.IsPlayer()) continue;
-            float sqrDistance = (candidate.transform.position - olroot).sqrMagnitude;
+            float sqrDistance = (candidate.transform.position - origin).sqrMagnitude;
             float reach = best + candidate.GetRadius();
             if (sqrDistance >= reach * reach || !TrollDamage.Hostile(state.Character, candidate) ||
                 candidate.GetBaseAI().IsSleeping() || !BaseAI.IsEnemy(state.Character, candidate)) continue;
             creature = candidate;
             best = Mathf.Max(0f, Mathf.Sqrt(sqrDistance) - candidate.GetRadius());
         }
-        structure = RootBallistaTarget.Closest(olroot, best);
+        structure = RootBallistaTarget.Closest(origin, best);
         return structure ? null : creature;
     }
 

@@ -122,9 +122,9 @@ internal static class StairGeometry
             var hit = hits[i];
             if (hit.rigidbody || hit.distance <= 0f || hit.normal.y < 0.35f) continue;
             // Height of the sphere's bottom when it touches this hit.
-            float center = sample.y - hit.distance - radius;
-            if (center - floor > 0.45f) continue;
-            support = Mathf.Max(support, center);
+            float bottom = sample.y - hit.distance - radius;
+            if (bottom - floor > 0.45f) continue;
+            support = Mathf.Max(support, bottom);
         }
         return support;
     }

@@ -298,13 +298,13 @@ namespace TorviTor
             // alarm is read.
             if (leaderView && leaderView.IsValid() && leaderView.GetZDO().GetLong("torvitor.alert.until", 0L) / 1000.0 > now)
                 source = leaderView.GetZDO();
-            double remote = source.GetLong("torvitor.alert.until", 0L) / 1000.0;
+            double alarmUntil = source.GetLong("torvitor.alert.until", 0L) / 1000.0;
             // Alarms that end no later than the remembered aggression are ignored, so the same
             // alarm is not applied again each tick.
-            if (remote <= now || remote <= aggressionUntil) return;
+            if (alarmUntil <= now || alarmUntil <= aggressionUntil) return;
             GameObject origin = ZNetScene.instance ? ZNetScene.instance.FindInstance(source.GetZDOID("torvitor.alert.target")) : null;
             Character attacker = origin ? origin.GetComponent<Character>() : null;
-            if (attacker) RememberAttack(attacker, remote);
+            if (attacker) RememberAttack(attacker, alarmUntil);
         }
 
         private void RememberAttack(Character attacker, double until)
