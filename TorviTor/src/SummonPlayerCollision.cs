@@ -348,14 +348,14 @@ namespace TorviTor
 
         internal static void LogDiagnostics()
         {
-            int unknownLifetime = 0;
+            int vehiclePairs = 0;
             // Cart leases are made with no player; ReferenceEquals skips Unity's destroyed-object
             // check, so only those are counted.
             foreach (var lease in Pairs.Values)
-                if (ReferenceEquals(lease.Player, null)) unknownLifetime++;
+                if (ReferenceEquals(lease.Player, null)) vehiclePairs++;
             WolfPlugin.Log?.LogInfo("SAGACOMPANIONS_SUMMON_COLLISION " +
                 $"initialized={initialized} active={SummonSettings.AnyActive} bodyPairs={Pairs.Count} " +
-                $"vehiclePairs={unknownLifetime} " +
+                $"vehiclePairs={vehiclePairs} " +
                 "scope=registered-escorts-loaded-players-and-pulled-vehicles");
         }
 

@@ -108,10 +108,10 @@ internal static class TamedRegeneration
         if (!view || !view.IsValid()) return false;
         if (SummonState.IsEscort(character))
         {
-            ZDO schema = view.GetZDO();
+            ZDO data = view.GetZDO();
             return SummonSettings.EnabledFor(character) &&
-                schema.GetInt("sagacompanions.summon.schema", 0) == 1 &&
-                schema.GetLong("sagacompanions.summon.owner", 0L) != 0L;
+                data.GetInt("sagacompanions.summon.schema", 0) == 1 &&
+                data.GetLong("sagacompanions.summon.owner", 0L) != 0L;
         }
         if (Adults.Contains(view.GetZDO().GetPrefab())) return true;
         var growup = character.GetComponent<Growup>();

@@ -133,10 +133,10 @@ internal sealed class TrollBrain : MonoBehaviour
                 escapeCursor = 0;
             }
         }
-        float home = MountPlacement.DistanceXZ(transform.position, state.Home);
+        float homeDistance = MountPlacement.DistanceXZ(transform.position, state.Home);
         // Hysteresis: with GuardRadius 10 the troll starts returning beyond 10 m and keeps going
         // until within 3 m.
-        returning = !selected && (home > TrollSettings.GuardRadius || (returning && home > 3F));
+        returning = !selected && (homeDistance > TrollSettings.GuardRadius || (returning && homeDistance > 3F));
         driving = evading || returning;
         if (selected || evading || now < alertUntil) Alert(ai, true);
         return true;
@@ -164,8 +164,8 @@ internal sealed class TrollBrain : MonoBehaviour
             target.m_aiSkipTarget || TrollDamage.IsAlly(target)) return false;
         if (!TrollDamage.Hostile(state.Character!, target)) return false;
         float targetHome = MountPlacement.DistanceXZ(state.Home, target.transform.position);
-        float troll = MountPlacement.DistanceXZ(state.Home, transform.position);
-        if (targetHome > TrollSettings.ChaseRadius || troll > TrollSettings.ChaseRadius + 0.25F)
+        float trollHome = MountPlacement.DistanceXZ(state.Home, transform.position);
+        if (targetHome > TrollSettings.ChaseRadius || trollHome > TrollSettings.ChaseRadius + 0.25F)
             return false;
         return acquired || Vector3.Distance(transform.position, target.transform.position) <=
             TrollSettings.DetectionRadius;

@@ -173,11 +173,11 @@ internal static class TrollCooldownHud
                             Labels.Remove(key);
                 }
 
-                GameObject labelObject = new GameObject(
-                    "SagaTrollstavCooldown",
-                    typeof(RectTransform),
-                    typeof(TextMeshProUGUI));
-                TMP_Text label = labelObject.GetComponent<TMP_Text>();
+                TMP_Text label = new GameObject(
+                        "SagaTrollstavCooldown",
+                        typeof(RectTransform),
+                        typeof(TextMeshProUGUI))
+                    .GetComponent<TMP_Text>();
                 label.rectTransform.SetParent(icon.rectTransform, false);
                 label.rectTransform.anchorMin = Vector2.zero;
                 label.rectTransform.anchorMax = Vector2.one;

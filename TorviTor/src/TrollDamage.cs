@@ -18,7 +18,7 @@ internal static class TrollDamage
     /// hits that land after the troll is gone.
     /// </summary>
     private static readonly Dictionary<ZDOID, double> Recent = new Dictionary<ZDOID, double>();
-    private static readonly List<ZDOID> Remove = new List<ZDOID>();
+    private static readonly List<ZDOID> Expired = new List<ZDOID>();
 
     internal static void Remember(TrollState state)
     {
@@ -30,18 +30,18 @@ internal static class TrollDamage
     {
         // Expired keys are collected first because a dictionary cannot change while it is being
         // enumerated.
-        Remove.Clear();
+        Expired.Clear();
         foreach (KeyValuePair<ZDOID, double> pair in Recent)
             if (pair.Value <= WolfState.Now)
-                Remove.Add(pair.Key);
-        foreach (ZDOID id in Remove)
+                Expired.Add(pair.Key);
+        foreach (ZDOID id in Expired)
             Recent.Remove(id);
     }
 
     internal static void Reset()
     {
         Recent.Clear();
-        Remove.Clear();
+        Expired.Clear();
     }
 
     internal static bool IsAlly(Character character)

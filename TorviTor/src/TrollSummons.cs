@@ -286,7 +286,7 @@ internal static class TrollSummons
         NextRetire[data.m_uid] = now + 5;
         // An entry without a stored maximum falls back to the health for the troll's quality, with
         // quality 1 if none is set.
-        float fallback = entry.Maximum > 0 ? entry.Maximum : TrollSettings.HealthFor(data.GetInt("sagacompanions.troll.quality", 1));
+        float maximum = entry.Maximum > 0 ? entry.Maximum : TrollSettings.HealthFor(data.GetInt("sagacompanions.troll.quality", 1));
         if (!data.HasOwner()) data.SetOwner(ZNet.GetUID());
         // If the server owns the ZDO and no live instance exists, the fields are written directly.
         // Otherwise the owner gets an Apply.
@@ -294,13 +294,13 @@ internal static class TrollSummons
         {
             data.Set("sagacompanions.summon.born", entry.Born);
             data.Set("sagacompanions.troll.expires", entry.Expires);
-            data.Set("sagacompanions.troll.maxhealth", fallback);
+            data.Set("sagacompanions.troll.maxhealth", maximum);
             data.Set("sagacompanions.troll.schema", 1);
             return;
         }
         ZPackage packet = Packet(Apply);
         packet.Write(data.m_uid); packet.Write(entry.Owner); packet.Write(entry.Token);
-        packet.Write(entry.Born); packet.Write(entry.Expires); packet.Write(fallback);
+        packet.Write(entry.Born); packet.Write(entry.Expires); packet.Write(maximum);
         Send(data.GetOwner(), packet);
     }
 
@@ -488,7 +488,7 @@ internal static class TrollSummons
         if (Leases.Count >= 128) return;
         Lease chosen = new Lease { Owner = owner, Peer = sender, Sequence = serial, StaffId = staffId,
             CooldownUtc = TrollLedger.UtcNow + (long)(TrollSettings.Cooldown * TimeSpan.TicksPerSecond) };
-        Guid token = Guid.NewGuid(); chosen.Token = token.ToString("N"); chosen.Until = Time.realtimeSinceStartupAsDouble + LeaseSeconds; Leases[owner] = chosen;
+        chosen.Token = Guid.NewGuid().ToString("N"); chosen.Until = Time.realtimeSinceStartupAsDouble + LeaseSeconds; Leases[owner] = chosen;
         ZPackage reply = Packet(Grant); reply.Write(serial); reply.Write(chosen.Token); reply.Write(owner); reply.Write(chosen.CooldownUtc); Send(sender, reply);
     }
 

@@ -87,14 +87,14 @@ internal static class TrollLedger {
       Entry entry = Get(owner);
       if (data.GetInt("sagacompanions.troll.schema") != 1) { TrollSummons.RemoveUncommitted(data, owner, token); continue; }
       if (born <= 0 || expires <= born || entry is { Token.Length: > 0 }) { TrollSummons.Retire(data, owner, false); continue; }
-      double remaining = Math.Max(0, WolfState.Now - born / 1000.0);
+      double elapsed = Math.Max(0, WolfState.Now - born / 1000.0);
       Entry restored = new() {
         Owner = owner, Token = token, Id = data.m_uid, Born = born, Expires = expires,
         StaffId = data.GetString("sagacompanions.troll.staffId"),
         Maximum = data.GetFloat("sagacompanions.troll.maxhealth"),
         CooldownUtc = Math.Max(entry?.CooldownUtc ?? 0,
           data.GetLong("sagacompanions.troll.staffCooldownUTC", UtcNow + (long)(Math.Max(0,
-            TrollSettings.Cooldown - remaining)*TimeSpan.TicksPerSecond)))
+            TrollSettings.Cooldown - elapsed)*TimeSpan.TicksPerSecond)))
       };
       Entries[owner] = restored;
       committed = true;

@@ -200,16 +200,16 @@ public sealed class WolfBrain : MonoBehaviour
     {
         bool wasAvoiding = avoidingHazard;
         Vector3 previousDestination = hazardDestination;
-        var utility = Settings.Enabled && Settings.AvoidHazards && state && state.Ready
+        var canEvade = Settings.Enabled && Settings.AvoidHazards && state && state.Ready
             && state.IsOwner && state.Character && !state.Character.IsDead()
             && !state.Character.HaveRider() && !state.Character.IsRiding()
             && !state.Character.GetStandingOnShip() && !state.Character.IsAttachedToShip();
         // The hazard tracker is consulted only when every precondition holds. Dead, ridden, riding
         // or shipboard wolves never evade.
-        avoidingHazard = utility && hazards != null && hazards.Update(WolfState.Now, out hazardDestination);
+        avoidingHazard = canEvade && hazards != null && hazards.Update(WolfState.Now, out hazardDestination);
         // When evasion no longer applies, the tracker is cleared so a later evasion does not
         // resume an old exit.
-        if (!utility) hazards?.Reset();
+        if (!canEvade) hazards?.Reset();
         // Movement state is reset when evasion starts or stops, or when the exit point moves more
         // than 0.5 m, so no stale route is followed.
         if (avoidingHazard != wasAvoiding || avoidingHazard && (hazards.DestinationChanged
@@ -543,7 +543,7 @@ public sealed class WolfBrain : MonoBehaviour
             !returning && !retreating &&
             !retainsMeal && (!stationed && leader
                 ? !state.Character.InWater() && state.Mode != WolfMode.Regroup
-                    && ((Character)leader).GetVelocity().sqrMagnitude <= 0.25f
+                    && leader.GetVelocity().sqrMagnitude <= 0.25f
                     && HorizontalDistance(transform.position, anchor)
                         <= movement.EscortArrivalRadius(elapsed) + Settings.EscortWanderRadius
                 : true);
@@ -1034,7 +1034,7 @@ public sealed class WolfBrain : MonoBehaviour
             || recoverGuardPatrol || guardWaterRecovery)
             && (routeNeeded || catchUpNeeded || recoverGuardPatrol || guardWaterRecovery) && !selected && !retreating && !state.Character.HaveRider()
             && !state.Character.GetStandingOnShip() && (stationed || (escort &&
-            (!((Character)leader).IsTeleporting() && !((Character)leader).GetStandingOnShip())));
+            (!leader.IsTeleporting() && !leader.GetStandingOnShip())));
         if (!Settings.RescueEnabled || !eligible) { CancelRescueSearch(); stuck.Reset(); rescueStatus = "inactive"; return; }
         double now = WolfAiClock.Now;
         Vector3 center = WolfPolicy.IsStationed(state.Mode) || !leader ? state.Home : WolfEscortAnchor.Position(leader);
@@ -1199,10 +1199,10 @@ public sealed class WolfBrain : MonoBehaviour
             if (!state.AI || Vector3.Distance(transform.position, point) > state.AI.m_consumeRange)
                 return "retirada por heridas, comida fuera de alcance inmediato";
             // While retreating, a detected non-wildlife hostile within 6 m forbids eating.
-            var hazardAllThreats = Character.GetAllCharacters();
-            for (int i = 0; i < hazardAllThreats.Count; i++)
+            var characters = Character.GetAllCharacters();
+            for (int i = 0; i < characters.Count; i++)
             {
-                var candidate = hazardAllThreats[i];
+                var candidate = characters[i];
                 if (!candidate || candidate.IsPlayer() || candidate.IsTamed() || candidate.IsDead()) continue;
                 if (Vector3.Distance(transform.position, candidate.transform.position) > 6) continue;
                 var facts = BuildFacts(candidate, false);
@@ -1642,7 +1642,7 @@ public sealed class WolfBrain : MonoBehaviour
                 brain.steeringFood = true;
                 // The native water setting is saved so swimming to food can switch it off only for
                 // this call.
-                bool suppressNativeOpenWater = __instance.m_avoidWater;
+                bool savedAvoidWater = __instance.m_avoidWater;
                 try
                 {
                     if (brain.foodWaterTravel) __instance.m_avoidWater = false;
@@ -1650,7 +1650,7 @@ public sealed class WolfBrain : MonoBehaviour
                 }
                 finally
                 {
-                    __instance.m_avoidWater = suppressNativeOpenWater;
+                    __instance.m_avoidWater = savedAvoidWater;
                     brain.steeringFood = false;
                 }
             }
@@ -1966,7 +1966,7 @@ public sealed class WolfBrain : MonoBehaviour
         // The block start uses WolfState.Now to match alarm timestamps. The 30 s expiry uses
         // WolfAiClock, like the other persisted real-clock timers.
         blockedTargetAt = WolfState.Now;
-        blockedTargetUntil = WolfAiClock.Now + 30;
+        blockedTargetUntil = WolfAiClock.Now + WolfAiTimers.BlockSeconds;
         blockedAllowsDefense = allowDefense;
         blockedFreshHit = false;
         blockedReason = reason;
@@ -2599,7 +2599,7 @@ public sealed class WolfBrain : MonoBehaviour
             state.Data.Set(RescueCooldownKey, (long)(rescueAfter * 1000));
         }
         Vector3 origin = transform.position; bool swimming = state.Character.IsSwimming();
-        float forwardSpeed = PlanarSpeed(); string heading = lastDrive;
+        float forwardSpeed = PlanarSpeed(); string drive = lastDrive;
         var attemptStarted = Stopwatch.GetTimestamp();
         var result = TryRescue(center);
         double sliceMilliseconds = (Stopwatch.GetTimestamp() - attemptStarted) * 1000d / Stopwatch.Frequency;
@@ -2640,7 +2640,7 @@ public sealed class WolfBrain : MonoBehaviour
                 foodReturnTrace.Rescued = true;
                 lastDrive = "rescue";
             }
-            WolfPlugin.Log.LogInfo(FormattableString.Invariant($"TORVITOR_RESCUE id={state.Character.GetZDOID()} time={WolfState.Now:0.000} destination={transform.position} mode={state.Mode} origin={origin} goal={destination} drive={heading} swimming={swimming} speedXZ={forwardSpeed:0.00}m/s anchorDistance={Vector3.Distance(origin, center):0.00}m returning={returning} blockedTarget={blockedTarget} blockedFor={Math.Max(0.0, blockedTargetUntil - now):0.00}s blockedReason={blockedReason} {lastRescueSearchSummary}") + RecoveryRetryDiagnostic);
+            WolfPlugin.Log.LogInfo(FormattableString.Invariant($"TORVITOR_RESCUE id={state.Character.GetZDOID()} time={WolfState.Now:0.000} destination={transform.position} mode={state.Mode} origin={origin} goal={destination} drive={drive} swimming={swimming} speedXZ={forwardSpeed:0.00}m/s anchorDistance={Vector3.Distance(origin, center):0.00}m returning={returning} blockedTarget={blockedTarget} blockedFor={Math.Max(0.0, blockedTargetUntil - now):0.00}s blockedReason={blockedReason} {lastRescueSearchSummary}") + RecoveryRetryDiagnostic);
         }
         else
         {
@@ -2662,7 +2662,7 @@ public sealed class WolfBrain : MonoBehaviour
             state.Data.Set(RescueCooldownKey, (long)(rescueAfter * 1000));
             rescueLastFailure = rescueStatus;
             string safeName = state.Data.GetString(ZDOVars.s_tamedName).Replace('"', '\'').Replace('\n', ' ').Replace('\r', ' ');
-            WolfPlugin.Log.LogInfo(FormattableString.Invariant($"TORVITOR_RESCUE_FAILED id={state.Character.GetZDOID()} name=\"{safeName}\" time={WolfState.Now:0.000} mode={state.Mode} origin={origin} home={center} reason={rescueLastFailure} patrol={patrolPending} drive={heading} swimming={swimming} speedXZ={forwardSpeed:0.00}m/s retryIn={rescueRetryDelay:0.00}s {lastRescueSearchSummary}") + RecoveryRetryDiagnostic);
+            WolfPlugin.Log.LogInfo(FormattableString.Invariant($"TORVITOR_RESCUE_FAILED id={state.Character.GetZDOID()} name=\"{safeName}\" time={WolfState.Now:0.000} mode={state.Mode} origin={origin} home={center} reason={rescueLastFailure} patrol={patrolPending} drive={drive} swimming={swimming} speedXZ={forwardSpeed:0.00}m/s retryIn={rescueRetryDelay:0.00}s {lastRescueSearchSummary}") + RecoveryRetryDiagnostic);
         }
     }
     private WolfRescuePlacement.Result TryRescue(Vector3 center)
@@ -2837,12 +2837,12 @@ public sealed class WolfBrain : MonoBehaviour
         { return; }
         double now = SimpleGuardRecoveryNow;
         // Simple recovery watches only native returns that nothing else is handling.
-        bool patrollable = pendingReturn && Settings.RescueEnabled && !selected && !retreating
+        bool eligible = pendingReturn && Settings.RescueEnabled && !selected && !retreating
             && !avoidingHazard && !nativeHazardAvoiding && !state.Character.InLava()
             && !state.Character.InAttack() && !state.Character.IsStaggering()
             && !state.Character.HaveRider() && !state.Character.GetStandingOnShip();
         var assessment = simpleGuardRecovery.Observe(now, Point(transform.position),
-            patrollable, Settings.GuardRescueDelay);
+            eligible, Settings.GuardRescueDelay);
         if (assessment == SimpleGuardRecoveryAssessment.NotEligible) return;
         // The shared cooldown flag is cleared once the local cooldown has run out.
         if (simpleGuardSharedCooldown && simpleGuardRecovery.CooldownRemaining(now) <= 0)
