@@ -47,7 +47,7 @@ namespace TorviTor {
         // A zero creator and no player placement mark a world-spawned ballista. The last check
         // keeps the component from being added twice.
         if (!view || !view.IsValid() || view.GetZDO().GetLong(ZDOVars.s_creator) != 0L
-            || ((bool)piece && piece.IsPlacedByPlayer())
+            || (piece && piece.IsPlacedByPlayer())
             || __instance.GetComponent<RootBallistaTarget>())
           return;
         __instance.gameObject.AddComponent<RootBallistaTarget>();

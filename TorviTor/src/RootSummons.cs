@@ -201,8 +201,8 @@ internal static class RootSummons {
         /// 7 m is used when the root holds no weapon.
         /// </summary>
         internal float AttackRange => Character.GetCurrentWeapon()?.m_shared.m_aiAttackRange ?? 7f;
-        internal ZDO Data => (bool)View && View.IsValid() ? View.GetZDO() : null;
-        internal bool IsOwner => (bool)View && View.IsValid() && View.IsOwner();
+        internal ZDO Data => View && View.IsValid() ? View.GetZDO() : null;
+        internal bool IsOwner => View && View.IsValid() && View.IsOwner();
         private void Awake() {
             Character = GetComponent<Humanoid>();
             View = GetComponent<ZNetView>();
@@ -225,7 +225,7 @@ internal static class RootSummons {
     private static float AttackChance(float nativeChance, Attack attack) {
         if (Roots.Count == 0 || attack is null) return nativeChance;
         Humanoid attacker = Attacker(attack);
-        if (!(bool)attacker || !Roots.TryGetValue(attacker, out RootRuntime state) || !state.IsOwner ||
+        if (!attacker || !Roots.TryGetValue(attacker, out RootRuntime state) || !state.IsOwner ||
             !RootSummonSettings.Active || !Managed(state)) return nativeChance;
         // Quality defaults to 1 here, the lowest level.
         return ChanceForQuality(state.Data.GetInt(QualityKey, 1));
@@ -245,7 +245,7 @@ internal static class RootSummons {
             if (Roots.Count == 0) return;
             Humanoid attacker = Attacker(__instance);
             RootRuntime state;
-            if (!(bool)attacker || !Roots.TryGetValue(attacker, out state) || !state.IsOwner ||
+            if (!attacker || !Roots.TryGetValue(attacker, out state) || !state.IsOwner ||
                 !RootSummonSettings.Active || !Managed(state)) return;
             piercingStrike = __instance;
             __instance.m_hitThroughWalls = true;
@@ -297,12 +297,12 @@ internal static class RootSummons {
             // drops it, so scenery, allies and non-hostile pieces register no hit. A missing
             // object is dropped too.
             if (piercingStrike != __instance) return true;
-            if (!(bool)go) return false;
+            if (!go) return false;
             Humanoid owner = Attacker(__instance);
             if (go.TryGetComponent(out Character target))
                 return TrollDamage.Hostile(owner, target) && BaseAI.IsEnemy(owner, target);
             var structure = go.GetComponentInParent<RootBallistaTarget>();
-            return (bool)structure && structure.Hostile;
+            return structure && structure.Hostile;
         }
     }
     private static readonly AccessTools.FieldRef<Attack, Humanoid> Attacker =
@@ -478,7 +478,7 @@ internal static class RootSummons {
 
     internal static void Tick() {
         ZNet network = ZNet.instance;
-        long world = (bool)network ? network.GetWorldUID() : 0L;
+        long world = network ? network.GetWorldUID() : 0L;
         // A new network or world discards the cast snapshots, the scope stack and the tick timer
         // from the previous session.
         if (network != lastNetwork || world != lastWorld) {
@@ -492,7 +492,7 @@ internal static class RootSummons {
         SummonExperience.EnsureNetwork();
         // Health is reapplied at most once per real-time second, so setting changes reach loaded
         // roots within about a second.
-        if (!(bool)network || Time.realtimeSinceStartupAsDouble < nextTick) return;
+        if (!network || Time.realtimeSinceStartupAsDouble < nextTick) return;
         nextTick = Time.realtimeSinceStartupAsDouble + 1.0;
         foreach (RootRuntime state in Roots.Values) if (state) ApplyHealth(state);
         // No corpse/empty-world sweep: native roots retain native lifetime/reset.

@@ -243,8 +243,8 @@ namespace TorviTor
             AdvanceEscapeCorner(position);
             point = escapeRoute[escapeCorner];
             float clearance = BodyRadius + 0.15f;
-            bool dryStart = WolfLiquidHazards.IsExposed(state.Character);
-            if (!IsDangerous(position, clearance) && !dryStart)
+            bool exposedStart = WolfLiquidHazards.IsExposed(state.Character);
+            if (!IsDangerous(position, clearance) && !exposedStart)
                 leftDanger = true;
             bool departedDanger = leftDanger;
 
@@ -265,9 +265,9 @@ namespace TorviTor
                     nextPlan = 0;
                     return false;
                 }
-                // Sample 0 counts as dangerous when dryStart is set.
+                // Sample 0 counts as dangerous when exposedStart is set.
                 bool sampleDangerous = boiling || IsDangerous(sample, clearance) ||
-                    (i == 0 && dryStart);
+                    (i == 0 && exposedStart);
                 if (sampleDangerous && departedDanger)
                 {
                     hasPoint = false;
@@ -491,11 +491,11 @@ namespace TorviTor
             result = position;
             // Swim candidates fan out around the wolf's backward direction, not away from the
             // nearest burning volume.
-            Vector3 forward = -state.transform.forward;
-            forward.y = 0f;
-            if (forward.sqrMagnitude < 0.01f)
-                forward = Vector3.forward;
-            forward.Normalize();
+            Vector3 backward = -state.transform.forward;
+            backward.y = 0f;
+            if (backward.sqrMagnitude < 0.01f)
+                backward = Vector3.forward;
+            backward.Normalize();
 
             // The candidate index persists across frames, so an exhausted budget
             // resumes the search where it stopped.
@@ -517,7 +517,7 @@ namespace TorviTor
                 float offset = angle == 0 ? 0f :
                     ((angle % 2 == 1 ? 1f : -1f) * ((angle + 1) / 2) * 45f);
                 Vector3 sample = position + Quaternion.AngleAxis(offset, Vector3.up) *
-                    forward * SwimExitRadii[exitCandidate / 8];
+                    backward * SwimExitRadii[exitCandidate / 8];
                 if (!TryGround(sample, position.y, out sample) ||
                     IsDangerous(sample, BodyRadius + 0.75f) ||
                     (now < failedExitUntil &&
@@ -590,10 +590,10 @@ namespace TorviTor
                 Floating.GetLiquidLevel(from, 1f, LiquidType.Tar) >=
                     from.y - 0.04f || LavaAtFeet(from))
                 return false;
-            bool seenBoilingWater = false;
+            bool leftBoilingWater = false;
             // Whether the start is outside burning areas. Once a sample is outside, re-entering
             // one rejects the route.
-            bool sawDry = !NearActiveBurning(from, BodyRadius + 0.15f, out _);
+            bool leftBurning = !NearActiveBurning(from, BodyRadius + 0.15f, out _);
             Vector3 previous = from;
             bool reachedShore = false;
 
@@ -637,16 +637,16 @@ namespace TorviTor
                         lavaSample / (float)lavaSamples);
                     bool boiling = WolfLiquidHazards.IsBoilingWater(route);
                     bool activeBurning = NearActiveBurning(route, BodyRadius + 0.15f, out _);
-                    if ((boiling && seenBoilingWater) || (activeBurning && sawDry) ||
+                    if ((boiling && leftBoilingWater) || (activeBurning && leftBurning) ||
                         LavaAtFeet(route))
                         return false;
                     // The flag is set by a sample that is not boiling. Once the route is out of
                     // boiling water, re-entering it rejects the route, and a route that never
                     // leaves boiling water fails the final check.
                     if (!boiling)
-                        seenBoilingWater = true;
+                        leftBoilingWater = true;
                     if (!activeBurning)
-                        sawDry = true;
+                        leftBurning = true;
                 }
                 if (Physics.CheckCapsule(candidate + clearanceBottom,
                         candidate + clearanceTop, clearanceRadius,
@@ -668,7 +668,7 @@ namespace TorviTor
             // Only the last step decides reachedShore: it must stand on solid ground at least 0.1
             // m above the water surface, within 0.45 m of the goal's height, and outside every
             // hazard.
-            return reachedShore && seenBoilingWater &&
+            return reachedShore && leftBoilingWater &&
                    Mathf.Abs(previous.y - dryGoal.y) <= 0.45f &&
                    !IsDangerous(previous, BodyRadius + 0.75f);
         }
@@ -905,7 +905,7 @@ namespace TorviTor
 
             RefreshBurningVolumes();
             Vector3 route = to - from;
-            float horizontalLength = route.x * route.x + route.z * route.z;
+            float horizontalLengthSquared = route.x * route.x + route.z * route.z;
             // Only the two nearest burning volumes on the route get detour points.
             int firstCandidate = -1;
             int secondCandidate = -1;
@@ -949,10 +949,10 @@ namespace TorviTor
 
                 // Detour height follows the volume centre projected onto the route's horizontal
                 // line. A centre halfway along gives the mean of the two end heights.
-                float progress = horizontalLength <= 0.001f
+                float progress = horizontalLengthSquared <= 0.001f
                     ? 0f
                     : Mathf.Clamp01((((bounds.center.x - from.x) * route.x) +
-                        ((bounds.center.z - from.z) * route.z)) / horizontalLength);
+                        ((bounds.center.z - from.z) * route.z)) / horizontalLengthSquared);
                 float y = Mathf.Lerp(from.y, to.y, progress);
                 float pad = Mathf.Max(0.05f, radius) + 0.1f;
                 float minX = bounds.min.x - pad;
@@ -1003,9 +1003,9 @@ namespace TorviTor
             ref bool leftDanger, bool includeStart)
         {
             RefreshBurningVolumes();
-            Vector3 center = Vector3.up * 0.35f;
-            Bounds routeBounds = new Bounds(from + center, Vector3.zero);
-            routeBounds.Encapsulate(to + center);
+            Vector3 lift = Vector3.up * 0.35f;
+            Bounds routeBounds = new Bounds(from + lift, Vector3.zero);
+            routeBounds.Encapsulate(to + lift);
             // A coarse overlap test against the whole segment, grown by the radius on each side,
             // so per-sample burning queries run only when a volume is nearby.
             routeBounds.Expand(2f * Mathf.Max(0.05f, radius));

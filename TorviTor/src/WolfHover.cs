@@ -25,8 +25,8 @@ internal static class WolfHover
         // The text must match vanilla's localized prompt exactly. If it does not, Replace changes
         // nothing and only the status line is added.
         string original = Localization.instance.Localize("\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet");
-        string dynamic = wolf.IsCub ? "\nCría: guardará donde se vuelva adulta" : Localization.instance.Localize("\n[<color=yellow><b>$KEY_Use</b></color>] " + action);
-        __result = __result.Replace(original, dynamic);
+        string replacement = wolf.IsCub ? "\nCría: guardará donde se vuelva adulta" : Localization.instance.Localize("\n[<color=yellow><b>$KEY_Use</b></color>] " + action);
+        __result = __result.Replace(original, replacement);
         string status = wolf.IsCub ? "Cría sin puesto asignado" : WolfPolicy.IsStationed(wolf.Mode) ? "Guardia" : wolf.Mode == WolfMode.Regroup ? "Reagrupando" : "Escolta";
         __result += "\n<color=#9ED9E8>SagaCompanions · " + status + "</color>";
     }

@@ -429,9 +429,9 @@ namespace TorviTor
             float angle = Settings.FormationEnabled ? Mathf.PI * 2f * slot / memberCount : 0f;
             // Angle 0 is directly behind the leader. With four members the slots are behind,
             // right, ahead and left.
-            Vector3 lateral = Vector3.Cross(Vector3.up, escortHeading) * Mathf.Sin(angle) - escortHeading * Mathf.Cos(angle);
+            Vector3 slotDirection = Vector3.Cross(Vector3.up, escortHeading) * Mathf.Sin(angle) - escortHeading * Mathf.Cos(angle);
             float radius = EffectiveFormationRadius;
-            Vector3 station = leaderPosition + lateral * radius;
+            Vector3 station = leaderPosition + slotDirection * radius;
             // The escort also travels when over 0.8 m off the leader's height or beyond radius +
             // wander radius + 1.5 m.
             if (leaderMoving || regroup || Mathf.Abs(state.transform.position.y - leaderPosition.y) > 0.8f
@@ -440,7 +440,7 @@ namespace TorviTor
                 if (!escortWasMoving) { hasWaypoint = false; pauseUntil = 0; InvalidatePath(); }
                 escortWasMoving = true;
                 Paused = false;
-                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, station, lateral), support);
+                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, station, slotDirection), support);
             }
             if (escortWasMoving)
             {
@@ -453,9 +453,9 @@ namespace TorviTor
             if (DistanceXZ(state.transform.position, leaderPosition) < Mathf.Max(Settings.PersonalSpace + 0.3f, escortBodyClearance))
             {
                 hasWaypoint = false; pauseUntil = 0; Paused = false;
-                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, station, lateral), support);
+                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, station, slotDirection), support);
             }
-            if (ContinueWaypoint(now)) return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, waypoint, lateral), support);
+            if (ContinueWaypoint(now)) return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, waypoint, slotDirection), support);
             if (now < pauseUntil)
             {
                 Paused = true;
@@ -465,7 +465,7 @@ namespace TorviTor
             {
                 Vector2 offset = UnityEngine.Random.insideUnitCircle * Settings.EscortWanderRadius;
                 Vector3 candidate = station + new Vector3(offset.x, 0, offset.y);
-                candidate = OutsideLeader(leaderPosition, candidate, lateral);
+                candidate = OutsideLeader(leaderPosition, candidate, slotDirection);
                 // Wander targets under 1.8 m from the wolf are skipped unless wandering is
                 // disabled.
                 if (Settings.EscortWanderRadius > 0 && DistanceXZ(candidate, state.transform.position) < 1.8f) continue;
@@ -474,7 +474,7 @@ namespace TorviTor
                 // attempts.
                 if (!TryWalkPoint(candidate, patrolHeight, out candidate, 1.5f, true) || (support && !OutsideMountBody(support, candidate))) { if (!walkDeferred) continue; break; }
                 BeginWaypoint(now, candidate);
-                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, waypoint, lateral), support);
+                return ReachableEscortDestination(now, leaderPosition, ProtectLeaderRoute(leaderPosition, waypoint, slotDirection), support);
             }
             Pause(now, false);
             return pausePoint;
@@ -588,8 +588,8 @@ namespace TorviTor
             Vector3 segment = target - wolf;
             // The parameter of the point on the wolf-to-target segment closest to the leader,
             // clamped to the segment.
-            float time = segment.sqrMagnitude > 0.01f ? Mathf.Clamp01(-Vector3.Dot(wolf, segment) / segment.sqrMagnitude) : 0f;
-            if ((wolf + segment * time).magnitude >= clearance) return desired;
+            float fraction = segment.sqrMagnitude > 0.01f ? Mathf.Clamp01(-Vector3.Dot(wolf, segment) / segment.sqrMagnitude) : 0f;
+            if ((wolf + segment * fraction).magnitude >= clearance) return desired;
             // The wolf moves around the leader by at most 40° per plan, at a radius of at least
             // clearance + 1, instead of cutting across.
             float turn = Mathf.Clamp(Vector3.SignedAngle(wolf, target, Vector3.up), -40f, 40f);
@@ -609,8 +609,8 @@ namespace TorviTor
             escortRouteCenter = center; escortRouteDesired = desired;
             if (support) return ReachableMountedDestination(now, center, desired, support);
             // Direct routing is tried only when the wolf is within 0.65 m of the leader's height.
-            bool dryGround = Mathf.Abs(state.transform.position.y - center.y) < 0.65f;
-            bool directRoute = dryGround && TryWalkPoint(desired, center.y, out desired, 0.6f, DryPatrol);
+            bool nearLeaderLevel = Mathf.Abs(state.transform.position.y - center.y) < 0.65f;
+            bool directRoute = nearLeaderLevel && TryWalkPoint(desired, center.y, out desired, 0.6f, DryPatrol);
             float directLength = directRoute ? WolfRouting.Length(state.transform.position, checkedPath) : float.PositiveInfinity;
             // A direct route within 40% plus two metres of the straight distance is taken immediately.
             if (directRoute && directLength <= Vector3.Distance(state.transform.position, desired) * 1.4f + 2f)
@@ -619,8 +619,8 @@ namespace TorviTor
             }
             formationPath.Clear();
             if (directRoute) formationPath.AddRange(checkedPath);
-            bool centerDeferred = dryGround && walkDeferred;
-            bool centerDangerous = dryGround && rejectedDangerousWalk;
+            bool centerDeferred = nearLeaderLevel && walkDeferred;
+            bool centerDangerous = nearLeaderLevel && rejectedDangerousWalk;
             if (!centerDeferred && TryWalkPoint(center, center.y, out Vector3 leaderCenter, 1.5f, DryPatrol))
             {
                 float fallbackLength = WolfRouting.Length(state.transform.position, checkedPath);

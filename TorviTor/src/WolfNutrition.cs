@@ -26,7 +26,7 @@ public sealed class WolfNutrition : MonoBehaviour
         cachedDatabase = null;
         cachedMeat = null;
         foreach (WolfNutrition nutrition in Instances)
-            if ((bool)nutrition)
+            if (nutrition)
             {
                 nutrition.enabled = true;
                 nutrition.nextRefresh = 0f;
@@ -39,7 +39,7 @@ public sealed class WolfNutrition : MonoBehaviour
         // being restored and disabled.
         shuttingDown = true;
         foreach (WolfNutrition nutrition in Instances)
-            if ((bool)nutrition)
+            if (nutrition)
             {
                 nutrition.Restore();
                 nutrition.enabled = false;
@@ -118,7 +118,7 @@ public sealed class WolfNutrition : MonoBehaviour
 
         ItemDrop replacement = GetWolfMeat();
         // Without the wolf meat item the diet is left as it is rather than restored.
-        if (!(bool)replacement) return;
+        if (!replacement) return;
         ai.m_consumeItems = diet.Apply(ai.m_consumeItems, replacement, IsWolfMeat);
     }
 

@@ -127,12 +127,12 @@ namespace TorviTor
             // Preserve the original visible wander while reserving an outer ring for walls and
             // centered orbiting occupants. Stationed search begins on the home anchor, so keep
             // its immediate visible ring close too; the proven continuity test still applies.
-            var expandedRadius = stationed ? Mathf.Min(Settings.GuardRadius, 2.5f) : 5.75f;
+            var innerRadius = stationed ? Mathf.Min(Settings.GuardRadius, 2.5f) : 5.75f;
             for (var candidateIndex = 0; candidateIndex < 16; candidateIndex++)
             {
                 var candidate = stationed
-                    ? GuardCandidateAt(center, candidateIndex, expandedRadius)
-                    : CandidateAt(center, candidateIndex, expandedRadius);
+                    ? GuardCandidateAt(center, candidateIndex, innerRadius)
+                    : CandidateAt(center, candidateIndex, innerRadius);
                 // Guard candidates farther than the guard radius from home are skipped without
                 // changing reason.
                 if (stationed && HorizontalDistance(candidate, state.Home) > Settings.GuardRadius)
@@ -264,7 +264,7 @@ namespace TorviTor
                 var stationed = WolfPolicy.IsStationed(state.Mode);
                 var maximumRadius = stationed ? Settings.GuardRadius
                     : Settings.EscortRescueRadius;
-                var nested = StepGeometry(center, state.transform.position,
+                var stepResult = StepGeometry(center, state.transform.position,
                     Mathf.Max(.35f, state.Character.GetRadius()),
                     Mathf.Max(state.Character.GetRadius() * 2f, state.Character.GetHeight()),
                     state.transform, stationed, maximumRadius,
@@ -272,7 +272,7 @@ namespace TorviTor
                     out landing, out reason);
                 // Only Found is rechecked, since ownership, loaded areas or the home radius may
                 // have changed; Pending and Exhausted pass straight through.
-                if (nested != Result.Found) return nested;
+                if (stepResult != Result.Found) return stepResult;
                 if (!state.IsOwner) return End("authority-changed", out reason);
                 if (!AreaReady(center) || !AreaReady(landing)) return End("area-unavailable", out reason);
                 // The 0.001 m slack keeps a point lying exactly on the guard radius.
@@ -281,7 +281,7 @@ namespace TorviTor
                 // bodyRadius is the radius Begin recorded for this search.
                 if (!EnvironmentSafe(landing, bodyRadius, out var environmentReason))
                     return End(environmentReason, out reason);
-                return nested;
+                return stepResult;
             }
 
             internal Result StepGeometry(Vector3 center, Vector3 currentPosition,
@@ -445,13 +445,13 @@ namespace TorviTor
                 // Each Begin advances the phase by 0.618034 rad, so a restarted search does not
                 // retry the exact points of the previous one.
                 phase = generation++ * .618034f;
-                var expandedRadius = stationed ? 2.5f : 5.75f;
+                var innerRadius = stationed ? 2.5f : 5.75f;
                 // The total is 16 inner candidates plus 12 per outer ring, with rings every 2.5 m
                 // beyond the inner radius. Example: a 20 m maximum without guard gives
                 // ceil(14.25/2.5) = 6 rings, so 16 + 72 = 88 candidates. A maximum at or below the
                 // inner radius leaves only the 16.
                 total = 16 + Mathf.Max(0, Mathf.CeilToInt(
-                    (maximumRadius - expandedRadius) / 2.5f)) * 12;
+                    (maximumRadius - innerRadius) / 2.5f)) * 12;
                 lastResult = Result.Pending;
             }
             private void Reject(string reason)
@@ -527,13 +527,13 @@ namespace TorviTor
             // The capsule's ends sit at the landing and at full body height. OccupancyMask
             // includes the ground layers, so a wall or piece cutting into the body also rejects
             // the spot. SoleOffset keeps the floor itself out of the overlap.
-            var occupants = Physics.OverlapCapsuleNonAlloc(
+            var occupantCount = Physics.OverlapCapsuleNonAlloc(
                 landing + Vector3.up * radius, landing + Vector3.up * (height - radius),
                 radius, Occupants, OccupancyMask, QueryTriggerInteraction.Ignore);
             // A full buffer could hide further overlaps, so it counts as crowded instead of being
             // scanned.
-            if (occupants >= Occupants.Length) { reason = "crowded"; return false; }
-            for (var occupantIndex = 0; occupantIndex < occupants; occupantIndex++)
+            if (occupantCount >= Occupants.Length) { reason = "crowded"; return false; }
+            for (var occupantIndex = 0; occupantIndex < occupantCount; occupantIndex++)
             {
                 var occupant = Occupants[occupantIndex];
                 // Colliders under the ignored transform belong to the wolf itself and must not
@@ -584,20 +584,20 @@ namespace TorviTor
             // expected height ±0.7 m. Only hits within FloorTolerance (0.6 m) can be chosen, so
             // one sample can follow a step or slope of at most 0.6 m.
             var upperBound = expectedHeight + FloorTolerance + .1f;
-            var hits = Physics.RaycastNonAlloc(
+            var hitCount = Physics.RaycastNonAlloc(
                 new Vector3(candidate.x, upperBound, candidate.z), Vector3.down, FloorHits,
                 1.4000001f, GroundMask,
                 QueryTriggerInteraction.Ignore);
             // A full buffer may have dropped hits, so the answer is treated as unknown rather than
             // picked from a partial list. Zero hits means there is no floor in the band.
-            if (hits == 0 || hits >= FloorHits.Length) return false;
+            if (hitCount == 0 || hitCount >= FloorHits.Length) return false;
 
             // Choose the surface whose height is nearest the supplied surface instead of simply
             // accepting the first ray hit. This preserves normal terrain and stairs while
             // rejecting walls, barrels, ships, ladders, and other nearby geometry.
             var selectedDelta = FloorTolerance + .001f;
             var found = false;
-            for (var i = 0; i < hits; i++)
+            for (var i = 0; i < hitCount; i++)
             {
                 var hit = FloorHits[i];
                 var delta = Mathf.Abs(hit.point.y - expectedHeight);

@@ -121,13 +121,13 @@ namespace TorviTor
         {
             Wolves.Remove(this);
             // Unregisters only a handler this instance actually registered.
-            if (registeredRpc && View) View.Unregister("TorviTor.Command.v1");
+            if (registeredRpc && View) View.Unregister(WolfCommands.CommandRpc);
         }
 
         private void RegisterCommands()
         {
             if (registeredRpc || !View || !View.IsValid()) return;
-            View.Register<ZPackage>("TorviTor.Command.v1", (sender, package) =>
+            View.Register<ZPackage>(WolfCommands.CommandRpc, (sender, package) =>
                 WolfCommands.Receive(this, sender, package));
             registeredRpc = true;
         }
@@ -411,32 +411,32 @@ namespace TorviTor
             float initialWater = water(from); if (!Finite(initialWater)) return false;
             // Depth of the start below the surface. A value under -0.2 means the start is above
             // the water, so the step is an entry from land.
-            float requestedStartDrop = initialWater - from.y;
-            bool enters = requestedStartDrop < -0.2f;
+            float startDepth = initialWater - from.y;
+            bool enters = startDepth < -0.2f;
             // Rejects starts deeper than swimDepth + 1.5, and dry starts unless allowDryStart is
             // true.
-            if (requestedStartDrop > swimDepth + 1.5f ||
+            if (startDepth > swimDepth + 1.5f ||
                 enters && !allowDryStart) return false;
             // Equal strides: a span of 1.2 gives 3 samples of 0.4.
-            int queries = Mathf.CeilToInt(span / SampleSpacing);
-            Vector3 stride = direction * (span / queries);
+            int samples = Mathf.CeilToInt(span / SampleSpacing);
+            Vector3 stride = direction * (span / samples);
             if (enters)
             {
                 bool reaches = false;
                 // For an entry, some sample's water must lie within MaximumRise per sample below
                 // the feet. Sample k needs a water height of at least from.y - 0.42k + 0.02.
-                for (int depth = 1; depth <= queries; depth++)
+                for (int sample = 1; sample <= samples; sample++)
                 {
-                    float sampledWater = water(from + stride * depth);
+                    float sampledWater = water(from + stride * sample);
                     if (Finite(sampledWater) &&
-                        sampledWater >= from.y - MaximumRise * depth + 0.02f)
+                        sampledWater >= from.y - MaximumRise * sample + 0.02f)
                     { reaches = true; break; }
                 }
                 if (!reaches) { reason = "water-out-of-reach"; return false; }
             }
-            // The body follows the water surface lowered by targetY. That is swimDepth when
+            // The body follows the water surface lowered by targetDepth. That is swimDepth when
             // entering, otherwise the current depth clamped to at least 0.
-            float targetY = enters ? swimDepth : Mathf.Max(requestedStartDrop, 0f);
+            float targetDepth = enters ? swimDepth : Mathf.Max(startDepth, 0f);
             bool sawWater = !enters && initialWater >= from.y - 0.2f;
             Vector3 bodyBottom = Vector3.up * (radius + Skin);
             // Capsule sphere centres sit radius + Skin above the feet. For r = 0.5 and height 2,
@@ -459,14 +459,14 @@ namespace TorviTor
                 { reason = "unsupported-entry"; return false; }
             }
             Vector3 previous = from, next = from; bool reached = false;
-            for (int depth = 0; depth < queries; depth++)
+            for (int sample = 0; sample < samples; sample++)
             {
                 // Each sample can cost 3 queries, so the probe stops before the budget would go
                 // negative.
                 if (budget < 3) { reason = "probe-budget"; return false; }
                 Vector3 candidate = previous + stride;
-                float depthWater = water(candidate); if (!Finite(depthWater)) { reason = "invalid-water"; return false; }
-                float surface = depthWater - targetY;
+                float sampleWater = water(candidate); if (!Finite(sampleWater)) { reason = "invalid-water"; return false; }
+                float surface = sampleWater - targetDepth;
                 budget--;
                 bool hasSurface;
                 RaycastHit hit;
@@ -496,10 +496,10 @@ namespace TorviTor
                 if (Physics.CapsuleCast(previous + bodyBottom, previous + bodyTop,
                     radius, sweepVector.normalized, sweepVector.magnitude, solidMask,
                     QueryTriggerInteraction.Ignore)) { reason = "blocked-sweep"; return false; }
-                previous = candidate; next = candidate; sawWater |= depthWater > candidate.y + 0.02f;
+                previous = candidate; next = candidate; sawWater |= sampleWater > candidate.y + 0.02f;
                 // After water has been seen, reaching ground at or above the water level ends the
                 // step as a shore landing.
-                if (sawWater && hasSurface && depthWater <= candidate.y) { reached = true; break; }
+                if (sawWater && hasSurface && sampleWater <= candidate.y) { reached = true; break; }
             }
             // A path that never meets water is not a swim step.
             if (!sawWater) { reason = "water-not-reached"; return false; }
